@@ -1,0 +1,278 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+
+namespace brariNia;
+
+public partial class DocMainWindow : Window
+{
+    //  ლეიბლიანი ტექსტის სექცია (ცარიელი ტექსტი გამოტოვდება)
+    private static void AddSection(string label, string text, ref DocMainWindow.sh scope)
+    {
+        bool flag = string.IsNullOrWhiteSpace(text);
+        if (flag)
+        {
+            return;
+        }
+        else
+        {
+            TextBlock item = new TextBlock
+            {
+                Text = label,
+                FontSize = 11.5,
+                FontWeight = FontWeights.SemiBold,
+                Foreground = Ui.ACCS,
+                Margin = new Thickness(0.0, 8.0, 0.0, 2.0)
+            };
+            ((Panel)scope.sp).Children.Add((UIElement)item);
+            TextBlock item2 = new TextBlock
+            {
+                Text = text.Trim(),
+                FontSize = 12.5,
+                Foreground = Ui.INK,
+                TextWrapping = TextWrapping.Wrap
+            };
+            ((Panel)scope.sp).Children.Add((UIElement)item2);
+        }
+    }
+
+    //  მოქმედების კომპაქტური ღილაკი — ხატულა, სათაური და (სურვილისამებრ) ქვეტექსტი
+    internal static Border ActionChip(int glyph, string label, string sub, Action onClick)
+    {
+        Border border = new Border
+        {
+            Background = Ui.SURF,
+            BorderBrush = Ui.LINE2,
+            BorderThickness = new Thickness(1.0),
+            CornerRadius = new CornerRadius(9.0),
+            Padding = new Thickness(13.0, 9.0, 13.0, 9.0),
+            Margin = new Thickness(0.0, 0.0, 8.0, 8.0),
+            Cursor = Cursors.Hand
+        };
+        Border bd = border;
+        StackPanel stackPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal
+        };
+        TextBlock item = new TextBlock
+        {
+            Text = ((char)glyph).ToString(),
+            FontFamily = Ui.F_FA,
+            FontSize = 14.0,
+            Foreground = Ui.ACC,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(0.0, 0.0, 9.0, 0.0)
+        };
+        ((Panel)stackPanel).Children.Add((UIElement)item);
+        StackPanel stackPanel2 = new StackPanel
+        {
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        TextBlock item2 = new TextBlock
+        {
+            Text = label,
+            FontSize = 12.5,
+            FontWeight = FontWeights.Medium,
+            Foreground = Ui.INK
+        };
+        ((Panel)stackPanel2).Children.Add((UIElement)item2);
+        bool flag = sub != "";
+        if (flag)
+        {
+            TextBlock item3 = new TextBlock
+            {
+                Text = sub,
+                FontSize = 10.0,
+                Foreground = Ui.INK3
+            };
+            ((Panel)stackPanel2).Children.Add((UIElement)item3);
+        }
+        ((Panel)stackPanel).Children.Add((UIElement)stackPanel2);
+        ((Decorator)bd).Child = (UIElement)stackPanel;
+        ((UIElement)bd).MouseEnter += delegate
+        {
+            bd.Background = Ui.ACCSOFT;
+        };
+        ((UIElement)bd).MouseLeave += delegate
+        {
+            bd.Background = Ui.SURF;
+        };
+        ((UIElement)bd).MouseLeftButtonUp += delegate
+        {
+            onClick();
+        };
+        return bd;
+    }
+
+    //  JSON ელემენტიდან სტრიქონული ველის ამოღება (თუ არ არის — ცარიელი)
+    private static string JsonStr(string k, ref DocMainWindow.te scope)
+    {
+        JsonElement jsonElement;
+        bool flag = !scope.lj.TryGetProperty(k, out jsonElement) || jsonElement.ValueKind != JsonValueKind.String;
+        string result;
+        if (flag)
+        {
+            result = "";
+        }
+        else
+        {
+            result = jsonElement.GetString();
+        }
+        return result;
+    }
+
+    //  იდენტიფიკატორის ჩიპის დამატება (ცარიელი ტექსტი გამოტოვდება)
+    private static void AddIdChip(string txt, Brush soft, Brush fg, ref DocMainWindow.tg scope)
+    {
+        bool flag = string.IsNullOrEmpty(txt);
+        if (!flag)
+        {
+            Border item = Ui.Badge(txt, soft, fg);
+            ((FrameworkElement)item).Margin = new Thickness(3.0, 0.0, 3.0, 0.0);
+            ((Panel)scope.idChips).Children.Add((UIElement)item);
+        }
+    }
+
+    //  დოკუმენტის სტრიქონი: სათაური + ეტიკეტი + ქვეტექსტი + „ნახვა / ბეჭდვა“ ღილაკი
+    internal static Border DocRow(string title, string sub, Brush badgeBg, Brush badgeFg, string badge, System.Action open)
+    {
+        Grid grid = new Grid();
+        grid.ColumnDefinitions.Add(new ColumnDefinition
+        {
+            Width = new GridLength(1.0, GridUnitType.Star)
+        });
+        grid.ColumnDefinitions.Add(new ColumnDefinition
+        {
+            Width = GridLength.Auto
+        });
+        StackPanel stackPanel = new StackPanel();
+        StackPanel stackPanel2 = new StackPanel
+        {
+            Orientation = Orientation.Horizontal
+        };
+        TextBlock item = new TextBlock
+        {
+            Text = title,
+            FontSize = 13.5,
+            FontWeight = FontWeights.SemiBold,
+            Foreground = Ui.INK,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        ((Panel)stackPanel2).Children.Add((UIElement)item);
+        Border item2 = Ui.Badge(badge, badgeBg, badgeFg);
+        ((FrameworkElement)item2).Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
+        ((FrameworkElement)item2).VerticalAlignment = VerticalAlignment.Center;
+        ((Panel)stackPanel2).Children.Add((UIElement)item2);
+        ((Panel)stackPanel).Children.Add((UIElement)stackPanel2);
+        bool flag = sub != "";
+        if (flag)
+        {
+            TextBlock item3 = new TextBlock
+            {
+                Text = sub,
+                FontSize = 12.0,
+                Foreground = Ui.INK2,
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0.0, 3.0, 0.0, 0.0)
+            };
+            ((Panel)stackPanel).Children.Add((UIElement)item3);
+        }
+        ((Panel)grid).Children.Add((UIElement)stackPanel);
+        Border border = Ui.SmallButton(61487, "ნახვა / ბეჭდვა", false, open);
+        ((FrameworkElement)border).VerticalAlignment = VerticalAlignment.Center;
+        ((FrameworkElement)border).Margin = new Thickness(10.0, 0.0, 0.0, 0.0);
+        Grid.SetColumn((UIElement)border, 1);
+        ((Panel)grid).Children.Add((UIElement)border);
+        Border border2 = Ui.Card(grid, new Thickness(14.0, 11.0, 14.0, 11.0));
+        ((FrameworkElement)border2).Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
+        return border2;
+    }
+
+    //  გასაღების ყველა ტექსტის გაერთიანება ცარიელი სტრიქონით გამოყოფით
+    private static string JoinTexts(string k, ref DocMainWindow.uj scope)
+    {
+        return string.Join("\n\n", scope.f[k]);
+    }
+
+    //  ველის მნიშვნელობა გასაღებით: ჯერ ზუსტი დამთხვევა, შემდეგ შემცველი (ხელმოწერის ველების გარეშე)
+    private static string FieldValue(string key, ref DocMainWindow.uz scope)
+    {
+        return (from f in (from f in scope.fields
+            where f.Item1.Trim() == key
+            select f).Concat((from f in scope.fields
+            where f.Item1.Contains(key) && !f.Item1.Contains("ხელმოწერ")
+            select f))
+            select f.Item2.Trim()).FirstOrDefault((string v) => v != "") ?? "";
+    }
+
+    //  ტექსტის ციფრებიდან 14-ნიშნა რიცხვი (აკლებული ნაწილი ნულებით ივსება)
+    internal static long DigitsCode14(string t)
+    {
+        string text = new string((from c in t ?? ""
+            where char.IsDigit(c)
+            select c).ToArray());
+        bool num = text.Length > 14;
+        if (num)
+        {
+            text = text.Substring(0, 14);
+        }
+        long result;
+        bool flag = !long.TryParse(text.PadRight(14, '0'), out result);
+        if (flag)
+        {
+            result = 0L;
+        }
+        return result;
+    }
+
+    //  ფაილის სახელიდან „__<რიცხვი>.<გაფართოება>“ ბოლოსართის რიცხვის ამოღება
+    internal static long FileTicks(string fn)
+    {
+        Match match = Regex.Match(fn ?? "", "__(\\d+)\\.[A-Za-z]+$");
+        long result = 0L;
+        bool flag = !match.Success || !long.TryParse(match.Groups[1].Value, out result);
+        if (flag)
+        {
+            result = 0L;
+        }
+        return result;
+    }
+
+    //  (6I.4) გრაფიკის ერთი სლოტი — დღე/დრო + დაჯავშნულია თუ არა + ვინ ან წყარო
+    private sealed class SchedSlot
+    {
+        public string Date = "";
+
+        public string Time = "";
+
+        public long Puid;
+
+        public bool Booked;
+
+        public bool Attended;
+
+        public bool NoShow;
+
+        public bool Rescheduled;
+
+        public string Name = "";
+
+        public string Source = "";
+    }
+
+    //  ვიზიტის ტექსტური ჩანაწერი — ფორმა, პუნქტი, მნიშვნელობა, შექმნის დრო
+    public record VisitText(string Form, string Item, string Value, string Created);
+
+    //  ისტორიის სიის ერთი მწკრივი — ტიპი, ჩანაწერი, ბარათი, პაციენტი, დრო, მიზეზი, მონახაზი
+    private sealed record DcItem(long Id, string Kind, long RecordId, long CardUid, string Patient, string Time, string Why, bool Draft);
+
+}

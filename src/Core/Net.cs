@@ -26,7 +26,9 @@ namespace GalveLix
         public static HttpClient New(string baseUrl, int timeoutSec)
         {
             var http = NewBare(timeoutSec);
-            http.BaseAddress = new Uri(baseUrl);
+            // VALMEREX_SERVER (მაგ. http://127.0.0.1:5080) ცვლის ყველა კლიენტის მისამართს
+            var server = Environment.GetEnvironmentVariable("VALMEREX_SERVER");
+            http.BaseAddress = new Uri(string.IsNullOrWhiteSpace(server) ? baseUrl : server);
             return http;
         }
 

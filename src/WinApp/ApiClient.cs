@@ -37,7 +37,7 @@ public static partial class ApiClient
             "/api/v1/booking/appointments/" + apptId + "/contact",
             new { name, phone });
         if (st is >= 200 and < 300) return (true, "");
-        return (false, ErrOf(st, j, neterr));
+        return (false, ErrPat(st, j, neterr));
     }
 
     // ---- Patient master record ----
@@ -273,7 +273,7 @@ public static partial class ApiClient
     {
         var (st, j, neterr) = await PostRawStatus(HttpMethod.Post,
             "/api/v1/doc/forms/" + formId + "/send-email", new { email });
-        return st is >= 200 and < 300 ? (true, "") : (false, ErrOf(st, j, neterr));
+        return st is >= 200 and < 300 ? (true, "") : (false, ErrPat(st, j, neterr));
     }
 
     /// <summary>Moves a visit to another doctor / date / time.</summary>
@@ -378,7 +378,7 @@ public static partial class ApiClient
     public static async Task<(bool ok, JsonElement? created, string err)> AddDoctorOffEx(object body)
     {
         var (st, j, neterr) = await PostRawStatus(HttpMethod.Post, "/api/v1/booking/doctor-off", body);
-        return st is >= 200 and < 300 ? (true, j, "") : (false, j, ErrNew(st, j, neterr));
+        return st is >= 200 and < 300 ? (true, j, "") : (false, j, ErrPat(st, j, neterr));
     }
 
     /// <summary>Moves a doctor's appointments from one day to another;
@@ -390,7 +390,7 @@ public static partial class ApiClient
         var (st, j, neterr) = await PostRawStatus(HttpMethod.Post,
             "/api/v1/booking/doctors/" + docId + "/move-day",
             new { from, to, ids, blockFrom, reason = r.Length > 0 ? r : null });
-        return st is >= 200 and < 300 ? (true, j, "") : (false, j, ErrNew(st, j, neterr));
+        return st is >= 200 and < 300 ? (true, j, "") : (false, j, ErrPat(st, j, neterr));
     }
 
     public static Task<bool> SetMoveContact(long id, string status)
@@ -424,7 +424,7 @@ public static partial class ApiClient
             err = se is { Length: > 0 } ? se
                 : st == 404 ? "ჯავშანი ვერ მოიძებნა — შესაძლოა უკვე წაიშალა ან გაუქმდა"
                 : st == 400 ? "არასწორი თარიღი ან დრო"
-                : ErrNew(st, j, neterr);
+                : ErrPat(st, j, neterr);
         }
         return new(false, st, err,
             st == 409 && B(j, "blocked"), "", "", "", "", "", "",

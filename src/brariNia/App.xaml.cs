@@ -33,7 +33,7 @@ public partial class App : Application
         LoginWindow.DoctorApp = true;
         try
         {
-            if (Updater.CheckAndApply(silent: true)) { Shutdown(); return; }
+            if (Updater.CheckAndApply(askIfOptional: false)) { Shutdown(); return; }
         }
         catch { }
 

@@ -12,8 +12,8 @@ public static class ScanFlow
     private const string CommandJpegGuid = "{B96B3CAE-0728-11D3-9D7B-0000F81EF32E}";
     private const string CommandPngGuid = "{B96B3CAF-0728-11D3-9D7B-0000F81EF32E}";
 
-    private static int Intent(string color) => color switch { "gray" => WiaScanner.IntentGrayscale,
-        "bw" => WiaScanner.IntentBlackWhite, _ => WiaScanner.IntentColor };
+    private static int Intent(string color) => color switch { "gray" => WiaScanner.INTENT_GRAY,
+        "bw" => WiaScanner.INTENT_BW, _ => WiaScanner.INTENT_COLOR };
 
     /// <returns>დასანახი/შესანახი ბაიტები + ფაილის ექსტენშენი (.jpg/.png/.pdf) ან null თუ გაუქმდა.</returns>
     public static (byte[] data, string ext)? Scan(Window owner)
@@ -37,7 +37,7 @@ public static class ScanFlow
                 var r = WiaScanner.Scan(preferred, dpi, intent, CommandJpegGuid, useDialog: useDlg);
                 if (r == null) { if (pages.Count == 0) return null; break; }   // PDF-ში პირველი გვერდის გაუქმება = არაფერი, დანარჩენი → ვაგებთ
                 (byte[] jpeg, int w, int h, bool blank) pg;
-                try { pg = ScanImage.ToJpeg(r.Value.data, intent != WiaScanner.IntentColor); }
+                try { pg = ScanImage.ToJpeg(r.Value.Data, intent != WiaScanner.INTENT_COLOR); }
                 catch (Exception ex) { MessageBox.Show("სკანერმა გვერდი ვერ წასაკითხ ფორმატში დააბრუნა: " + ex.Message +
                     "\n\nსცადეთ ხელახლა ან შეცვალეთ სკანირების ფორმატი (მოწყობილობები → სკანერი).", "სკანირება");
                     if (pages.Count == 0) return null; break; }
@@ -66,7 +66,7 @@ public static class ScanFlow
         {
             try
             {
-                var enc = ScanImage.ToJpeg(one.Value.data, intent != WiaScanner.IntentColor);
+                var enc = ScanImage.ToJpeg(one.Value.Data, intent != WiaScanner.INTENT_COLOR);
                 if (enc.blank && MessageBox.Show("სურათი ცარიელი ჩანს (თეთრი/შავი). მაინც შევინახო?", "სკანირება",
                         MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                     return null;
@@ -74,6 +74,6 @@ public static class ScanFlow
             }
             catch { /* JPEG კოდირება ვერ წავიდა — ჩვენება/შენახვა უცვლელ ფორმატში */ }
         }
-        return (one.Value.data, fmt == "png" ? ".png" : ".jpg");
+        return (one.Value.Data, fmt == "png" ? ".png" : ".jpg");
     }
 }

@@ -15,7 +15,7 @@ public static partial class ApiClient
     public static async Task<(bool ok, string error)> PayTxnAttach(long txnId, long patientUid, long chargeId)
     {
         var (st, er, ne) = await PostRawStatus(HttpMethod.Post, $"/api/v1/pay/txns/{txnId}/attach", new { patientUid, chargeId }, null);
-        return (st >= 200 && st < 300) ? (true, "") : (false, ErrOf(st, er, ne));
+        return (st >= 200 && st < 300) ? (true, "") : (false, ErrPat(st, er, ne));
     }
     public static async Task<(int status, JsonElement? data)> PayQrConfirm(long id) { var r = await Post($"/api/v1/pay/qr/{id}/confirm", new { }); return (r.status, r.data); }
     public static async Task<(int status, JsonElement? data)> PayQrMarkPaid(long id) { var r = await Post($"/api/v1/pay/qr/{id}/mark-paid", new { }); return (r.status, r.data); }

@@ -74,6 +74,14 @@ public static class DocApi
     public static Task<(int, JsonElement?)> GetRecord(long id) => Send(HttpMethod.Get, $"/api/v1/doc/records/{id}");
     public static Task<(int, JsonElement?)> RecordVersions(long id) => Send(HttpMethod.Get, $"/api/v1/doc/records/{id}/versions");
     public static Task<(int, JsonElement?)> PatientRecords(long uid) => Send(HttpMethod.Get, $"/api/v1/patients/{uid}/doc-records");
+    /// <summary>Exam status of a record: "__send_to_exams" sends it to the exams, "__before_exam" or "" marks it
+    /// not yet examined. info = the server's message or error text.</summary>
+    public static async Task<(bool ok, string info, JsonElement? data, int code)> SendToExams(long recordId, string nextKey, bool force)
+    {
+        var (code, j) = await Send(HttpMethod.Post, $"/api/v1/doc/records/{recordId}/exam-key", new { key = nextKey, force });
+        string info = j is { ValueKind: JsonValueKind.Object } o ? (JS(o, "error") is { Length: > 0 } e ? e : JS(o, "message")) : "";
+        return (code == 200, info, j, code);
+    }
     public static Task<(int, JsonElement?)> Icd10(string q) => Send(HttpMethod.Get, $"/api/v1/doc/icd10?q={Uri.EscapeDataString(q)}");
 
     // ── Integrations ────────────────────────────────────────────────────────

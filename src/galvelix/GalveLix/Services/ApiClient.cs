@@ -186,7 +186,7 @@ public static partial class ApiClient
             long id = g.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.Number ? idEl.GetInt64() : 0;
             return (true, "", assigned, doc, smsSent, id);
         }
-        return (false, ErrOf(status, j, err), false, "", false, 0);
+        return (false, ErrPat(status, j, err), false, "", false, 0);
     }
 
     // ── „სერვისების დოკუმენტები": ყველა ადმინი ხედავს ამ ექიმ(ებ)ის Form100-ებს ────────
@@ -197,7 +197,7 @@ public static partial class ApiClient
         var (status, j, err) = await PostRawStatus(HttpMethod.Post, "/api/v1/doc/forms/" + formId + "/send",
             new { phone, email, sms, mail }, _httpSlow);
         if (status >= 200 && status < 300) return (true, "", j);
-        return (false, ErrOf(status, j, err), j);
+        return (false, ErrPat(status, j, err), j);
     }
 
     public static Task<JsonElement?> Form100List() => GetJson("/api/v1/form100/list");

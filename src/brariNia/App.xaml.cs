@@ -63,6 +63,13 @@ public partial class App : Application
         var win = new DocMainWindow();
         MainWindow = win;
         win.Show();
+        // after an update: what's new, or why it did not go through — each shown once
+        if (Updater.TakeWhatsNew() is { } news)
+            MessageBox.Show(win, $"განახლდა v{news.from} → v{news.to}" + (string.IsNullOrWhiteSpace(news.notes) ? "" : "\n\n" + news.notes.Trim()),
+                            "brariNia — განახლება", MessageBoxButton.OK, MessageBoxImage.Information);
+        if (Updater.TakeFailure() is { Length: > 0 } failed)
+            MessageBox.Show(win, "ბოლო განახლება ვერ დასრულდა — მუშაობს წინა ვერსია.\n" + failed + "\nთუ განმეორდება, მიმართეთ ადმინისტრატორს.",
+                            "brariNia — განახლება", MessageBoxButton.OK, MessageBoxImage.Warning);
         ShutdownMode = ShutdownMode.OnMainWindowClose;
     }
 }

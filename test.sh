@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 PORT="${CLINIC_PORT:-5080}"
-DB=clinic_test
+DB="${CLINIC_TEST_DB:-clinic_test}"
 
 if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
   apt-get update -qq

@@ -135,10 +135,13 @@ namespace ClinicServer
                 var dir = AppContext.BaseDirectory;
                 await using var c = await Src.OpenConnectionAsync();
                 await using var tx = await c.BeginTransactionAsync();
-                foreach (var f in new[] { "schema.sql", "seed.sql" })
-                    await new NpgsqlCommand(await File.ReadAllTextAsync(Path.Combine(dir, f)), c, tx).ExecuteNonQueryAsync();
+                // schema.sql and seed.sql first, then each area's own tables and rows (forms.sql, records.sql …)
+                var files = new[] { "schema.sql", "seed.sql" }.Concat(Directory.GetFiles(dir, "*.sql").Select(Path.GetFileName)
+                    .Where(f => f is not ("schema.sql" or "seed.sql")).Order(StringComparer.Ordinal));
+                foreach (var f in files)
+                    await new NpgsqlCommand(await File.ReadAllTextAsync(Path.Combine(dir, f!)), c, tx).ExecuteNonQueryAsync();
                 await tx.CommitAsync();
-                log.LogInformation("empty database: ran schema.sql and seed.sql");
+                log.LogInformation("empty database: ran {Files}", string.Join(", ", files));
             }
             foreach (var key in new[] { "token_secret", "eprx_key" })   // created at the first start, kept across restarts
                 await Exec("INSERT INTO settings (key, value) VALUES (@k, @v) ON CONFLICT (key) DO NOTHING",

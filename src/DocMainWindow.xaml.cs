@@ -270,7 +270,7 @@ public partial class DocMainWindow : Window
         int tab = _maTab;
         _maList.Children.Clear();
         _maList.Children.Add(Ui.LoadingBlock("იტვირთება…"));
-        var r = tab switch { 1 => await DocApi.MyPrescriptions(), 2 => await DocApi.MyForms(), _ => await DocApi.MyJournal() };
+        (int code, JsonElement? body) r = tab switch { 1 => await DocApi.MyPrescriptions(), 2 => await DocApi.MyForms(), _ => await DocApi.MyJournal() };
         if (_cur != "myactivity" || _maTab != tab) return;
         _maList.Children.Clear();
         if (r.code != 200) { _maList.Children.Add(Ui.ErrorBlock(r.code == 0 ? "სერვერთან კავშირი ვერ დამყარდა." : "ვერ ჩაიტვირთა.", MaLoad)); return; }

@@ -257,7 +257,7 @@ namespace brariNia
                 FontSize = 12.5, Foreground = Ui.INK2, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
             DockPanel.SetDock(head, Dock.Top); dp.Children.Add(head);
             var list = new StackPanel();
-            list.Children.Add(Row("მიმდინარე ვერსია", "ის, რაც ახლა ჩანაწერშია.", Ui.OKSOFT, Ui.OK, "ბოლო", () => VfPrintRecord(recordId, patUid, patName)));
+            list.Children.Add(DocRow("მიმდინარე ვერსია", "ის, რაც ახლა ჩანაწერშია.", Ui.OKSOFT, Ui.OK, "ბოლო", () => VfPrintRecord(recordId, patUid, patName)));
             int total = j.Value.GetArrayLength();
             int idx = 0;
             foreach (var v in j.Value.EnumerateArray())
@@ -268,7 +268,7 @@ namespace brariNia
                 var snapCopy = snap.Clone();
                 string sumLine = DocApi.JS(snap, "conclusion").Trim(); if (sumLine.Length > 110) sumLine = sumLine.Substring(0, 110) + "…";
                 string caption = "ჩაასწორა " + at + (by != "" && by != "—" ? " · " + by : "") + (sumLine != "" ? "\nდასკვნა: " + sumLine : "");
-                list.Children.Add(Row(no == 1 ? "თავდაპირველი ვერსია" : "ვერსია " + no, caption, Ui.SURF2, Ui.INK2, "ჩასწორებამდე", async () =>
+                list.Children.Add(DocRow(no == 1 ? "თავდაპირველი ვერსია" : "ვერსია " + no, caption, Ui.SURF2, Ui.INK2, "ჩასწორებამდე", async () =>
                 {
                     var pdd = await VfDocFromJson(snapCopy, patUid, patName, "ჩანაწერი №" + recordId + " · ძველი ვერსია " + no + " (ჩასწორებამდე, " + at + ")");
                     DocForms.Show(dlg, pdd!);   // owner = ეს ისტორიის ფანჯარა

@@ -128,7 +128,7 @@ public partial class DocMainWindow : Window
             var targets = VfTplTargets();
             bool filled = targets.Any(x => TS(data, x.Key).Trim() != "" && (x.Box?.Text ?? "").Trim() != "");
             var mode = TemplateLibrary.AskMode(filled);
-            if (mode == TemplateLibrary.Mode.None) return false;
+            if (mode == TemplateLibrary.Mode.Cancel) return false;
             bool append = mode == TemplateLibrary.Mode.Append;
             foreach (var (key, box) in targets)
             {

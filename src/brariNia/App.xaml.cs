@@ -45,20 +45,7 @@ public partial class App : Application
             var login = new LoginWindow();
             if (login.ShowDialog() != true) { Shutdown(); return; }
         }
-        if (Auth.Super)
-        {
-            // administrator sign-in: pick the staff member to work as, same picker as the reception app
-            var pick = new ClinicStaffPicker("valmeRex ექიმი — ადმინისტრატორი", ClinicStaffPicker.DoctorRoles, allowBack: false);
-            if (pick.ShowDialog() != true) { Shutdown(); return; }
-        }
-        string role = Auth.Role;
-        if (role != "doctor" && role != "admin")
-        {
-            MessageBox.Show($"ეს აპლიკაცია ექიმებისთვისაა. თქვენი ანგარიშის როლი: „{Auth.Role}“.\n" +
-                            "გამოიყენეთ valmeRex (რესეფშენის აპი) ან მიმართეთ ადმინისტრატორს.", "brariNia");
-            Shutdown();
-            return;
-        }
+        if (!ReadyToWork()) { Shutdown(); return; }
 
         var win = new DocMainWindow();
         MainWindow = win;
@@ -71,5 +58,25 @@ public partial class App : Application
             MessageBox.Show(win, "ბოლო განახლება ვერ დასრულდა — მუშაობს წინა ვერსია.\n" + failed + "\nთუ განმეორდება, მიმართეთ ადმინისტრატორს.",
                             "brariNia — განახლება", MessageBoxButton.OK, MessageBoxImage.Warning);
         ShutdownMode = ShutdownMode.OnMainWindowClose;
+    }
+
+    /// <summary>After sign-in (also a new sign-in or a clinic switch from DocMainWindow): an administrator picks
+    /// the staff member to work as, then the role gate. false = the program must not go on.</summary>
+    internal static bool ReadyToWork()
+    {
+        if (Auth.Super)
+        {
+            // administrator sign-in: pick the staff member to work as, same picker as the reception app
+            var pick = new ClinicStaffPicker("valmeRex ექიმი — ადმინისტრატორი", ClinicStaffPicker.DoctorRoles, allowBack: false);
+            if (pick.ShowDialog() != true) return false;
+        }
+        string role = Auth.Role;
+        if (role != "doctor" && role != "admin")
+        {
+            MessageBox.Show($"ეს აპლიკაცია ექიმებისთვისაა. თქვენი ანგარიშის როლი: „{Auth.Role}“.\n" +
+                            "გამოიყენეთ valmeRex (რესეფშენის აპი) ან მიმართეთ ადმინისტრატორს.", "brariNia");
+            return false;
+        }
+        return true;
     }
 }

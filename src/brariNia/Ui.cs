@@ -5,7 +5,7 @@ namespace brariNia;
 /// <summary>Shared visual language for the whole app: color palette, reusable building
 /// blocks (cards, badges, empty/loading/error states, page headers) so every screen
 /// stays consistent. Edit here once, everything follows.</summary>
-public static class Ui
+public static partial class Ui
 {
     /// <summary>Spacing scale.</summary>
     public const double S1 = 6, S2 = 10, S3 = 14, S4 = 20, S5 = 28;

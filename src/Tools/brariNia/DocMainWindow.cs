@@ -115,7 +115,7 @@ public partial class DocMainWindow : Window
     TextBlock? _vfSaveInd;
     Border? _vfSavePill;
     StackPanel? _vfDxList;
-    readonly List<(string, string, bool)> _vfDx = new();
+    readonly List<(string Code, string Name, bool Primary)> _vfDx = new();
     string _vfEhrStatus = "";
     string _vfEhrError = "";
     StackPanel? _vfRxList;

@@ -230,7 +230,7 @@ namespace brariNia
             foreach (var rr2 in rxLocal) VfAddRxRow(rr2.Medication, rr2.Dose, rr2.Freq, rr2.Dur, rr2.Mid, rr2.Qty, rr2.Recipe, rr2.Local, rr2.Schedule, rr2.Sent);
             if (!VfRxLocked)
             {
-                var addRx = Ui.IconButton(0xF067, "მედიკამენტის დამატება", false, async () => { await VfEnsureRxCatalog(); VfAddRxRow(); VfMarkDirty(); MarkLocalDirty(); });
+                var addRx = Ui.IconButton(0xF067, "მედიკამენტის დამატება", false, async () => { await VfEnsureRxCatalog(); VfAddRxRow("", "", "", ""); VfMarkDirty(); MarkLocalDirty(); });
                 addRx.HorizontalAlignment = HorizontalAlignment.Left;
                 addRx.Margin = new Thickness(0, 2, 0, 8);
                 form.Children.Add(addRx);

@@ -169,7 +169,7 @@ public partial class DocMainWindow : Window
         Grid.SetColumn(filterHost, 1);
         top.Children.Add(filterHost);
         root.Children.Add(top);
-        RenderSlots(rightHost, merged.Where(m => m.Date == DateTime.Today.ToString("yyyy-MM-dd")).ToList());
+        RenderSlots(rightHost, merged);
         RenderFilterBar(filterHost);
         RenderSchedLeft(leftHost, sched, todayDow);
         root.Children.Add(layout);

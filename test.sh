@@ -30,5 +30,5 @@ for _ in $(seq 60); do (exec 3<>"/dev/tcp/127.0.0.1/$PORT") 2>/dev/null && break
 
 export VALMEREX_SERVER="http://127.0.0.1:$PORT"
 export XDG_DATA_HOME="$PWD/.testdata/home"   # the client's %LOCALAPPDATA%: session and device files
-rm -rf "$XDG_DATA_HOME"
+rm -rf "$XDG_DATA_HOME" && mkdir -p "$XDG_DATA_HOME"
 dotnet test tests/brariNia.Tests -nologo

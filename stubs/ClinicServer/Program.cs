@@ -47,6 +47,7 @@ app.Use(Http.Authenticate);
 Auth.Map(app);
 Files.Map(app);
 Query.Map(app);
+Card.Map(app);
 app.Run();
 
 namespace ClinicServer

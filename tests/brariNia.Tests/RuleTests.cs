@@ -136,4 +136,22 @@ public class RuleTests
         ApiClient.ClearSession();
         Assert.False(File.Exists(file));
     }
+
+    [Fact]
+    public void Device_settings_round_trip_and_pick_the_printer_of_each_form()
+    {
+        DeviceConfig.FormPrinter = "HP A4";
+        DeviceConfig.FormPrinters = new() { ["consent"] = "Canon Consent", ["rx"] = "" };
+        DeviceConfig.ReceiptPrinter = "XP-80"; DeviceConfig.ReceiptCopies = 2; DeviceConfig.ScanDpi = 300; DeviceConfig.ScanColor = "gray";
+        Assert.Equal("Canon Consent", DeviceConfig.FormPrinterFor("consent_pii"));   // every consent kind shares one printer
+        Assert.Equal("HP A4", DeviceConfig.FormPrinterFor("rx"));                   // empty entry: the form printer
+        Assert.Equal("HP A4", DeviceConfig.FormPrinterFor(""));
+        DeviceConfig.Save();
+        Assert.Equal("XP-80", ThermalPrinter.PrinterOverride);
+        DeviceConfig.ReceiptPrinter = ""; DeviceConfig.ScanDpi = 0; DeviceConfig.FormPrinters = new();
+        DeviceConfig.Load();
+        Assert.Equal(("XP-80", 2, 300, "gray"), (DeviceConfig.ReceiptPrinter, DeviceConfig.ReceiptCopies, DeviceConfig.ScanDpi, DeviceConfig.ScanColor));
+        Assert.Equal("Canon Consent", DeviceConfig.FormPrinterFor("consent_s8"));
+        Assert.False(DeviceConfig.FormPrinters.ContainsKey("rx"));
+    }
 }

@@ -48,6 +48,7 @@ Auth.Map(app);
 Files.Map(app);
 Query.Map(app);
 Card.Map(app);
+Forms.Map(app);
 app.Run();
 
 namespace ClinicServer

@@ -132,6 +132,7 @@ public class SignInTests
         Assert.True((await ApiClient.RecoverVerify("cashier", code, "cashier456")).Ok);
         await SignIn("cashier", "cashier456");
         Assert.Equal("cashier", Auth.Role);
+        Assert.True((await ApiClient.ChangePassword("cashier456", "cashier123")).ok);   // other tests sign in as the cashier
     }
 
     [Fact]

@@ -49,6 +49,7 @@ Files.Map(app);
 Query.Map(app);
 Card.Map(app);
 Forms.Map(app);
+MyDay.Map(app);
 app.Run();
 
 namespace ClinicServer

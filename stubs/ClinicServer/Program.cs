@@ -50,6 +50,7 @@ Query.Map(app);
 Card.Map(app);
 Forms.Map(app);
 MyDay.Map(app);
+Records.Map(app);
 app.Run();
 
 namespace ClinicServer

@@ -79,22 +79,29 @@ public partial class DocMainWindow
         foot.Child = btns; DockPanel.SetDock(foot, Dock.Bottom); dp.Children.Add(foot);
 
         var body = new StackPanel { Margin = new Thickness(20, 14, 20, 14) };
-        body.Children.Add(Ui.SectionHeader("დიაგნოზი", Ui.ACC, dxs.Count));
-        if (dxs.Count == 0) body.Children.Add(new TextBlock { Text = "დიაგნოზი არ არის მითითებული.", FontSize = 12.5, Foreground = Ui.INK3, Margin = new Thickness(2, 0, 0, 10) });
-        foreach (var d in dxs) body.Children.Add(DxLine(Db.S(d[0]), Db.S(d[1])));
-        var rxHead = (FrameworkElement)Ui.SectionHeader("დანიშნულება", Ui.PURP, rxs.Count);
-        rxHead.Margin = new Thickness(2, 12, 0, Ui.S2);
-        body.Children.Add(rxHead);
-        if (rxs.Count == 0) body.Children.Add(new TextBlock { Text = "დანიშნულება არ არის.", FontSize = 12.5, Foreground = Ui.INK3, Margin = new Thickness(2, 0, 0, 10) });
-        foreach (var r in rxs) body.Children.Add(RxRow(Db.S(r[0]), RxSub(Db.S(r[1]), Db.S(r[2]), Db.S(r[3])), "", false));
-        var txHead = (FrameworkElement)Ui.SectionHeader("ვიზიტის ტექსტი", Ui.ACC, texts.Count);
-        txHead.Margin = new Thickness(2, 12, 0, Ui.S2);
-        body.Children.Add(txHead);
+        AddDxRxSections(body, dxs, rxs, "", texts.Count);
         body.Children.Add(texts.Count > 0 ? Ui.Card(VisitTextsBlock(texts, caseOnly), new Thickness(16, 12, 16, 14)) : Empty("ამ ვიზიტზე ტექსტი არ არის აკრეფილი."));
         var scroll = Ui.SlimScroll(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = body });
         dp.Children.Add(scroll);
         w.Content = dp;
         w.ShowDialog();
+    }
+
+    /// <summary>დიაგნოზის და დანიშნულების სექციები და ტექსტის სათაური — ვიზიტის ფანჯარასა და დეტალებში;
+    /// dxText — დიაგნოზი ტექსტით, როცა კოდი არ არის.</summary>
+    private void AddDxRxSections(Panel to, List<object[]> dxs, List<object[]> rxs, string dxText, int textCount)
+    {
+        to.Children.Add(Ui.SectionHeader("დიაგნოზი", Ui.ACC, dxs.Count));
+        if (dxs.Count == 0) to.Children.Add(new TextBlock { Text = dxText != "" ? dxText : "დიაგნოზი არ არის მითითებული.", FontSize = 12.5, Foreground = dxText != "" ? Ui.INK : Ui.INK3, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 0, 0, 10) });
+        foreach (var d in dxs) to.Children.Add(DxLine(Db.S(d[0]), Db.S(d[1])));
+        var rxHead = (FrameworkElement)Ui.SectionHeader("დანიშნულება", Ui.PURP, rxs.Count);
+        rxHead.Margin = new Thickness(2, 12, 0, Ui.S2);
+        to.Children.Add(rxHead);
+        if (rxs.Count == 0) to.Children.Add(new TextBlock { Text = "დანიშნულება არ არის.", FontSize = 12.5, Foreground = Ui.INK3, Margin = new Thickness(2, 0, 0, 10) });
+        foreach (var r in rxs) to.Children.Add(RxRow(Db.S(r[0]), RxSub(Db.S(r[1]), Db.S(r[2]), Db.S(r[3])), "", false));
+        var txHead = (FrameworkElement)Ui.SectionHeader("ვიზიტის ტექსტი", Ui.ACC, textCount);
+        txHead.Margin = new Thickness(2, 12, 0, Ui.S2);
+        to.Children.Add(txHead);
     }
 
     private static UIElement DxLine(string code, string name)
@@ -195,18 +202,7 @@ public partial class DocMainWindow
 
         // არქივი
         var arch = new StackPanel();
-        arch.Children.Add(Ui.SectionHeader("დიაგნოზი", Ui.ACC, dxs.Count));
-        string dxText = dxs.Count == 0 ? FieldValue("დიაგნოზი", ref fv) : "";
-        if (dxs.Count == 0) arch.Children.Add(new TextBlock { Text = dxText != "" ? dxText : "დიაგნოზი არ არის მითითებული.", FontSize = 12.5, Foreground = dxText != "" ? Ui.INK : Ui.INK3, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 0, 0, 10) });
-        foreach (var d in dxs) arch.Children.Add(DxLine(Db.S(d[0]), Db.S(d[1])));
-        var rxHead = (FrameworkElement)Ui.SectionHeader("დანიშნულება", Ui.PURP, rxs.Count);
-        rxHead.Margin = new Thickness(2, 12, 0, Ui.S2);
-        arch.Children.Add(rxHead);
-        if (rxs.Count == 0) arch.Children.Add(new TextBlock { Text = "დანიშნულება არ არის.", FontSize = 12.5, Foreground = Ui.INK3, Margin = new Thickness(2, 0, 0, 10) });
-        foreach (var r in rxs) arch.Children.Add(RxRow(Db.S(r[0]), RxSub(Db.S(r[1]), Db.S(r[2]), Db.S(r[3])), "", false));
-        var txHead = (FrameworkElement)Ui.SectionHeader("ვიზიტის ტექსტი", Ui.ACC, texts.Count);
-        txHead.Margin = new Thickness(2, 12, 0, Ui.S2);
-        arch.Children.Add(txHead);
+        AddDxRxSections(arch, dxs, rxs, dxs.Count == 0 ? FieldValue("დიაგნოზი", ref fv) : "", texts.Count);
         if (texts.Count == 0) arch.Children.Add(new TextBlock { Text = "ამ ვიზიტზე ტექსტი არ არის აკრეფილი.", FontSize = 12.5, Foreground = Ui.INK3, Margin = new Thickness(2, 0, 0, 4) });
         else
         {

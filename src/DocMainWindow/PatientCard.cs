@@ -57,7 +57,6 @@ public partial class DocMainWindow
 
         ShowPcTab(_pcTab);
         PcLoadHead(uid, chips);
-        PcLoadCounts(uid);
     }
 
     private async void PcLoadHead(long uid, WrapPanel chips)
@@ -121,6 +120,7 @@ public partial class DocMainWindow
         PcPaintTabs();
         if (_pcContent == null) return;
         if (_pcCacheUid != _pcUid) { _pcCache.Clear(); _pcCacheUid = _pcUid; }
+        if (_pcCache.Count == 0) PcLoadCounts(_pcUid);   // a new card, or data changed: the tab counts anew
         _pcContent.Children.Clear();
         if (_pcCache.TryGetValue(tab, out var cached)) { _pcContent.Children.Add(cached); return; }
         _pcContent.Children.Add(Ui.LoadingBlock("იტვირთება…"));

@@ -410,7 +410,6 @@ namespace brariNia
             _pcTabBar = bar;
             _pcContent = content;
             ShowPcTab(_pcTab);
-            PcLoadCounts(uid);
             var sp = new StackPanel();
             sp.Children.Add(bar);
             sp.Children.Add(content);

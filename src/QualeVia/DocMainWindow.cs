@@ -187,7 +187,7 @@ namespace brariNia
             var hdr = new Grid { Margin = new Thickness(0, 0, 0, 16) };
             hdr.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             hdr.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            _mdDate = DateTime.Today; _mdFirstLoad = true; _mdTab = 0;
+            _mdDate = DateTime.Today; _mdFirstLoad = true; _mdTab = 0; _mdQuery = "";
             var gstack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             gstack.Children.Add(new TextBlock { Text = "გამარჯობა, ექიმო", FontFamily = Ui.F_DISP, FontSize = 28, FontWeight = FontWeights.Bold, Foreground = Ui.INK });
             gstack.Children.Add(MdDateNav());

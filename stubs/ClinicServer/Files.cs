@@ -8,9 +8,9 @@ static class Files
     const string NotDeleted = "NOT EXISTS (SELECT 1 FROM document_deletions x WHERE x.user_id=f.user_id AND x.file_name=f.file_name AND x.restored_at IS NULL)";
     static IResult NoPatient => Http.Err(404, "პაციენტი ვერ მოიძებნა");
 
-    /// <summary>A stored, not deleted file of the patient.</summary>
+    /// <summary>A stored file of the patient; a deleted one too, since the trash opens it.</summary>
     static Task<object?> Stored(long uid, string name)
-        => Pg.Scalar($"SELECT f.bytes FROM patient_files f WHERE f.user_id=@u AND f.file_name=@n AND {NotDeleted}", ("@u", uid), ("@n", name));
+        => Pg.Scalar("SELECT f.bytes FROM patient_files f WHERE f.user_id=@u AND f.file_name=@n", ("@u", uid), ("@n", name));
 
     /// <summary>A safe file name not yet used for the patient: "x.pdf", "x (2).pdf", "x (3).pdf"…</summary>
     static async Task<string> FreeName(long uid, string raw)

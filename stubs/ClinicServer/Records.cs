@@ -282,7 +282,7 @@ static class Records
             var rows = await Pg.Rows($"""
                 SELECT x.id, COALESCE(r.patient_uid, 0), COALESCE(p.full_name, ''), r.status, r.created_at, x.deleted_at, COALESCE(u.full_name, ''),
                        concat_ws(' · ', NULLIF(d.icd10_code, ''), NULLIF(left(COALESCE(NULLIF(r.conclusion, ''), r.complaints, ''), 100), ''))
-                FROM record_deletions x JOIN doc_records r ON r.id=x.record_id
+                FROM record_deletions x JOIN doc_records_all r ON r.id=x.record_id
                 {PatientName}
                 LEFT JOIN LATERAL (SELECT icd10_code FROM doc_record_dx WHERE record_id=r.id ORDER BY is_primary DESC, id LIMIT 1) d ON true
                 LEFT JOIN users u ON u.id=x.deleted_by
@@ -298,7 +298,7 @@ static class Records
             var w = ctx.Who();
             var r = await Pg.Row("""
                 SELECT r.id, r.doctor_uid, COALESCE(r.appointment_id, 0), COALESCE(r.visit_id, 0)
-                FROM record_deletions x JOIN doc_records r ON r.id=x.record_id
+                FROM record_deletions x JOIN doc_records_all r ON r.id=x.record_id
                 WHERE x.id=@d AND x.restored_at IS NULL AND (r.doctor_uid=@me OR (@adm AND r.clinic_id=@c))
                 """, ("@d", deletedId), ("@me", w.Uid), ("@adm", w.Adm), ("@c", w.ClinicId));
             if (r == null) return Http.Err(404, "წაშლილი ჩანაწერი ვერ მოიძებნა");
@@ -308,7 +308,7 @@ static class Records
                 return Http.Err(409, "ამ ვიზიტზე უკვე არის სხვა ჩანაწერი — აღდგენა შეუძლებელია");
             await Pg.Exec("""
                 WITH x AS (UPDATE record_deletions SET restored_at=@now, restored_by=@by WHERE id=@d RETURNING record_id)
-                UPDATE doc_records SET deleted_at=NULL WHERE id=(SELECT record_id FROM x)
+                UPDATE doc_records_all SET deleted_at=NULL WHERE id=(SELECT record_id FROM x)
                 """, ("@now", Http.Now()), ("@by", w.Uid), ("@d", deletedId));
             return Http.Ok(new { ok = true, id = r[0] });
         });

@@ -89,3 +89,9 @@ INSERT INTO form_templates (clinic_id, author_uid, form_type, name, data, shared
    "objective": "", "conclusion": "არტერიული ჰიპერტენზია, კონტროლირებადი", "recommendation": "მკურნალობის გაგრძელება, წნევის დღიური",
    "caseType": "გეგმიური", "diseaseCourse": "", "complication": "", "comorbidity": "", "treatmentDone": "", "examsDone": "", "outcome": "",
    "dx": [{"code": "I10", "name": "ესენციური (პირველადი) ჰიპერტენზია", "primary": true}] }', true, '2026-01-05 10:00:00');
+
+-- A record in the trash leaves doc_records, as the client's SQL (practice, my patients, a visit's record)
+-- expects: the rows live in doc_records_all, doc_records shows the live ones and takes inserts and updates.
+-- Kept last (files run in name order) so the view sees every column added above.
+ALTER TABLE doc_records RENAME TO doc_records_all;
+CREATE VIEW doc_records AS SELECT * FROM doc_records_all WHERE deleted_at IS NULL;

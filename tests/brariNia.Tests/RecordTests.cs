@@ -151,6 +151,9 @@ public class RecordTests
         await DocApi.PutRecord(id, Body(mark));
         Assert.Equal(200, (await WithReason("შეცდომით შეიქმნა", () => DocApi.DeleteRecord(id))).Item1);
         Assert.Equal(404, (await DocApi.GetRecord(id)).Item1);
+        // the program's own SQL on doc_records (practice, my patients, a visit's record) no longer sees it
+        const string Live = "SELECT id FROM doc_records WHERE id=@i";
+        Assert.Empty(await Db.RowsAsync(Live, ("@i", id)));
 
         var row = Rows(Obj(await DocApi.DeletedRecords())).Single(r => DocApi.JS(r, "summary").Contains(mark));
         Assert.Equal((1005L, "სალომე ქავთარაძე", "draft", "გიორგი ბერიძე"),
@@ -161,6 +164,7 @@ public class RecordTests
 
         Assert.Equal(200, (await DocApi.RestoreRecord(delId)).Item1);
         Assert.Equal(mark, DocApi.JS((await Get(id)).rec, "conclusion"));
+        Assert.Single(await Db.RowsAsync(Live, ("@i", id)));
         Assert.DoesNotContain(Rows(Obj(await DocApi.DeletedRecords())), r => DocApi.JN(r, "id") == delId);
         Assert.Equal(404, (await DocApi.RestoreRecord(delId)).Item1);
 

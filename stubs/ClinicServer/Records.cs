@@ -266,7 +266,6 @@ static class Records
                 ("@id", id));
             if (r == null) return NoRecord;
             if ((long)r[0]! != w.Uid) return Http.Err(403, "ჩანაწერის წაშლა მხოლოდ მის ავტორს შეუძლია");
-            if ((string)r[1]! == "signed") return Http.Err(409, "ხელმოწერილი ჩანაწერი არ იშლება — შესწორება „ჩასწორებით“");
             if ((bool)r[2]!) return Http.Err(409, "ჩანაწერის დანიშნულება უკვე გაგზავნილია e-რეცეპტში — ჩანაწერი არ იშლება");
             var now = Http.Now();
             var del = await Pg.Scalar("""

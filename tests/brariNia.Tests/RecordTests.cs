@@ -143,7 +143,7 @@ public class RecordTests
     }
 
     [Fact]
-    public async Task A_draft_goes_to_the_trash_and_is_restored_but_a_signed_record_is_not_deleted()
+    public async Task A_record_goes_to_the_trash_with_its_reason_and_is_restored()
     {
         await SignInTests.SignIn();
         long id = await NewRecord(1005);
@@ -168,10 +168,9 @@ public class RecordTests
         Assert.DoesNotContain(Rows(Obj(await DocApi.DeletedRecords())), r => DocApi.JN(r, "id") == delId);
         Assert.Equal(404, (await DocApi.RestoreRecord(delId)).Item1);
 
-        await DocApi.Sign(id);
-        var refused = await WithReason("ტესტი", () => DocApi.DeleteRecord(id));
-        Assert.Equal(409, refused.Item1);
-        Assert.NotEqual("", DocApi.JS(refused.Item2!.Value, "error"));
+        await DocApi.Sign(id);   // a signed record goes to the trash too, with its status
+        Assert.Equal(200, (await WithReason("ტესტი", () => DocApi.DeleteRecord(id))).Item1);
+        Assert.Contains(Rows(Obj(await DocApi.DeletedRecords())), r => DocApi.JS(r, "summary").Contains(mark) && DocApi.JS(r, "status") == "signed");
     }
 
     [Fact]
@@ -305,6 +304,7 @@ public class RecordTests
         rx = (await Get(id)).rx;
         Assert.Equal((ids[0], "5 მგ", recipe), (DocApi.JN(rx.Single(), "id"), DocApi.JS(rx[0], "dose"), DocApi.JS(rx[0], "moh_recipe_no")));
         Assert.Equal(409, (await DocApi.SubmitErx(id, ids[0], new { productId = 101L, medication = "ამლოდიპინი", icd10 = "I10" })).Item1);
+        Assert.Equal(409, (await WithReason("ტესტი", () => DocApi.DeleteRecord(id))).Item1);   // a sent prescription keeps its record
         Assert.Equal("True", DocApi.JS(Obj(await DocApi.ErxTest()), "ok"));
 
         var line = RxText.WithMohCode(RxText.Line(DocApi.JS(rx[0], "medication"), DocApi.JS(rx[0], "dose"), DocApi.JS(rx[0], "frequency"),

@@ -154,7 +154,7 @@ namespace brariNia
                         if (MessageBox.Show($"წაიშალოს შაბლონი „{delName}“?", "შაბლონის წაშლა", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
                         (int code, _) = await DocApi.DeleteTemplate(delId);
                         if (code == 200) { win.Close(); await Show(owner, formType, apply, collect, saveHint); }
-                        else MessageBox.Show(code == 409 ? "წაშლა მხოლოდ ავტორს შეუძლია." : $"ვერ წაიშალა ({code}).", "შაბლონები", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        else if (code != 499) MessageBox.Show(code == 409 ? "წაშლა მხოლოდ ავტორს შეუძლია." : $"ვერ წაიშალა ({code}).", "შაბლონები", MessageBoxButton.OK, MessageBoxImage.Warning);
                     };
                     Grid.SetColumn(del, 1);
                     row.Children.Add(del);

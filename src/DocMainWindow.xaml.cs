@@ -110,7 +110,7 @@ public partial class DocMainWindow : Window
         {
             if (res.body is not { } b || !b.TryGetProperty("rows", out var arr) || arr.ValueKind != JsonValueKind.Array) return;
             foreach (var e in arr.EnumerateArray())
-                items.Add(((DocApi.JS(e, "deletedAt") + "#" + DocApi.JN(e, "id")).PadLeft(24), fn(e)));
+                items.Add((DocApi.JS(e, "deletedAt") + "#" + DocApi.JN(e, "id").ToString().PadLeft(12), fn(e)));
         }
         Add(r, DqDeletedRow);
         Add(rT.Result, DqDeletedRecordRow);

@@ -75,6 +75,7 @@ public partial class App : Application
         {
             MessageBox.Show($"ეს აპლიკაცია ექიმებისთვისაა. თქვენი ანგარიშის როლი: „{Auth.Role}“.\n" +
                             "გამოიყენეთ valmeRex (რესეფშენის აპი) ან მიმართეთ ადმინისტრატორს.", "brariNia");
+            Auth.Logout();   // the saved session would bring the same account back at every start
             return false;
         }
         return true;

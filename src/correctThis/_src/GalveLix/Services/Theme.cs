@@ -80,7 +80,8 @@ public static class Theme
         try
         {
             _ = System.IO.Packaging.PackUriHelper.UriSchemePack;   // pack:// სქემის რეგისტრაცია
-            return new FontFamily(new Uri("pack://application:,,,/"), "./Assets/#" + family);
+            // glyphs Font Awesome lacks (DevicesPanel's Segoe MDL2 code points) fall back to the Windows symbol font
+            return new FontFamily(new Uri("pack://application:,,,/"), "./Assets/#" + family + ", Segoe MDL2 Assets");
         }
         catch
         {

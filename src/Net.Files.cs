@@ -45,8 +45,8 @@ public static partial class ApiClient
             part.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
             form.Add(part, "file", fileName);
             form.Add(new StringContent(title ?? ""), "title");
-            var req = new HttpRequestMessage(HttpMethod.Post, $"/api/v1/patients/{uid}/files") { Content = form };
-            if (!string.IsNullOrEmpty(Token)) req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + Token);
+            var req = Req(HttpMethod.Post, $"/api/v1/patients/{uid}/files", null);
+            req.Content = form;
             using var resp = await _httpSlow.SendAsync(req);
             var j = Json(await resp.Content.ReadAsStringAsync());
             int st = (int)resp.StatusCode;

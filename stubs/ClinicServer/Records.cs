@@ -115,6 +115,15 @@ static class Records
     static async Task<string> MohUser(long uid)
         => await Pg.Row("SELECT eprx_user, eprx_pwd IS NOT NULL FROM users WHERE id=@u", ("@u", uid)) is [string u, true] ? u : "";
 
+    /// <summary>The national service's connection test: ok once the doctor's credentials are stored, with the count sent so far.</summary>
+    static async Task<IResult> MohTest(Who w, string kind, string noCredentials, string sentLabel)
+    {
+        var user = await MohUser(w.Uid);
+        if (user == "") return Http.Ok(new { ok = false, message = "", error = noCredentials });
+        var n = await Pg.Scalar("SELECT count(*) FROM moh_outbox WHERE kind=@k AND status='sent' AND doctor_uid=@d", ("@k", kind), ("@d", w.Uid));
+        return Http.Ok(new { ok = true, message = $"მომხმარებელი {user} · {sentLabel}: {n}", error = "" });
+    }
+
     static Task Outbox(string kind, Who w, long? patient, long? record, long? rx, object request, string status, string reply)
         => Pg.Exec("INSERT INTO moh_outbox (kind, doctor_uid, patient_uid, record_id, rx_id, request, status, reply, at) " +
                    "VALUES (@k, @d, @p, @r, @x, @q::jsonb, @s, @y, @at)",
@@ -420,14 +429,8 @@ static class Records
             return Http.Ok(new { status = "sent", recipeNo = recipe, unid });
         });
 
-        app.MapGet("/api/v1/doc/eprescription/test", async Task<IResult> (HttpContext ctx) =>
-        {
-            var w = ctx.Who();
-            var user = await MohUser(w.Uid);
-            if (user == "") return Http.Ok(new { ok = false, message = "", error = "e-რეცეპტის მომხმარებელი და პაროლი არ არის შენახული" });
-            var n = await Pg.Scalar("SELECT count(*) FROM moh_outbox WHERE kind='erx' AND status='sent' AND doctor_uid=@d", ("@d", w.Uid));
-            return Http.Ok(new { ok = true, message = $"მომხმარებელი {user} · გაგზავნილი რეცეპტები: {n}", error = "" });
-        });
+        app.MapGet("/api/v1/doc/eprescription/test", Task<IResult> (HttpContext ctx) =>
+            MohTest(ctx.Who(), "erx", "e-რეცეპტის მომხმარებელი და პაროლი არ არის შენახული", "გაგზავნილი რეცეპტები"));
 
         app.MapGet("/api/v1/doc/patients/{uid:long}/moh-pn", async Task<IResult> (long uid) =>
         {
@@ -481,14 +484,8 @@ static class Records
             return Http.Ok(new { status, error });
         });
 
-        app.MapGet("/api/v1/doc/ehr/test", async Task<IResult> (HttpContext ctx) =>
-        {
-            var w = ctx.Who();
-            var user = await MohUser(w.Uid);
-            if (user == "") return Http.Ok(new { ok = false, message = "", error = "MoH-ის მომხმარებელი და პაროლი არ არის შენახული (მენიუ „e-რეცეპტი“)" });
-            var n = await Pg.Scalar("SELECT count(*) FROM moh_outbox WHERE kind='ehr' AND status='sent' AND doctor_uid=@d", ("@d", w.Uid));
-            return Http.Ok(new { ok = true, message = $"მომხმარებელი {user} · EHR-ში გაგზავნილი ჩანაწერები: {n}", error = "" });
-        });
+        app.MapGet("/api/v1/doc/ehr/test", Task<IResult> (HttpContext ctx) =>
+            MohTest(ctx.Who(), "ehr", "MoH-ის მომხმარებელი და პაროლი არ არის შენახული (მენიუ „e-რეცეპტი“)", "EHR-ში გაგზავნილი ჩანაწერები"));
 
         // ───────────── my activity (the doctor of the token, this clinic) ─────────────
         app.MapGet("/api/v1/doc/my-journal", async Task<IResult> (HttpContext ctx) =>

@@ -11,6 +11,7 @@ public static partial class ApiClient
     public static string Token = "";   // bearer
     public static string SuperToken = "";
     public static string SuperName = "";
+    public static long SuperUid;   // the administrator's own uid, while SuperToken is kept
 
     // device trust token
     static class DeviceStore
@@ -33,7 +34,7 @@ public static partial class ApiClient
                 if (string.IsNullOrEmpty(token)) return;
                 var p=System.IO.Path.GetDirectoryName(Path); if(p!=null) Directory.CreateDirectory(p);
                 var b=new { token, name, role, clinic, slug, clinicId, modules, uid, super, adm=adminSession,
-                            st=SuperToken, sn=SuperName, boot=BootSec() };
+                            st=SuperToken, sn=SuperName, su=SuperUid, boot=BootSec() };
                 File.WriteAllText(Path, JsonSerializer.Serialize(b));
             } catch { }
         }
@@ -55,7 +56,7 @@ public static partial class ApiClient
                 Auth.SetModules(SA(el,"modules"));
                 Auth.Uid = L(el,"uid"); Auth.Super = B(el,"super"); Auth.AdminSession = Auth.Super || B(el,"adm");
                 var st=S(el,"st");
-                if (st.Length>0 && !Expired(st)) { SuperToken=st; SuperName=S(el,"sn"); }
+                if (st.Length>0 && !Expired(st)) { SuperToken=st; SuperName=S(el,"sn"); SuperUid=L(el,"su"); }
                 else { SuperToken=""; SuperName=""; }
                 return true;
             } catch { return false; }

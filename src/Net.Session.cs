@@ -10,7 +10,7 @@ public static partial class ApiClient
     /// <summary>ადმინისტრატორის საკუთარი ტოკენი ინახება — შეუძლია სხვა თანამშრომელზე გადართვა.</summary>
     public static bool CanSwitchUser => SuperToken.Length > 0;
     /// <summary>ადმინისტრატორი სხვა თანამშრომლის სახელით მუშაობს.</summary>
-    public static bool Impersonating => SuperToken.Length > 0 && Token != SuperToken;
+    public static bool Impersonating => SuperToken.Length > 0 && Auth.Uid != SuperUid;
 
     public static Task<JsonElement?> ClinicProfileGet() => GetJson("/api/v1/clinic/profile");
 
@@ -61,7 +61,8 @@ public static partial class ApiClient
         Auth.SetSession(r.Name, r.Role, r.Clinic, r.Slug, r.ClinicId);
         Auth.SetModules(r.Modules);
         Auth.Uid = LN(j, "uid"); Auth.Super = B(j, "super"); Auth.AdminSession = Auth.Super || B(j, "adm");
-        SessionStore.Save(Token, Auth.FullName, r.Role, r.Clinic, r.Slug, Auth.ClinicId, r.Modules, Auth.Uid, Auth.Super, Auth.AdminSession);
+        if (r.MustChangePassword) SessionStore.Clear();   // kept only once the owed change is made (ChangePassword)
+        else SessionStore.Save(Token, Auth.FullName, r.Role, r.Clinic, r.Slug, Auth.ClinicId, r.Modules, Auth.Uid, Auth.Super, Auth.AdminSession);
         return r;
     }
 }

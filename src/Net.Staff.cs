@@ -23,7 +23,7 @@ public static partial class ApiClient
     public static async Task<Result> WorkAs(long uid)
     {
         bool first = SuperToken.Length == 0;
-        if (first) { SuperToken = Token; SuperName = Auth.FullName; }
+        if (first) { SuperToken = Token; SuperName = Auth.FullName; SuperUid = Auth.Uid; }
         var (st, j, net) = await PostWith(SuperToken, "/api/v1/auth/work-as", new { uid });
         if (st == 200 && !net) return Begin(j);
         if (first) { SuperToken = ""; SuperName = ""; }
@@ -43,7 +43,9 @@ public static partial class ApiClient
     {
         var (st, j, net) = await Post("/api/v1/auth/change-password",
             new { old_password = oldPassword, new_password = newPassword });
-        return st == 200 && !net ? (true, "") : (false, ErrPat(st, j, net));
+        if (st != 200 || net) return (false, ErrPat(st, j, net));
+        SessionStore.Save(Token, Auth.FullName, Auth.Role, Auth.ClinicName, Auth.ClinicSlug, Auth.ClinicId, Auth.Modules?.ToArray(), Auth.Uid, Auth.Super, Auth.AdminSession);
+        return (true, "");
     }
 
     /// <summary>POST მითითებული ტოკენით (არა მიმდინარე Token-ით).</summary>

@@ -98,6 +98,9 @@ public class SignInTests
         var staff = await ApiClient.Staff();
         Assert.Contains(staff, s => s.uid == 10 && s.role == "doctor");
         var adminToken = ApiClient.Token;
+        await Task.Delay(1100);                                  // working as herself: a new token, still her own account
+        Assert.True((await ApiClient.WorkAs(13)).Ok);
+        Assert.True(ApiClient.CanSwitchUser && !ApiClient.Impersonating);
         Assert.True((await ApiClient.WorkAs(10)).Ok);
         Assert.Equal(("doctor", 10L, true, false), (Auth.Role, Auth.Uid, Auth.AdminSession, Auth.Super));
         Assert.True(ApiClient.CanSwitchUser && ApiClient.Impersonating);
@@ -114,8 +117,10 @@ public class SignInTests
     {
         var first = await SignIn("newdoc", "newdoc123");
         Assert.True(first.MustChangePassword);
+        Assert.False(ApiClient.TryRestoreSession());             // not kept while the change is owed
         Assert.False((await ApiClient.ChangePassword("bad-old", "newdoc456")).ok);
         Assert.True((await ApiClient.ChangePassword("newdoc123", "newdoc456")).ok);
+        Assert.True(ApiClient.TryRestoreSession());
         Assert.False((await ApiClient.Login("newdoc", "newdoc123")).Ok);
         Assert.False((await SignIn("newdoc", "newdoc456")).MustChangePassword);
     }

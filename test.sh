@@ -23,10 +23,15 @@ dotnet build stubs/ClinicServer -nologo -v q
 
 mkdir -p .testdata
 export CLINIC_DB="Host=127.0.0.1;Username=postgres;Password=postgres;Database=$DB"
+export CLINIC_UPDATES="$PWD/.testdata/updates"   # the stand-in's published update packages
 dotnet stubs/ClinicServer/bin/Debug/net10.0/ClinicServer.dll --urls "http://127.0.0.1:$PORT" > .testdata/server.log 2>&1 &
 SERVER=$!
 trap 'kill $SERVER 2>/dev/null || true' EXIT
 for _ in $(seq 60); do (exec 3<>"/dev/tcp/127.0.0.1/$PORT") 2>/dev/null && break; sleep 1; done
+# an update published on channel doc-test as the README says: the package in CLINIC_UPDATES, its row with the SHA-256
+rm -rf "$CLINIC_UPDATES" && mkdir -p "$CLINIC_UPDATES" && echo "brariNia 99.0.0" > "$CLINIC_UPDATES/notes.txt"
+(cd "$CLINIC_UPDATES" && zip -q brariNia-99.0.0.zip notes.txt)
+pg "psql -qd $DB -c \"INSERT INTO app_versions (channel, version, url, sha256) VALUES ('doc-test', '99.0.0', '/app/files/brariNia-99.0.0.zip', '$(sha256sum "$CLINIC_UPDATES/brariNia-99.0.0.zip" | cut -c1-64)')\""
 
 export VALMEREX_SERVER="http://127.0.0.1:$PORT"
 export XDG_DATA_HOME="$PWD/.testdata/home"   # the client's %LOCALAPPDATA%: session and device files

@@ -70,13 +70,14 @@ namespace ClinicServer
         public static Who Who(this HttpContext c) => (Who)c.Items["who"]!;
         public static string Now() => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
-        /// <summary>Every request needs a valid token except sign-in, password recovery and the update check.</summary>
+        /// <summary>Every request needs a valid token except sign-in, password recovery, the update check and its packages.</summary>
         public static async Task Authenticate(HttpContext ctx, RequestDelegate next)
         {
             var r = ctx.Request;
             bool open = HttpMethods.IsPost(r.Method) && (r.Path.Equals("/api/v1/auth/login", StringComparison.OrdinalIgnoreCase)
                                                          || r.Path.StartsWithSegments("/api/v1/auth/recover"))
-                        || HttpMethods.IsGet(r.Method) && r.Path.Equals("/app/version", StringComparison.OrdinalIgnoreCase);
+                        || HttpMethods.IsGet(r.Method) && (r.Path.Equals("/app/version", StringComparison.OrdinalIgnoreCase)
+                                                          || r.Path.StartsWithSegments("/app/files"));
             if (!open)
             {
                 var h = r.Headers.Authorization.ToString();

@@ -70,5 +70,12 @@ static class Query
             return r == null ? Http.Err(404, "ამ არხისთვის ვერსია არ არის")
                 : Http.Ok(new { version = r[0], url = r[1], sha256 = r[2], notes = r[3], mandatory = r[4] });
         });
+
+        // published update packages: the files in CLINIC_UPDATES (default ./updates), that app_versions.url names as /app/files/NAME
+        app.MapGet("/app/files/{name}", async (string name) =>
+        {
+            var path = Path.Combine(Environment.GetEnvironmentVariable("CLINIC_UPDATES") ?? "updates", Path.GetFileName(name));
+            return Http.Bytes(File.Exists(path) ? await File.ReadAllBytesAsync(path) : null, name);
+        });
     }
 }

@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Security.Cryptography;
 using GalveLix;
 using Xunit;
 
@@ -66,11 +68,18 @@ public class ClientCoreTests
     }
 
     [Fact]
-    public void Updater_finds_no_newer_version()
+    public void Updater_finds_no_newer_version_and_downloads_a_published_one_before_sign_in()
     {
         Updater.Channel = "doc";
         var info = Updater.Peek();
         Assert.False(info.Available);
         Assert.Equal("HTTP 404", info.Error);
+        Updater.Channel = "doc-test";   // test.sh publishes 99.0.0 there with its package and SHA-256
+        info = Updater.Peek();
+        Assert.True(info.Available, info.Error);
+        var zip = Path.Combine(Path.GetTempPath(), "brariNia-update-test.zip");
+        typeof(Updater).GetMethod("DownloadWithProgress", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [info.Url, zip, (Action<long, long>)((_, _) => { })]);
+        Assert.Equal(info.Sha, Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(zip))));
     }
 }

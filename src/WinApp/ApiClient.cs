@@ -296,6 +296,12 @@ public static partial class ApiClient
     public static Task<JsonElement?> DoctorOffList(long doctor)
         => GetJson("/api/v1/booking/doctor-off?doctor=" + doctor);
 
+    /// <summary>The signed-in user's appearance prefs in this clinic (AppPrefs); null when none or on failure.</summary>
+    public static Task<JsonElement?> MyPrefs() => GetJson("/api/v1/auth/prefs");
+
+    /// <summary>Keeps the signed-in user's appearance prefs on the account (this clinic).</summary>
+    public static Task<bool> SaveMyPrefs(JsonElement prefs) => PutOk("/api/v1/auth/prefs", prefs);
+
     /// <summary>Activates/deactivates a doctor for booking (admin controls).</summary>
     public static async Task<bool> SetDoctorActive(long id, bool active)
     {

@@ -198,6 +198,18 @@ static class Auth
             await Pg.Scalar("SELECT profile::text FROM clinics WHERE id=@c", ("@c", ctx.Who().ClinicId)) is string p
                 ? Results.Content(p, "application/json; charset=utf-8") : Http.Err(404, "კლინიკა ვერ მოიძებნა"));
 
+        app.MapGet("/api/v1/auth/prefs", async Task<IResult> (HttpContext ctx) =>
+            await Pg.Scalar("SELECT prefs::text FROM user_prefs WHERE user_id=@u AND clinic_id=@c", ("@u", ctx.Who().Uid), ("@c", ctx.Who().ClinicId)) is string p
+                ? Results.Content(p, "application/json; charset=utf-8") : Http.Err(404, "პარამეტრები ანგარიშზე ჯერ არ შენახულა"));
+
+        app.MapPut("/api/v1/auth/prefs", async (JsonElement q, HttpContext ctx) =>
+        {
+            await Pg.Exec("INSERT INTO user_prefs (user_id, clinic_id, prefs) VALUES (@u, @c, @p::jsonb) " +
+                          "ON CONFLICT (user_id, clinic_id) DO UPDATE SET prefs=excluded.prefs, updated=now()",
+                ("@u", ctx.Who().Uid), ("@c", ctx.Who().ClinicId), ("@p", q.GetRawText()));
+            return Http.Ok();
+        });
+
         app.MapGet("/api/v1/auth/staff", async Task<IResult> (HttpContext ctx) =>
         {
             var w = ctx.Who();

@@ -185,6 +185,14 @@ CREATE TABLE user_clinics (
     PRIMARY KEY (user_id, clinic_id)
 );
 
+CREATE TABLE user_prefs (                        -- personal appearance prefs (AppPrefs), kept as the client sends them
+    user_id   bigint NOT NULL REFERENCES users(id) ON DELETE CASCADE,
+    clinic_id bigint NOT NULL REFERENCES clinics(id) ON DELETE CASCADE,
+    prefs     jsonb NOT NULL,
+    updated   timestamptz NOT NULL DEFAULT now(),
+    PRIMARY KEY (user_id, clinic_id)
+);
+
 CREATE TABLE trusted_devices (                   -- devices that skip the SMS code; only a hash of the token is kept
     id         bigserial PRIMARY KEY,
     user_id    bigint NOT NULL REFERENCES users(id) ON DELETE CASCADE,

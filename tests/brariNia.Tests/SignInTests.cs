@@ -91,6 +91,17 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task Appearance_prefs_are_kept_on_the_account()
+    {
+        await SignIn();
+        Assert.True(await ApiClient.SaveMyPrefs(System.Text.Json.JsonSerializer.SerializeToElement(new { theme = "dark" })));
+        await SignIn();   // another computer: only the account has them
+        Assert.Equal("dark", DocApi.JS((await ApiClient.MyPrefs())!.Value, "theme"));
+        await SignIn("twoclinic", "twoclinic123", 1);
+        Assert.Null(await ApiClient.MyPrefs());
+    }
+
+    [Fact]
     public async Task Administrator_works_as_a_doctor_then_as_another()
     {
         var admin = await SignIn("admin", "admin123");

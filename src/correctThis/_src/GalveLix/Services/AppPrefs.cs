@@ -105,12 +105,14 @@ public sealed class AppPrefsData
 /// The current visual prefs: load per user and clinic, change and save, and
 /// tell the theme and the windows. Files are JSON under
 /// %LOCALAPPDATA%\brariNia\prefs\; last.json is the start-up cache (the last
-/// user's prefs, applied before sign-in).
+/// user's prefs, applied before sign-in). The account's copy is on the server
+/// (ApiClient.MyPrefs / SaveMyPrefs): it wins at sign-in, and every save goes there too.
 /// </summary>
 public static class AppPrefs
 {
     private static readonly object _io = new();
     private static long? _uid, _clinic;   // null — ჯერ არავინაა ჩატვირთული (მხოლოდ ქეში ინახება)
+    private static int _gen;   // each load and save: a server answer for an older one is dropped
 
     private static readonly JsonSerializerOptions Json = new()
     {
@@ -145,6 +147,7 @@ public static class AppPrefs
         var err = Save();
         Apply(relayout);
         SetStatus(err == null ? $"შენახულია · {DateTime.Now:HH:mm}" : "ვერ შეინახა: " + err);
+        _ = SaveToAccount();
     }
 
     /// <summary>Back to the defaults, saved and applied.</summary>
@@ -154,9 +157,11 @@ public static class AppPrefs
         var err = Save();
         Apply(true);
         SetStatus(err == null ? "აღდგა ნაგულისხმევი პარამეტრები" : "ვერ შეინახა: " + err);
+        _ = SaveToAccount();
     }
 
-    /// <summary>The signed-in user's prefs in this clinic (defaults if none); also becomes the start-up cache.</summary>
+    /// <summary>The signed-in user's prefs in this clinic: this computer's copy (defaults if none) at once, then the
+    /// account's copy when the server sends it; also becomes the start-up cache.</summary>
     public static void Load(long uid, long clinicId)
     {
         _uid = uid; _clinic = clinicId;
@@ -166,6 +171,30 @@ public static class AppPrefs
         WriteCache();
         Apply(true);
         SetStatus(p != null ? "ჩატვირთულია თქვენი პარამეტრები" : "ნაგულისხმევი პარამეტრები");
+        _ = LoadFromAccount();
+    }
+
+    /// <summary>The account's copy, off the UI thread; none or no server — the local copy stays.</summary>
+    private static async Task LoadFromAccount()
+    {
+        var gen = ++_gen;
+        var j = await ApiClient.MyPrefs();
+        AppPrefsData? p = null;
+        try { p = j?.Deserialize<AppPrefsData>(Json)?.Fixed(); } catch { }
+        if (p == null || gen != _gen || JsonSerializer.Serialize(p, Json) == JsonSerializer.Serialize(Current, Json)) return;
+        Current = p;
+        Save();
+        Apply(true);
+        SetStatus("ჩატვირთულია ანგარიშის პარამეტრები");
+    }
+
+    /// <summary>The current prefs to the account, off the UI thread; the status line then says whether it took them.</summary>
+    private static async Task SaveToAccount()
+    {
+        var gen = ++_gen;
+        var local = StatusText;
+        var ok = await ApiClient.SaveMyPrefs(JsonSerializer.SerializeToElement(Current, Json));
+        if (gen == _gen) SetStatus(local + (ok ? " · ანგარიშზე" : " · ანგარიშზე ვერ შეინახა"));
     }
 
     /// <summary>Before any window: the last user's prefs, so the first paint is already in their theme.</summary>

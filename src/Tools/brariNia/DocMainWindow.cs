@@ -20,6 +20,8 @@ public partial class DocMainWindow : Window
     private GalveLix.AppearanceHost _look;
     Grid _root; ColumnDefinition _sideCol;
     Border _sideBorder, _sideOverlay; Image _sideBg; DockPanel _side;
+    Border _foldBtn; TextBlock _foldIcon; bool _folded;   // ჩაკეცვის ღილაკი (არასტანდარტული მენიუ) და მენიუ ახლა იქონებადაა
+    readonly List<FrameworkElement> _menuText = new();   // ჩაკეცილ მენიუში დამალული წარწერები
     private void InitAppearance()
     {
         if (_root == null) return;
@@ -35,9 +37,26 @@ public partial class DocMainWindow : Window
         if (_sideOverlay != null) _sideOverlay.Background = AppearanceHost.NavOverlay();
         if (_sideBg != null) AppearanceHost.NavImage(_sideBg);
         double s = Theme.MenuScale;
-        if (_sideCol != null) _sideCol.Width = new GridLength(232 * s);
+        if (_sideCol != null) FoldMenu(_folded);
         if (_side != null) _side.LayoutTransform = Math.Abs(s - 1) < 0.001 ? null : new ScaleTransform(s, s);
         if (relayout && IsLoaded && !string.IsNullOrEmpty(_cur) && _vfRecordId <= 0) Navigate(_cur);
+    }
+    /// <summary>გვერდითი მენიუ ჩაკეცილი (მხოლოდ იქონები) ან სრული; სტანდარტული მენიუ ყოველთვის სრულია, ჩაკეცვის ღილაკის გარეშე.</summary>
+    void FoldMenu(bool fold)
+    {
+        bool std = AppPrefs.Current.Layout.StandardMenu;
+        _folded = fold && !std;
+        _foldBtn.Visibility = std ? Visibility.Collapsed : Visibility.Visible;
+        _foldIcon.Text = ((char)(_folded ? 59244 : 59243)).ToString();
+        _sideCol.Width = new GridLength((_folded ? 76 : 232) * Theme.MenuScale);
+        var vis = _folded ? Visibility.Collapsed : Visibility.Visible;
+        foreach (var t in _menuText)
+        {
+            t.Visibility = vis;
+            if (t is TextBlock { Parent: Grid { Parent: Border item } } label) item.ToolTip = _folded ? label.Text : null;
+        }
+        foreach (UIElement c in _side.Children)
+            if (DockPanel.GetDock(c) == Dock.Bottom && c != _foldBtn) c.Visibility = vis;   // მომხმარებლის პანელი და მისი ხაზი
     }
 
     readonly Border Host = new() { Background = Ui.BG };
@@ -216,6 +235,7 @@ public partial class DocMainWindow : Window
         brandText.Children.Add(new TextBlock { Text = "ექიმის კაბინეტი", FontSize = 10.5, Foreground = Theme.NAVINK3 });
         brand.Children.Add(logo);
         brand.Children.Add(brandText);
+        _menuText.Add(brandText);
         DockPanel.SetDock(brand, Dock.Top);
         side.Children.Add(brand);
 
@@ -248,6 +268,7 @@ public partial class DocMainWindow : Window
             Border panel = NavUserPanel.Build(avx(), string.IsNullOrWhiteSpace(Auth.FullName) ? "ექიმი" : Auth.FullName, "ექიმი  ·  v" + Updater.CurrentVersion, clinicActs,
                 new NavAction(62197, "გასვლა", "ანგარიშიდან გასვლა", DocLogout, "btnLogout"));
             panel.Margin = user.Margin;
+            panel.Visibility = user.Visibility;
             DockPanel.SetDock(panel, Dock.Bottom);
             int idx = side.Children.IndexOf(user);
             if (idx >= 0)
@@ -260,6 +281,18 @@ public partial class DocMainWindow : Window
         Border bottomLine = new() { Height = 1, Background = Theme.NAVLINE, Margin = new Thickness(2, 10, 2, 0) };
         DockPanel.SetDock(bottomLine, Dock.Bottom);
         side.Children.Add(bottomLine);
+
+        Border fold = new() { CornerRadius = new CornerRadius(10), Padding = new Thickness(13, 9, 13, 9), Margin = new Thickness(0, 8, 0, 0), Cursor = Cursors.Hand, ToolTip = "მენიუს ჩაკეცვა / გაშლა" };
+        TextBlock foldIcon = new() { FontFamily = Ui.MDL2, FontSize = 16, Foreground = Theme.NAVINK2, Width = 26, VerticalAlignment = VerticalAlignment.Center };
+        TextBlock foldText = new() { Text = "ჩაკეცვა", FontFamily = Theme.Accent, FontSize = 13, Foreground = Theme.NAVINK2, VerticalAlignment = VerticalAlignment.Center };
+        fold.Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { foldIcon, foldText } };
+        fold.MouseEnter += (s, e) => fold.Background = Theme.NAVHOVER;
+        fold.MouseLeave += (s, e) => fold.Background = Brushes.Transparent;
+        fold.MouseLeftButtonUp += (s, e) => FoldMenu(!_folded);
+        DockPanel.SetDock(fold, Dock.Bottom);
+        side.Children.Add(fold);
+        _foldBtn = fold; _foldIcon = foldIcon;
+        _menuText.Add(foldText);
 
         StackPanel nav = new();
         foreach (var (key, label, glyph) in new (string, string, int)[]
@@ -288,6 +321,7 @@ public partial class DocMainWindow : Window
             TextBlock text = new() { Text = label, FontFamily = Theme.Accent, FontSize = 15, Foreground = Theme.NAVINK2, VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(text, 1);
             row.Children.Add(text);
+            _menuText.Add(text);
             item.Child = row;
             string k = key;
             item.MouseLeftButtonUp += (s, e) => Navigate(k);

@@ -20,7 +20,7 @@ public partial class DocMainWindow : Window
     private GalveLix.AppearanceHost _look;
     Grid _root; ColumnDefinition _sideCol;
     Border _sideBorder, _sideOverlay; Image _sideBg; DockPanel _side;
-    Border _foldBtn; TextBlock _foldIcon; bool _folded;   // ჩაკეცვის ღილაკი (არასტანდარტული მენიუ) და მენიუ ახლა იქონებადაა
+    Border _foldBtn; TextBlock _foldIcon; bool _folded;   // ჩაკეცვის ღილაკი (არასტანდარტული მენიუ) და ჩაკეცილია თუ არა მენიუ
     readonly List<FrameworkElement> _menuText = new();   // ჩაკეცილ მენიუში დამალული წარწერები
     private void InitAppearance()
     {

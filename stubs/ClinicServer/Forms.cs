@@ -406,7 +406,7 @@ static class Forms
             if (!f!.Pending) return NotPending;
             var now = DateTime.Now;
             await Pg.Exec("UPDATE forms SET approve_prepared_at=@now WHERE id=@i", ("@now", Http.Now()), ("@i", id));
-            var safe = new string($"{f.Title} — {f.Patient} {now:yyyy-MM-dd}".Select(c => Path.GetInvalidFileNameChars().Contains(c) || c is '/' or ':' ? ' ' : c).ToArray()).Trim();
+            var safe = new string($"ფორმა №{f.Id} — {f.Patient} {now:yyyy-MM-dd}".Select(c => Path.GetInvalidFileNameChars().Contains(c) || c is '/' or ':' ? ' ' : c).ToArray()).Trim();
             return Http.Ok(new { ok = true, data = f.Json, headDoctor = await UserName(w.Uid), issuedAt = now.ToString("dd.MM.yyyy HH:mm"),
                                  docRef = f.RequestId > 0 ? $"ფორმა-100 · დავალება №{f.RequestId}" : $"ფორმა №{f.Id} · v{f.Version}", fileName = safe + ".pdf" });
         });
@@ -430,11 +430,11 @@ static class Forms
                 WITH p AS (INSERT INTO patient_files (user_id, clinic_id, file_name, title, bytes, created, uploaded_by)
                            VALUES (@u, @c, @n, @t, @b, @now, @by)),
                      d AS (INSERT INTO documents (id, user_id, clinic_id, created, category, doc_type, file_name, file_path, form_type, doc_id)
-                           SELECT i, @u, @c, @now, @cat, @t, @n, @path, @ft, i FROM nextval(pg_get_serial_sequence('documents', 'id')) i)
+                           SELECT i, @u, @c, @now, @cat, '', @n, @path, '', i FROM nextval(pg_get_serial_sequence('documents', 'id')) i)
                 INSERT INTO document_titles (clinic_id, user_id, file_name, title) VALUES (@c, @u, @n, @t)
                 ON CONFLICT (clinic_id, user_id, file_name) DO UPDATE SET title=EXCLUDED.title
                 """, ("@u", f.Uid), ("@c", w.ClinicId), ("@n", name), ("@t", f.Title), ("@b", pdf), ("@now", now), ("@by", w.Uid),
-                ("@cat", f.Cat == "" ? "ფორმა" : f.Cat), ("@path", $"patients/{f.Uid}/{name}"), ("@ft", f.Type));
+                ("@cat", f.Cat == "" ? "ფორმა" : f.Cat), ("@path", $"patients/{f.Uid}/{name}"));
             await Pg.Exec("""
                 UPDATE forms SET approval='approved', approval_note='', approved_at=@now, approved_by=@by, approval_file=@n,
                        status='signed', signed_at=COALESCE(signed_at, @now), signed_by=COALESCE(signed_by, created_by) WHERE id=@i

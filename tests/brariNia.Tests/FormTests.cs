@@ -154,6 +154,9 @@ public class FormTests
         Assert.Equal(("rejected", "დიაგნოზი დააზუსტეთ"), (DocApi.JS(b, "approval"), DocApi.JS(b, "approvalNote")));
         var file = DocApi.JS(approved, "fileName");
         Assert.Equal(Pdf, await ApiClient.FileBytes(1004, file));               // the approved PDF is in the patient's files
+        var doc = (await Db.RowsAsync("SELECT doc_type, form_type, (SELECT title FROM document_titles t WHERE t.user_id=d.user_id AND t.file_name=d.file_name) " +
+                                      "FROM documents d WHERE user_id=1004 AND file_name=@n", ("@n", file))).Single();   // the docs tab: a stored PDF under its title
+        Assert.Equal(("", "", DocApi.JS(g, "title"), false), (Db.S(doc[0]), Db.S(doc[1]), Db.S(doc[2]), file.Contains("IV-100")));
         var sent = await Db.RowsAsync("SELECT channel, address FROM form_outbox WHERE form_id=@f", ("@f", good));
         Assert.Equal(("email", "zurab.gogoladze@example.ge"), (Db.S(sent.Single()[0]), Db.S(sent[0][1])));
         Ok(await DocApi.SendForm(good, "555100104", "", true, false));       // and then sent by SMS

@@ -286,7 +286,6 @@ static class Forms
             if (err != null) return err;
             var (fields, recordId) = await Proposal(f!, w);
             await AiLog(id, "fill", recordId, null, fields, w);
-            if (fields.Count > 0) await Touch(id, w, "ai=true");
             return Http.Ok(new { ok = true, fields, ai = fields.Count > 0, recordId = recordId ?? 0 });
         });
 

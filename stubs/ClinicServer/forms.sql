@@ -20,7 +20,7 @@ CREATE TABLE forms (
     data             jsonb NOT NULL DEFAULT '{}',     -- the form's fields, keyed as DocForms.FromData reads them
     status           text NOT NULL DEFAULT 'draft' CHECK (status IN ('draft', 'signed')),
     version          int  NOT NULL DEFAULT 1,         -- the current version; older ones are in form_versions
-    ai               bool NOT NULL DEFAULT false,     -- the AI version (an AI copy, or AI-filled)
+    ai               bool NOT NULL DEFAULT false,     -- the AI version (an AI copy)
     require_approval bool NOT NULL DEFAULT false,
     approval         text NOT NULL DEFAULT '' CHECK (approval IN ('', 'pending', 'approved', 'rejected')),
     approval_note    text NOT NULL DEFAULT '',        -- the approver's note when returned

@@ -193,7 +193,7 @@ public class FormTests
             (DocApi.JS(fields, "complaints"), DocApi.JS(fields, "temp"), DocApi.JS(fields, "conclusion")));
         Assert.Equal("პარაცეტამოლი 250 მგ, დღეში 3-ჯერ, 3 დღე", DocApi.JS(fields, "medications"));
         Assert.False(fields.TryGetProperty("case_type", out _));              // not a field of the certificate
-        Assert.Equal("True", DocApi.JS(await Form(id), "ai"));
+        Assert.Equal("False", DocApi.JS(await Form(id), "ai"));                // a proposal is not applied by itself
 
         var copy = Ok(await DocApi.AiCopyForm(id));
         long copyId = DocApi.JN(copy, "id");

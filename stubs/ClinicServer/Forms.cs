@@ -133,9 +133,19 @@ static class Forms
         return pick;
     }
 
+    /// <summary>A form made for a Form-100 task: the action goes into the task's history (form100_events, myday.sql).</summary>
+    static async Task TaskEvent(long formId, string action, string note, Who w)
+        => await Pg.Exec("INSERT INTO form100_events (request_id, action, at, by_uid, note) SELECT request_id, @a, @now, @by, @n FROM forms WHERE id=@f AND request_id > 0",
+            ("@f", formId), ("@a", action), ("@now", Http.Now()), ("@by", w.Uid), ("@n", note));
+
+    /// <summary>Queued for the patient; a Form-100 task records it (sent / emailed) and is sent.</summary>
     static async Task Outbox(long formId, string channel, string address, string? file, Who w)
-        => await Pg.Exec("INSERT INTO form_outbox (form_id, channel, address, file_name, created, created_by) VALUES (@f, @ch, @a, @fn, @now, @by)",
+    {
+        await Pg.Exec("INSERT INTO form_outbox (form_id, channel, address, file_name, created, created_by) VALUES (@f, @ch, @a, @fn, @now, @by)",
             ("@f", formId), ("@ch", channel), ("@a", address), ("@fn", file), ("@now", Http.Now()), ("@by", w.Uid));
+        await TaskEvent(formId, channel == "sms" ? "sent" : "emailed", address, w);
+        await Pg.Exec("UPDATE form100_requests SET status='sent' WHERE id=(SELECT request_id FROM forms WHERE id=@f)", ("@f", formId));
+    }
 
     static bool EmailOk(string e) => e.Contains('@') && e.Contains('.') && !e.Any(char.IsWhiteSpace);
 
@@ -380,6 +390,7 @@ static class Forms
             if (err != null) return err;
             if (f!.Approval == "approved") return Http.Err(409, "ფორმა უკვე დადასტურებულია");
             await Touch(id, w, q.requireApproval ? "require_approval=true, approval='pending', approval_note=''" : "require_approval=false, approval=''");
+            await TaskEvent(id, q.requireApproval ? "ready" : "unready", "", w);
             return Http.Ok(new { ok = true, requireApproval = q.requireApproval, approval = q.requireApproval ? "pending" : "" });
         });
 
@@ -393,6 +404,7 @@ static class Forms
             if (!await Approver(w)) return NotApprover;
             if (!f!.Pending) return NotPending;
             await Touch(id, w, "approval='rejected', approval_note=@n", ("@n", note));
+            await TaskEvent(id, "returned", note, w);
             return Http.Ok();
         });
 
@@ -438,6 +450,7 @@ static class Forms
                 UPDATE forms SET approval='approved', approval_note='', approved_at=@now, approved_by=@by, approval_file=@n,
                        status='signed', signed_at=COALESCE(signed_at, @now), signed_by=COALESCE(signed_by, created_by) WHERE id=@i
                 """, ("@now", now), ("@by", w.Uid), ("@n", name), ("@i", id));
+            await TaskEvent(id, "approved", "", w);
             if (f.SendEmail != "") await Outbox(id, "email", f.SendEmail, name, w);
             return Http.Ok(new { ok = true, fileName = name, sentTo = f.SendEmail != "" ? "გაიგზავნება: " + f.SendEmail : "" });
         });

@@ -223,5 +223,17 @@ public class MyDayTests
         await SignInTests.SignIn();
         var back = (await Tasks()).Single(t => DocApi.JN(t, "id") == 2);
         Assert.Equal(("assigned/rejected/form", "დაამატეთ დიაგნოზი"), (Phase(back), DocApi.JS(back, "return_note")));
+        async Task<string[]> History(long task, int n) => (await DocApi.Form100Events(task)).Item2!.Value.EnumerateArray().TakeLast(n)
+            .Select(e => DocApi.JS(e, "action") + " · " + DocApi.JS(e, "by") + " · " + DocApi.JS(e, "note")).ToArray();
+        Assert.Equal(new[] { "ready · გიორგი ბერიძე · ", "returned · დავით ლომიძე · დაამატეთ დიაგნოზი" }, await History(2, 2));
+
+        // the approver approves task 4's certificate and sends it by SMS: its history follows and the task is sent
+        long f4 = DocApi.JN(tasks.Single(t => DocApi.JN(t, "id") == 4), "form_id");
+        await SignInTests.SignIn("twoclinic", "twoclinic123", 1);
+        Assert.Equal(200, (await DocApi.ApproveForm(f4, "%PDF-1.4\n%%EOF"u8.ToArray(), "x.pdf")).Item1);
+        Assert.Equal(200, (await DocApi.SendForm(f4, "555201603", "", true, false)).Item1);
+        await SignInTests.SignIn();
+        Assert.Equal(new[] { "approved · დავით ლომიძე · ", "sent · დავით ლომიძე · 555201603" }, await History(4, 2));
+        Assert.Equal("sent", Db.S((await Db.RowsAsync("SELECT status FROM form100_requests WHERE id=4")).Single()[0]));
     }
 }

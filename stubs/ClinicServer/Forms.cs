@@ -507,36 +507,5 @@ static class Forms
             var (a, b, rh, upd) = await Medcard(uid);
             return Http.Ok(new { allergies = a, blood_group = b, rh, updated = upd ?? "" });
         });
-
-        // the fields sent replace the stored ones (a missing field is kept); the earlier state becomes a version
-        app.MapPut("/api/v1/patients/{uid:long}/medcard", async Task<IResult> (long uid, JsonElement q, HttpContext ctx) =>
-        {
-            if (!await Pg.PatientExists(uid)) return Http.Err(404, "პაციენტი ვერ მოიძებნა");
-            if (q.ValueKind != JsonValueKind.Object) return Http.Err(400, "სამედიცინო ბარათის მონაცემები ობიექტი უნდა იყოს");
-            string? S(params string[] keys) => keys.Select(k => q.TryGetProperty(k, out var v) ? v : default)
-                .Where(v => v.ValueKind is JsonValueKind.String or JsonValueKind.Null).Select(v => (v.GetString() ?? "").Trim()).Cast<string?>().FirstOrDefault();
-            var (a0, b0, r0, upd) = await Medcard(uid);
-            string a = S("allergies") ?? a0, b = S("blood_group", "bloodGroup") ?? b0, rh = S("rh") ?? r0;
-            if ((a, b, rh) == (a0, b0, r0) && upd != null) return Http.Ok(new { ok = true, changed = false });
-            var w = ctx.Who();
-            if (upd != null)
-                await Pg.Exec("INSERT INTO medcard_versions (user_id, allergies, blood_group, rh, at, by) SELECT user_id, allergies, blood_group, rh, updated, updated_by FROM medcards WHERE user_id=@u",
-                    ("@u", uid));
-            await Pg.Exec("""
-                INSERT INTO medcards (user_id, allergies, blood_group, rh, updated, updated_by) VALUES (@u, @a, @b, @r, @now, @by)
-                ON CONFLICT (user_id) DO UPDATE SET allergies=EXCLUDED.allergies, blood_group=EXCLUDED.blood_group, rh=EXCLUDED.rh,
-                                                    updated=EXCLUDED.updated, updated_by=EXCLUDED.updated_by
-                """, ("@u", uid), ("@a", a), ("@b", b), ("@r", rh), ("@now", Http.Now()), ("@by", w.Uid));
-            return Http.Ok(new { ok = true, changed = true });
-        });
-
-        // the earlier states, newest first, as the visit record's versions are: [{at, by, snapshot}]
-        app.MapGet("/api/v1/patients/{uid:long}/medcard/versions", async Task<IResult> (long uid) =>
-        {
-            if (!await Pg.PatientExists(uid)) return Http.Err(404, "პაციენტი ვერ მოიძებნა");
-            var rows = await Pg.Rows("SELECT v.at, COALESCE(u.full_name, ''), v.allergies, v.blood_group, v.rh FROM medcard_versions v " +
-                                     "LEFT JOIN users u ON u.id=v.by WHERE v.user_id=@u ORDER BY v.at DESC, v.id DESC", ("@u", uid));
-            return Results.Json(rows.Select(r => new { at = r[0], by = r[1], snapshot = new { allergies = r[2], blood_group = r[3], rh = r[4] } }));
-        });
     }
 }

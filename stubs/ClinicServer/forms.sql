@@ -105,20 +105,8 @@ CREATE TABLE medcards (                          -- the patient's single shared 
     allergies   text NOT NULL DEFAULT '',
     blood_group text NOT NULL DEFAULT '',
     rh          text NOT NULL DEFAULT '',
-    updated     text NOT NULL,
-    updated_by  bigint
+    updated     text NOT NULL
 );
-
-CREATE TABLE medcard_versions (                  -- each earlier state of a medcard
-    id          bigserial PRIMARY KEY,
-    user_id     bigint NOT NULL,
-    allergies   text NOT NULL,
-    blood_group text NOT NULL,
-    rh          text NOT NULL,
-    at          text NOT NULL,                    -- when that state was written
-    by          bigint
-);
-CREATE INDEX ON medcard_versions (user_id);
 
 -- ───────────── the catalogue: the form types DocForms.FromData knows ─────────────
 INSERT INTO form_catalog (form_type, title, category, sort) VALUES
@@ -179,11 +167,9 @@ SELECT setval(pg_get_serial_sequence('forms', 'id'), 3);
 -- ───────────── signatures and medical cards ─────────────
 INSERT INTO doctor_signatures (user_id, bytes, updated) VALUES (10, decode('iVBORw0KGgoAAAANSUhEUgAAAKAAAAA4CAYAAAB6+vMDAAABT0lEQVR42u3b2w3CMAwF0M7BCKzG/t+wQKuiPGw3OUfiF1Ln4jwQxwEAAAAAAAAAAAAAAFDP6/353r1UqaOwKtEXPqEcVFhVGRtAtW0srOpc16o3qFYw+5opAYz+gi8xZ5aPeQGcvd1ZYu7OBiqE4wN4Vdvo/eijCpv1EBULOKtzjd4mPS6IrZvrKifOjG1K5KrT+/zlw/jvQKIGXm15ydq3zXjOciFsGcTsgd+9f2QQI0+u2V+slBC2fnhkCHsms+rkVOpCJUJYbeBZd267nv4f+5wRS19EB3PttMj92Ix90sxxuXhfMISV3u8sVH7x0QVLXnuYRV1weDcVOl2wZPczW7pg16l1iysGYgKoQ5ESQMsjKXtAwSOl+zmNEh5A1yCkLcGCR3dwRgdQtevPY9mu5c/Yz56TrUO4Q3jVcaOCelltBFeQBFlwAAAANvUD1W46YVk95i4AAAAASUVORK5CYII=', 'base64'), '2025-01-10 09:00:00');
 
-INSERT INTO medcards (user_id, allergies, blood_group, rh, updated, updated_by) VALUES
- (1001, 'პენიცილინი — კანზე გამონაყარი', 'A(II)', 'Rh+', '2025-11-14 10:45:00', 10),
- (1002, '', 'O(I)', 'Rh-', '2026-03-02 12:15:00', 10);
-INSERT INTO medcard_versions (user_id, allergies, blood_group, rh, at, by) VALUES
- (1001, '', 'A(II)', '', '2025-06-02 11:00:00', 10);
+INSERT INTO medcards (user_id, allergies, blood_group, rh, updated) VALUES
+ (1001, 'პენიცილინი — კანზე გამონაყარი', 'A(II)', 'Rh+', '2025-11-14 10:45:00'),
+ (1002, '', 'O(I)', 'Rh-', '2026-03-02 12:15:00');
 
 -- ───────────── the head doctor's visit record of 1005 (the AI filler's source when he fills her forms) ─────────────
 WITH r AS (

@@ -276,20 +276,11 @@ public class FormTests
     }
 
     [Fact]
-    public async Task The_medcard_is_read_changed_and_keeps_its_earlier_states()
+    public async Task The_medcard_is_read()
     {
         await SignInTests.SignIn();
         var card = Ok(await DocApi.GetMedcard(1001));
         Assert.Equal(("A(II)", "Rh+"), (DocApi.JS(card, "blood_group"), DocApi.JS(card, "rh")));
-        int before = Ok(await DocApi.MedcardVersions(1003)).GetArrayLength();
-        var allergy = "იოდი " + Guid.NewGuid().ToString("N")[..6];
-        Ok(await DocApi.PutMedcard(1003, new { allergies = allergy, blood_group = "B(III)", rh = "Rh+" }));
-        Ok(await DocApi.PutMedcard(1003, new { allergies = allergy + ", ლატექსი" }));
-        var now = Ok(await DocApi.GetMedcard(1003));
-        Assert.Equal((allergy + ", ლატექსი", "B(III)"), (DocApi.JS(now, "allergies"), DocApi.JS(now, "blood_group")));
-        var versions = Ok(await DocApi.MedcardVersions(1003));
-        Assert.Equal(before + 1, versions.GetArrayLength());
-        Assert.Equal(allergy, DocApi.JS(versions[0].GetProperty("snapshot"), "allergies"));
         Assert.Equal(404, (await DocApi.GetMedcard(999999)).Item1);
     }
     [Fact]

@@ -133,9 +133,19 @@ static class Forms
         return pick;
     }
 
+    /// <summary>A form made for a Form-100 task: the action goes into the task's history (form100_events, myday.sql).</summary>
+    static async Task TaskEvent(long formId, string action, string note, Who w)
+        => await Pg.Exec("INSERT INTO form100_events (request_id, action, at, by_uid, note) SELECT request_id, @a, @now, @by, @n FROM forms WHERE id=@f AND request_id > 0",
+            ("@f", formId), ("@a", action), ("@now", Http.Now()), ("@by", w.Uid), ("@n", note));
+
+    /// <summary>Queued for the patient; a Form-100 task records it (sent / emailed) and is sent.</summary>
     static async Task Outbox(long formId, string channel, string address, string? file, Who w)
-        => await Pg.Exec("INSERT INTO form_outbox (form_id, channel, address, file_name, created, created_by) VALUES (@f, @ch, @a, @fn, @now, @by)",
+    {
+        await Pg.Exec("INSERT INTO form_outbox (form_id, channel, address, file_name, created, created_by) VALUES (@f, @ch, @a, @fn, @now, @by)",
             ("@f", formId), ("@ch", channel), ("@a", address), ("@fn", file), ("@now", Http.Now()), ("@by", w.Uid));
+        await TaskEvent(formId, channel == "sms" ? "sent" : "emailed", address, w);
+        await Pg.Exec("UPDATE form100_requests SET status='sent' WHERE id=(SELECT request_id FROM forms WHERE id=@f)", ("@f", formId));
+    }
 
     static bool EmailOk(string e) => e.Contains('@') && e.Contains('.') && !e.Any(char.IsWhiteSpace);
 
@@ -286,7 +296,6 @@ static class Forms
             if (err != null) return err;
             var (fields, recordId) = await Proposal(f!, w);
             await AiLog(id, "fill", recordId, null, fields, w);
-            if (fields.Count > 0) await Touch(id, w, "ai=true");
             return Http.Ok(new { ok = true, fields, ai = fields.Count > 0, recordId = recordId ?? 0 });
         });
 
@@ -381,6 +390,7 @@ static class Forms
             if (err != null) return err;
             if (f!.Approval == "approved") return Http.Err(409, "ფორმა უკვე დადასტურებულია");
             await Touch(id, w, q.requireApproval ? "require_approval=true, approval='pending', approval_note=''" : "require_approval=false, approval=''");
+            await TaskEvent(id, q.requireApproval ? "ready" : "unready", "", w);
             return Http.Ok(new { ok = true, requireApproval = q.requireApproval, approval = q.requireApproval ? "pending" : "" });
         });
 
@@ -394,6 +404,7 @@ static class Forms
             if (!await Approver(w)) return NotApprover;
             if (!f!.Pending) return NotPending;
             await Touch(id, w, "approval='rejected', approval_note=@n", ("@n", note));
+            await TaskEvent(id, "returned", note, w);
             return Http.Ok();
         });
 
@@ -406,7 +417,7 @@ static class Forms
             if (!f!.Pending) return NotPending;
             var now = DateTime.Now;
             await Pg.Exec("UPDATE forms SET approve_prepared_at=@now WHERE id=@i", ("@now", Http.Now()), ("@i", id));
-            var safe = new string($"{f.Title} — {f.Patient} {now:yyyy-MM-dd}".Select(c => Path.GetInvalidFileNameChars().Contains(c) || c is '/' or ':' ? ' ' : c).ToArray()).Trim();
+            var safe = new string($"ფორმა №{f.Id} — {f.Patient} {now:yyyy-MM-dd}".Select(c => Path.GetInvalidFileNameChars().Contains(c) || c is '/' or ':' ? ' ' : c).ToArray()).Trim();
             return Http.Ok(new { ok = true, data = f.Json, headDoctor = await UserName(w.Uid), issuedAt = now.ToString("dd.MM.yyyy HH:mm"),
                                  docRef = f.RequestId > 0 ? $"ფორმა-100 · დავალება №{f.RequestId}" : $"ფორმა №{f.Id} · v{f.Version}", fileName = safe + ".pdf" });
         });
@@ -430,15 +441,16 @@ static class Forms
                 WITH p AS (INSERT INTO patient_files (user_id, clinic_id, file_name, title, bytes, created, uploaded_by)
                            VALUES (@u, @c, @n, @t, @b, @now, @by)),
                      d AS (INSERT INTO documents (id, user_id, clinic_id, created, category, doc_type, file_name, file_path, form_type, doc_id)
-                           SELECT i, @u, @c, @now, @cat, @t, @n, @path, @ft, i FROM nextval(pg_get_serial_sequence('documents', 'id')) i)
+                           SELECT i, @u, @c, @now, @cat, '', @n, @path, '', i FROM nextval(pg_get_serial_sequence('documents', 'id')) i)
                 INSERT INTO document_titles (clinic_id, user_id, file_name, title) VALUES (@c, @u, @n, @t)
                 ON CONFLICT (clinic_id, user_id, file_name) DO UPDATE SET title=EXCLUDED.title
                 """, ("@u", f.Uid), ("@c", w.ClinicId), ("@n", name), ("@t", f.Title), ("@b", pdf), ("@now", now), ("@by", w.Uid),
-                ("@cat", f.Cat == "" ? "ფორმა" : f.Cat), ("@path", $"patients/{f.Uid}/{name}"), ("@ft", f.Type));
+                ("@cat", f.Cat == "" ? "ფორმა" : f.Cat), ("@path", $"patients/{f.Uid}/{name}"));
             await Pg.Exec("""
                 UPDATE forms SET approval='approved', approval_note='', approved_at=@now, approved_by=@by, approval_file=@n,
                        status='signed', signed_at=COALESCE(signed_at, @now), signed_by=COALESCE(signed_by, created_by) WHERE id=@i
                 """, ("@now", now), ("@by", w.Uid), ("@n", name), ("@i", id));
+            await TaskEvent(id, "approved", "", w);
             if (f.SendEmail != "") await Outbox(id, "email", f.SendEmail, name, w);
             return Http.Ok(new { ok = true, fileName = name, sentTo = f.SendEmail != "" ? "გაიგზავნება: " + f.SendEmail : "" });
         });
@@ -494,37 +506,6 @@ static class Forms
             if (!await Pg.PatientExists(uid)) return Http.Err(404, "პაციენტი ვერ მოიძებნა");
             var (a, b, rh, upd) = await Medcard(uid);
             return Http.Ok(new { allergies = a, blood_group = b, rh, updated = upd ?? "" });
-        });
-
-        // the fields sent replace the stored ones (a missing field is kept); the earlier state becomes a version
-        app.MapPut("/api/v1/patients/{uid:long}/medcard", async Task<IResult> (long uid, JsonElement q, HttpContext ctx) =>
-        {
-            if (!await Pg.PatientExists(uid)) return Http.Err(404, "პაციენტი ვერ მოიძებნა");
-            if (q.ValueKind != JsonValueKind.Object) return Http.Err(400, "სამედიცინო ბარათის მონაცემები ობიექტი უნდა იყოს");
-            string? S(params string[] keys) => keys.Select(k => q.TryGetProperty(k, out var v) ? v : default)
-                .Where(v => v.ValueKind is JsonValueKind.String or JsonValueKind.Null).Select(v => (v.GetString() ?? "").Trim()).Cast<string?>().FirstOrDefault();
-            var (a0, b0, r0, upd) = await Medcard(uid);
-            string a = S("allergies") ?? a0, b = S("blood_group", "bloodGroup") ?? b0, rh = S("rh") ?? r0;
-            if ((a, b, rh) == (a0, b0, r0) && upd != null) return Http.Ok(new { ok = true, changed = false });
-            var w = ctx.Who();
-            if (upd != null)
-                await Pg.Exec("INSERT INTO medcard_versions (user_id, allergies, blood_group, rh, at, by) SELECT user_id, allergies, blood_group, rh, updated, updated_by FROM medcards WHERE user_id=@u",
-                    ("@u", uid));
-            await Pg.Exec("""
-                INSERT INTO medcards (user_id, allergies, blood_group, rh, updated, updated_by) VALUES (@u, @a, @b, @r, @now, @by)
-                ON CONFLICT (user_id) DO UPDATE SET allergies=EXCLUDED.allergies, blood_group=EXCLUDED.blood_group, rh=EXCLUDED.rh,
-                                                    updated=EXCLUDED.updated, updated_by=EXCLUDED.updated_by
-                """, ("@u", uid), ("@a", a), ("@b", b), ("@r", rh), ("@now", Http.Now()), ("@by", w.Uid));
-            return Http.Ok(new { ok = true, changed = true });
-        });
-
-        // the earlier states, newest first, as the visit record's versions are: [{at, by, snapshot}]
-        app.MapGet("/api/v1/patients/{uid:long}/medcard/versions", async Task<IResult> (long uid) =>
-        {
-            if (!await Pg.PatientExists(uid)) return Http.Err(404, "პაციენტი ვერ მოიძებნა");
-            var rows = await Pg.Rows("SELECT v.at, COALESCE(u.full_name, ''), v.allergies, v.blood_group, v.rh FROM medcard_versions v " +
-                                     "LEFT JOIN users u ON u.id=v.by WHERE v.user_id=@u ORDER BY v.at DESC, v.id DESC", ("@u", uid));
-            return Results.Json(rows.Select(r => new { at = r[0], by = r[1], snapshot = new { allergies = r[2], blood_group = r[3], rh = r[4] } }));
         });
     }
 }

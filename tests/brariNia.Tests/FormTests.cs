@@ -154,6 +154,9 @@ public class FormTests
         Assert.Equal(("rejected", "დიაგნოზი დააზუსტეთ"), (DocApi.JS(b, "approval"), DocApi.JS(b, "approvalNote")));
         var file = DocApi.JS(approved, "fileName");
         Assert.Equal(Pdf, await ApiClient.FileBytes(1004, file));               // the approved PDF is in the patient's files
+        var doc = (await Db.RowsAsync("SELECT doc_type, form_type, (SELECT title FROM document_titles t WHERE t.user_id=d.user_id AND t.file_name=d.file_name) " +
+                                      "FROM documents d WHERE user_id=1004 AND file_name=@n", ("@n", file))).Single();   // the docs tab: a stored PDF under its title
+        Assert.Equal(("", "", DocApi.JS(g, "title"), false), (Db.S(doc[0]), Db.S(doc[1]), Db.S(doc[2]), file.Contains("IV-100")));
         var sent = await Db.RowsAsync("SELECT channel, address FROM form_outbox WHERE form_id=@f", ("@f", good));
         Assert.Equal(("email", "zurab.gogoladze@example.ge"), (Db.S(sent.Single()[0]), Db.S(sent[0][1])));
         Ok(await DocApi.SendForm(good, "555100104", "", true, false));       // and then sent by SMS
@@ -190,7 +193,7 @@ public class FormTests
             (DocApi.JS(fields, "complaints"), DocApi.JS(fields, "temp"), DocApi.JS(fields, "conclusion")));
         Assert.Equal("პარაცეტამოლი 250 მგ, დღეში 3-ჯერ, 3 დღე", DocApi.JS(fields, "medications"));
         Assert.False(fields.TryGetProperty("case_type", out _));              // not a field of the certificate
-        Assert.Equal("True", DocApi.JS(await Form(id), "ai"));
+        Assert.Equal("False", DocApi.JS(await Form(id), "ai"));                // a proposal is not applied by itself
 
         var copy = Ok(await DocApi.AiCopyForm(id));
         long copyId = DocApi.JN(copy, "id");
@@ -273,20 +276,11 @@ public class FormTests
     }
 
     [Fact]
-    public async Task The_medcard_is_read_changed_and_keeps_its_earlier_states()
+    public async Task The_medcard_is_read()
     {
         await SignInTests.SignIn();
         var card = Ok(await DocApi.GetMedcard(1001));
         Assert.Equal(("A(II)", "Rh+"), (DocApi.JS(card, "blood_group"), DocApi.JS(card, "rh")));
-        int before = Ok(await DocApi.MedcardVersions(1003)).GetArrayLength();
-        var allergy = "იოდი " + Guid.NewGuid().ToString("N")[..6];
-        Ok(await DocApi.PutMedcard(1003, new { allergies = allergy, blood_group = "B(III)", rh = "Rh+" }));
-        Ok(await DocApi.PutMedcard(1003, new { allergies = allergy + ", ლატექსი" }));
-        var now = Ok(await DocApi.GetMedcard(1003));
-        Assert.Equal((allergy + ", ლატექსი", "B(III)"), (DocApi.JS(now, "allergies"), DocApi.JS(now, "blood_group")));
-        var versions = Ok(await DocApi.MedcardVersions(1003));
-        Assert.Equal(before + 1, versions.GetArrayLength());
-        Assert.Equal(allergy, DocApi.JS(versions[0].GetProperty("snapshot"), "allergies"));
         Assert.Equal(404, (await DocApi.GetMedcard(999999)).Item1);
     }
     [Fact]

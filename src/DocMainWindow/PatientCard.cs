@@ -76,7 +76,8 @@ public partial class DocMainWindow
     {
         const string notDeleted = " AND NOT EXISTS (SELECT 1 FROM document_deletions x WHERE x.user_id=documents.user_id AND x.file_name=documents.file_name AND x.restored_at IS NULL)";
         var recT = DocApi.PatientRecords(uid);
-        var docT = SafeRows("SELECT COALESCE(SUM(CASE WHEN NOT " + PC_FILES_PRED + " THEN 1 ELSE 0 END),0), COALESCE(SUM(CASE WHEN " + PC_FILES_PRED + " THEN 1 ELSE 0 END),0) FROM documents WHERE user_id=@u" + notDeleted, ("@u", uid));
+        var docT = SafeRows("SELECT substr(COALESCE(created,''),1,10), CASE WHEN NOT " + PC_FILES_PRED + " THEN 'docs' WHEN " + PC_FILES_PRED + " THEN 'files' END, '', COALESCE(doc_type,''), '', COALESCE(form_type,''), ''," +
+            " COALESCE((SELECT t.title FROM document_titles t WHERE t.clinic_id=documents.clinic_id AND t.user_id=documents.user_id AND t.file_name=documents.file_name),'') FROM documents WHERE user_id=@u" + notDeleted, ("@u", uid));
         var visT = SafeRows("SELECT COUNT(*) FROM visits WHERE patient_id=@u AND start LIKE '__/__/____%'", ("@u", uid));
         var formsT = DocApi.Forms(uid);
         var procT = DocApi.ProcedureOrders(uid);
@@ -88,10 +89,12 @@ public partial class DocMainWindow
             r.Item1 == 200 && r.Item2 is JsonElement j && j.ValueKind == JsonValueKind.Object && j.TryGetProperty("rows", out var a) && a.ValueKind == JsonValueKind.Array ? a.GetArrayLength() : 0;
         _pcCardCnt = cardT.IsCompletedSuccessfully ? cardT.Result.Count : 0;
         if (recT.IsCompletedSuccessfully) _pcCnt[0] = Rows(recT.Result);
-        if (docT.IsCompletedSuccessfully && docT.Result.Count > 0)
-        {
-            _pcCnt[1] = (int)Ui.ToL(docT.Result[0][0]) + _pcCardCnt;
-            _pcCnt[2] = (int)Ui.ToL(docT.Result[0][1]);
+        if (docT.IsCompletedSuccessfully)
+        {   // as FillDocsTab lists them: a document folds into the eTicket form of the same title and day, other duplicates count once
+            var virt = (cardT.IsCompletedSuccessfully ? cardT.Result : new()).Select(c => CardFormTitle(new object[] { "", "", c[0], "", "", ETK_DOC_MARK }) + "|" + Db.S(c[1])).ToHashSet();
+            var seen = new HashSet<string>();
+            _pcCnt[1] = _pcCardCnt + docT.Result.Count(r => Db.S(r[1]) == "docs" && (CardFormTitle(r) == "" || CardFormTitle(r) + "|" + Db.S(r[0]) is var k && !virt.Contains(k) && seen.Add(k)));
+            _pcCnt[2] = docT.Result.Count(r => Db.S(r[1]) == "files");
         }
         if (formsT.IsCompletedSuccessfully) _pcCnt[3] = Rows(formsT.Result);
         if (visT.IsCompletedSuccessfully && visT.Result.Count > 0) _pcCnt[4] = (int)Ui.ToL(visT.Result[0][0]);

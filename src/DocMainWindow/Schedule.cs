@@ -56,13 +56,12 @@ public partial class DocMainWindow
     }
 
     // მარჯვენა სვეტი — კვირის ვიზიტები/ჯავშნები (თავიდან დღევანდელი დღე არჩეულია); ახალი ხედი ყოველ ჩატვირთვაზე
-    private void RenderSlots(ContentControl host, List<SchedSlot> slots)
+    private void RenderSlots(ContentControl host, List<SchedSlot> slots, DateTime weekMon)
     {
-        int dow = ((int)DateTime.Today.DayOfWeek + 6) % 7;
         var v = new rt
         {
             cwj = this, right = host, merged = slots, todayDow = (int)DateTime.Today.DayOfWeek,
-            weekMon = DateTime.Today.AddDays(-dow + _schedWeekOffset * 7)
+            weekMon = weekMon
         };
         _schedView = v;
         host.Content = v.BuildSlotsCard();

@@ -169,7 +169,7 @@ public partial class DocMainWindow : Window
         Grid.SetColumn(filterHost, 1);
         top.Children.Add(filterHost);
         root.Children.Add(top);
-        RenderSlots(rightHost, merged);
+        RenderSlots(rightHost, merged, weekMon);
         RenderFilterBar(filterHost);
         RenderSchedLeft(leftHost, sched, todayDow);
         root.Children.Add(layout);

@@ -127,7 +127,7 @@ namespace brariNia
             }
             if (autosave && _vfRecordId == recordId) _vfTimer?.Start();
             if (code == 499) return;                                   // მიზეზის ფანჯარა დაიხურა
-            MessageBox.Show(VfErr(code, j, code == 403 ? "ჩანაწერის წაშლა მხოლოდ მის ავტორს შეუძლია" : "ჩანაწერი ვერ წაიშალა"),
+            MessageBox.Show(VfErr(code, j, "ჩანაწერი ვერ წაიშალა"),
                 "ჩანაწერის წაშლა", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 

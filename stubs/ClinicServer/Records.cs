@@ -149,7 +149,8 @@ static class Records
             };
             if (id > 0 && have.TryGetValue(id, out var locked))
                 await Ex(c, locked ? "UPDATE doc_record_rx SET pos=@pos WHERE id=@x"
-                                   : "UPDATE doc_record_rx SET medication=@m, dose=@d, frequency=@f, duration=@du, qty=@q, schedule=@s, moh_product_id=@p, pos=@pos WHERE id=@x", ps);
+                                   : "UPDATE doc_record_rx SET moh_status=NULL, moh_error=NULL WHERE id=@x AND (medication, dose, frequency, duration, qty, schedule, moh_product_id) IS DISTINCT FROM (@m, @d, @f, @du, @q, @s, @p); " +
+                                     "UPDATE doc_record_rx SET medication=@m, dose=@d, frequency=@f, duration=@du, qty=@q, schedule=@s, moh_product_id=@p, pos=@pos WHERE id=@x", ps);
             else
                 id = (long)(await Sc(c, "INSERT INTO doc_record_rx (record_id, medication, dose, frequency, duration, qty, schedule, moh_product_id, pos) " +
                                         "VALUES (@r, @m, @d, @f, @du, @q, @s, @p, @pos) RETURNING id", ps))!;

@@ -324,6 +324,9 @@ public class RecordTests
         var r = Obj(await DocApi.SubmitErx(id, DocApi.JN(ids[0], "id"), new { productId = 101L, medication = "ამლოდიპინი", dose = "5 მგ",
             frequency = "", duration = "", qty = "", schedule = "", icd10 = "I10", pn = "" }));
         Assert.Equal("error", DocApi.JS(r, "status"));
+        await DocApi.PutRecord(id, Body("x", Rx("ამლოდიპინი", "10 მგ", "დღეში 1-ჯერ", "30 დღე", 101, DocApi.JN(ids[0], "id"))));   // corrected: its old error goes
+        var line = (await Get(id)).rx.Single();
+        Assert.Equal(("10 მგ", "", ""), (DocApi.JS(line, "dose"), DocApi.JS(line, "moh_status"), DocApi.JS(line, "moh_error")));
         Assert.Equal("False", DocApi.JS(Obj(await DocApi.EhrTest()), "ok"));
     }
 

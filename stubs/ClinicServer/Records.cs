@@ -312,7 +312,7 @@ static class Records
                 """, ("@d", deletedId), ("@me", w.Uid), ("@adm", w.Adm), ("@c", w.ClinicId));
             if (r == null) return Http.Err(404, "წაშლილი ჩანაწერი ვერ მოიძებნა");
             if (await Pg.Scalar("SELECT 1 FROM doc_records WHERE doctor_uid=@d AND deleted_at IS NULL AND id<>@id " +
-                                "AND ((@a > 0 AND appointment_id=@a) OR (@v > 0 AND visit_id=@v))",
+                                "AND ((@a > 0 AND appointment_id=@a) OR (@v > 0 AND (visit_id=@v OR appointment_id=@v + 900000000)))",
                     ("@d", r[1]), ("@id", r[0]), ("@a", r[2]), ("@v", r[3])) != null)
                 return Http.Err(409, "ამ ვიზიტზე უკვე არის სხვა ჩანაწერი — აღდგენა შეუძლებელია");
             await Pg.Exec("""

@@ -149,7 +149,8 @@ static class Records
             };
             if (id > 0 && have.TryGetValue(id, out var locked))
                 await Ex(c, locked ? "UPDATE doc_record_rx SET pos=@pos WHERE id=@x"
-                                   : "UPDATE doc_record_rx SET medication=@m, dose=@d, frequency=@f, duration=@du, qty=@q, schedule=@s, moh_product_id=@p, pos=@pos WHERE id=@x", ps);
+                                   : "UPDATE doc_record_rx SET moh_status=NULL, moh_error=NULL WHERE id=@x AND (medication, dose, frequency, duration, qty, schedule, moh_product_id) IS DISTINCT FROM (@m, @d, @f, @du, @q, @s, @p); " +
+                                     "UPDATE doc_record_rx SET medication=@m, dose=@d, frequency=@f, duration=@du, qty=@q, schedule=@s, moh_product_id=@p, pos=@pos WHERE id=@x", ps);
             else
                 id = (long)(await Sc(c, "INSERT INTO doc_record_rx (record_id, medication, dose, frequency, duration, qty, schedule, moh_product_id, pos) " +
                                         "VALUES (@r, @m, @d, @f, @du, @q, @s, @p, @pos) RETURNING id", ps))!;
@@ -311,7 +312,7 @@ static class Records
                 """, ("@d", deletedId), ("@me", w.Uid), ("@adm", w.Adm), ("@c", w.ClinicId));
             if (r == null) return Http.Err(404, "წაშლილი ჩანაწერი ვერ მოიძებნა");
             if (await Pg.Scalar("SELECT 1 FROM doc_records WHERE doctor_uid=@d AND deleted_at IS NULL AND id<>@id " +
-                                "AND ((@a > 0 AND appointment_id=@a) OR (@v > 0 AND visit_id=@v))",
+                                "AND ((@a > 0 AND appointment_id=@a) OR (@v > 0 AND (visit_id=@v OR appointment_id=@v + 900000000)))",
                     ("@d", r[1]), ("@id", r[0]), ("@a", r[2]), ("@v", r[3])) != null)
                 return Http.Err(409, "ამ ვიზიტზე უკვე არის სხვა ჩანაწერი — აღდგენა შეუძლებელია");
             await Pg.Exec("""

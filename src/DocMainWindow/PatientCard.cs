@@ -90,10 +90,8 @@ public partial class DocMainWindow
         _pcCardCnt = cardT.IsCompletedSuccessfully ? cardT.Result.Count : 0;
         if (recT.IsCompletedSuccessfully) _pcCnt[0] = Rows(recT.Result);
         if (docT.IsCompletedSuccessfully)
-        {   // as FillDocsTab lists them: a document folds into the eTicket form of the same title and day, other duplicates count once
-            var virt = (cardT.IsCompletedSuccessfully ? cardT.Result : new()).Select(c => CardFormTitle(new object[] { "", "", c[0], "", "", ETK_DOC_MARK }) + "|" + Db.S(c[1])).ToHashSet();
-            var seen = new HashSet<string>();
-            _pcCnt[1] = _pcCardCnt + docT.Result.Count(r => Db.S(r[1]) == "docs" && (CardFormTitle(r) == "" || CardFormTitle(r) + "|" + Db.S(r[0]) is var k && !virt.Contains(k) && seen.Add(k)));
+        {   // as FillDocsTab lists them
+            _pcCnt[1] = DocsWithCardForms(docT.Result.Where(r => Db.S(r[1]) == "docs").ToList(), cardT.IsCompletedSuccessfully ? cardT.Result : new()).Count;
             _pcCnt[2] = docT.Result.Count(r => Db.S(r[1]) == "files");
         }
         if (formsT.IsCompletedSuccessfully) _pcCnt[3] = Rows(formsT.Result);

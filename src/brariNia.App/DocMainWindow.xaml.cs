@@ -13,26 +13,12 @@ namespace brariNia;
 
 public partial class DocMainWindow : Window
 {
-    async void FillDocsTab(long uid, bool filesTab)
+    /// <summary>The Documents tab's rows (also its count, PcLoadCounts): the documents with the eTicket form days (LoadEtkFormDays).</summary>
+    static List<object[]> DocsWithCardForms(List<object[]> rows, List<object[]> cardDays)
     {
-        var tab = filesTab ? "files" : "docs";
-        var typeClause = filesTab ? " AND (COALESCE(category,'') IN ('ფაილი','ატვირთული') OR doc_type IN ('id_front','id_back','passport','signature') OR doc_type LIKE 'poa_%' OR doc_type LIKE 'birth_%')"
-                                   : " AND NOT (COALESCE(category,'') IN ('ფაილი','ატვირთული') OR doc_type IN ('id_front','id_back','passport','signature') OR doc_type LIKE 'poa_%' OR doc_type LIKE 'birth_%')";
-        var rowsT = SafeRows(
-            "SELECT substr(COALESCE(created,''),1,10) d, COALESCE(NULLIF(category,''), NULLIF(doc_type,''), 'ფაილი') cat," +
-            " COALESCE(file_name,'') fn, COALESCE(doc_type,'') dt, COALESCE(file_path,'') fp, COALESCE(form_type,'') ft, '' pad," +
-            $" COALESCE((SELECT t.title FROM document_titles t WHERE t.clinic_id=documents.clinic_id AND t.user_id=documents.user_id AND t.file_name=documents.file_name),'') ttl, COALESCE(doc_id,0) did FROM documents WHERE user_id=@u{typeClause}" +
-            " AND NOT EXISTS (SELECT 1 FROM document_deletions x WHERE x.user_id=documents.user_id AND x.file_name=documents.file_name AND x.restored_at IS NULL)" +
-            " ORDER BY created DESC LIMIT 200",
-            ("@u", uid));
-        var onDiskT = ApiClient.Files(uid);
-        Task<List<object[]>> cardT = filesTab ? Task.FromResult(new List<object[]>()) : LoadEtkFormDays(uid);
-        await Task.WhenAll(rowsT, onDiskT, cardT);
-        if (_pcTab != tab) return; // stale
-        var rows = rowsT.Result;
-        if (cardT.Result.Count > 0)
+        if (cardDays.Count > 0)
         {
-            rows = rows.Concat(cardT.Result.Select(c => new object[] { Db.S(c[1]), "ფორმა", Db.S(c[0]), "", "", ETK_DOC_MARK, Db.S(c[2]) }))
+            rows = rows.Concat(cardDays.Select(c => new object[] { Db.S(c[1]), "ფორმა", Db.S(c[0]), "", "", ETK_DOC_MARK, Db.S(c[2]) }))
                        .OrderByDescending(r => Db.S(r[0]), StringComparer.Ordinal).ToList();
         }
         // Collapse duplicates: a card row wins over other rows with the same title and day; other duplicates show once.
@@ -49,6 +35,26 @@ public partial class DocMainWindow : Window
                 return !virt.Contains(hi) && seen.Add(hi);
             }).ToList();
         }
+        return rows;
+    }
+
+    async void FillDocsTab(long uid, bool filesTab)
+    {
+        var tab = filesTab ? "files" : "docs";
+        var typeClause = filesTab ? " AND (COALESCE(category,'') IN ('ფაილი','ატვირთული') OR doc_type IN ('id_front','id_back','passport','signature') OR doc_type LIKE 'poa_%' OR doc_type LIKE 'birth_%')"
+                                   : " AND NOT (COALESCE(category,'') IN ('ფაილი','ატვირთული') OR doc_type IN ('id_front','id_back','passport','signature') OR doc_type LIKE 'poa_%' OR doc_type LIKE 'birth_%')";
+        var rowsT = SafeRows(
+            "SELECT substr(COALESCE(created,''),1,10) d, COALESCE(NULLIF(category,''), NULLIF(doc_type,''), 'ფაილი') cat," +
+            " COALESCE(file_name,'') fn, COALESCE(doc_type,'') dt, COALESCE(file_path,'') fp, COALESCE(form_type,'') ft, '' pad," +
+            $" COALESCE((SELECT t.title FROM document_titles t WHERE t.clinic_id=documents.clinic_id AND t.user_id=documents.user_id AND t.file_name=documents.file_name),'') ttl, COALESCE(doc_id,0) did FROM documents WHERE user_id=@u{typeClause}" +
+            " AND NOT EXISTS (SELECT 1 FROM document_deletions x WHERE x.user_id=documents.user_id AND x.file_name=documents.file_name AND x.restored_at IS NULL)" +
+            " ORDER BY created DESC LIMIT 200",
+            ("@u", uid));
+        var onDiskT = ApiClient.Files(uid);
+        Task<List<object[]>> cardT = filesTab ? Task.FromResult(new List<object[]>()) : LoadEtkFormDays(uid);
+        await Task.WhenAll(rowsT, onDiskT, cardT);
+        if (_pcTab != tab) return; // stale
+        var rows = DocsWithCardForms(rowsT.Result, cardT.Result);
         var box = new StackPanel();
         var actRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 12) };
         actRow.Children.Add(Ui.IconButton(0xf093, "დოკუმენტის ატვირთვა", true, () => DocNew()));

@@ -44,7 +44,8 @@ public static partial class ApiClient
         {
             try {
                 if (!File.Exists(Path)) return false;
-                var el = JsonDocument.Parse(File.ReadAllText(Path)).RootElement;
+                using var doc = JsonDocument.Parse(File.ReadAllText(Path));
+                var el = doc.RootElement;
                 var t = S(el, "token"); if (t.Length == 0) return false;
                 // after a machine reboot the user always signs in again
                 var boot = el.TryGetProperty("boot", out var bv) && bv.ValueKind==JsonValueKind.Number ? bv.GetInt64() : 0;

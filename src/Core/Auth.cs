@@ -150,8 +150,9 @@ namespace GalveLix
         {
             try
             {
+                long clinic = Auth.ClinicId;
                 var ss = await ApiClient.ClinicProfileGet();
-                if (ss == null || ss.Value.ValueKind != System.Text.Json.JsonValueKind.Object) return;
+                if (ss == null || ss.Value.ValueKind != System.Text.Json.JsonValueKind.Object || clinic != Auth.ClinicId) return;   // another clinic's session came meanwhile
                 var e = ss.Value;
                 Title = ast("title", Title);
                 LegalName = ast("legalName", LegalName);

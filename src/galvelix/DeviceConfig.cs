@@ -68,8 +68,10 @@ public static class DeviceConfig
 
     private static string Str(JsonElement r, string k) => r.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
-    public static void Save()
+    /// <summary>false — ფაილი ვერ ჩაიწერა (პარამეტრები მხოლოდ ამ სესიაშია).</summary>
+    public static bool Save()
     {
+        bool ok = true;
         try
         {
             var p = PathJson;
@@ -82,8 +84,9 @@ public static class DeviceConfig
             };
             File.WriteAllText(p, JsonSerializer.Serialize(obj, new JsonSerializerOptions { WriteIndented = true }));
         }
-        catch { }
+        catch { ok = false; }
         Apply();
+        return ok;
     }
 
     /// <summary>ჩეკის პრინტერი — ThermalPrinter-ზე (default-ის მიუხედავად).</summary>

@@ -62,7 +62,7 @@ namespace brariNia
             var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             var topaz = Ui.SmallButton("Topaz პადიდან აღება", false, () => TopazImport());
             topaz.Margin = new Thickness(0, 0, 8, 0);
-            var clear = Ui.SmallButton("გასუფთავება", false, () => _ink.Strokes.Clear());
+            var clear = Ui.SmallButton("გასუფთავება", false, () => { _ink.Strokes.Clear(); _ink.Background = Brushes.White; Png = null; });
             clear.Margin = new Thickness(0, 0, 8, 0);
             var cancel = Ui.SmallButton("გაუქმება", false, () => { DialogResult = false; Close(); });
             cancel.Margin = new Thickness(0, 0, 8, 0);
@@ -101,6 +101,7 @@ namespace brariNia
             using (var dc = dv.RenderOpen())
             {
                 dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, w, h));
+                if (Png != null) dc.DrawRectangle(_ink.Background, null, new Rect(0, 0, w, h));   // Topaz-იდან აღებული ხელმოწერა შტრიხების ქვეშ
                 _ink.Strokes.Draw(dc);
             }
             rtb.Render(dv);
@@ -161,9 +162,9 @@ namespace brariNia
             try
             {
                 using (var onC = new StringContent("1", Encoding.ASCII))
-                    await _http.PostAsync(Base + "/SigWeb/TabletState", onC).ConfigureAwait(false);
+                using (await _http.PostAsync(Base + "/SigWeb/TabletState", onC).ConfigureAwait(false)) { }
 
-                HttpResponseMessage rv = await _http.GetAsync(Base + "/SigWeb/SigImageB64").ConfigureAwait(false);
+                using HttpResponseMessage rv = await _http.GetAsync(Base + "/SigWeb/SigImageB64").ConfigureAwait(false);
                 if (!rv.IsSuccessStatusCode) return null;
                 string b64 = (await rv.Content.ReadAsStringAsync().ConfigureAwait(false)).Trim().Replace("\"", "");
                 if (b64.Length < 40) return null;

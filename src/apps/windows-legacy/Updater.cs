@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -80,6 +81,7 @@ public static class Updater
 
     public static bool Apply(Info info, bool askIfOptional)
     {
+        UpdateProgressWindow? win = null;
         try
         {
             var remote = info.Version;
@@ -103,7 +105,7 @@ public static class Updater
             var zip = Path.Combine(tempRoot, "update.zip");
 
             // ჩვენებადი ჩამოტვირთვა: ფონურ ნაკადში, პროგრესი პატარა ფანჯრით
-            var win = new UpdateProgressWindow(remote);
+            win = new UpdateProgressWindow(remote);
             win.Show();
             Exception? dlErr = null;
             var frame = new System.Windows.Threading.DispatcherFrame();
@@ -152,9 +154,9 @@ public static class Updater
             var newExe = Path.Combine(extractDir, exeName);
             if (!File.Exists(newExe)) { win.Close(); System.Windows.MessageBox.Show("განახლების პაკეტში " + exeName + " არ არის.", "valmeRex"); return false; }
 
-            // უსაფრთხოება: ახალი .exe უნდა იყოს ხელმოწერილი იმავე სერტიფიკატით, რითაც მიმდინარე.
+            // უსაფრთხოება: ახალი .exe უნდა იყოს ხელმოწერილი იმავე სერტიფიკატით, რითაც მიმდინარე, და ხელმოწერა ნამდვილი უნდა იყოს.
             var curThumb = Thumbprint(curExe);
-            var newThumb = Thumbprint(newExe);
+            var newThumb = SignatureValid(newExe) ? Thumbprint(newExe) : "";
             if (curThumb != "" && newThumb != curThumb)
             {
                 win.Close();
@@ -186,12 +188,13 @@ public static class Updater
 
             var script = Path.Combine(tempRoot, "apply.bat");
             var bat = "@echo off\r\n"
+                    + "chcp 65001 >nul\r\n"   // სკრიპტი UTF-8-შია — cmd-მა გზები OEM კოდგვერდით არ წაიკითხოს
                     + "echo ==== %DATE% %TIME%  " + CurrentVersion + " -> " + remoteSafe + " >> \"" + updLog + "\"\r\n"
                     + "timeout /t 1 /nobreak >nul\r\n"
                     + "taskkill /F /IM \"" + exeName + "\" >nul 2>&1\r\n"
                     + "timeout /t 2 /nobreak >nul\r\n"
                     + "robocopy \"" + extractDir + "\" \"" + appDir + "\" /E /IS /IT /R:5 /W:2 /NFL /NDL /NJH /NP /LOG+:\"" + updLog + "\" >nul\r\n"
-                    + "if %ERRORLEVEL% GEQ 8 (echo %DATE% %TIME% robocopy errorlevel %ERRORLEVEL% (" + CurrentVersion + " -^> " + remoteSafe + ") > \"" + failedMark + "\")\r\n"
+                    + "if %ERRORLEVEL% GEQ 8 (echo %DATE% %TIME% robocopy errorlevel %ERRORLEVEL% ^(" + CurrentVersion + " -^> " + remoteSafe + "^) > \"" + failedMark + "\")\r\n"
                     + "timeout /t 1 /nobreak >nul\r\n"
                     + "start \"\" \"" + curExe + "\"\r\n";
             File.WriteAllText(script, bat, new UTF8Encoding(false));
@@ -208,7 +211,7 @@ public static class Updater
         }
         catch (Exception ex)
         {
-            try { System.Windows.MessageBox.Show("განახლება ვერ დაიწყო: " + ex.Message, "valmeRex"); } catch { }
+            try { win?.Close(); System.Windows.MessageBox.Show("განახლება ვერ დაიწყო: " + ex.Message, "valmeRex"); } catch { }
             return false;
         }
     }
@@ -253,6 +256,38 @@ public static class Updater
         }
         catch { return ""; }
     }
+
+    /// <summary>Authenticode-ის კრიპტოგრაფიული შემოწმება (WinVerifyTrust): ფაილის ჰეში ხელმოწერას ემთხვევა. ძირეული
+    /// სერტიფიკატი ამ კომპიუტერზე უცნობი შეიძლება იყოს — ნდობას მიმდინარე .exe-ს Thumbprint-თან თანხვედრა იძლევა.</summary>
+    private static bool SignatureValid(string path)
+    {
+        var file = Marshal.StringToHGlobalUni(path);
+        var info = Marshal.AllocHGlobal(4 * IntPtr.Size);   // WINTRUST_FILE_INFO: cbStruct, pcwszFilePath, hFile, pgKnownSubject
+        try
+        {
+            Marshal.WriteInt32(info, 4 * IntPtr.Size);
+            Marshal.WriteIntPtr(info, IntPtr.Size, file);
+            Marshal.WriteIntPtr(info, 2 * IntPtr.Size, IntPtr.Zero);
+            Marshal.WriteIntPtr(info, 3 * IntPtr.Size, IntPtr.Zero);
+            var data = new WinTrustData { cbStruct = (uint)Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2 /* WTD_UI_NONE */, dwUnionChoice = 1 /* WTD_CHOICE_FILE */, pFile = info };
+            int r = WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data);   // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            return r == 0 || r == unchecked((int)0x800B0109);   // CERT_E_UNTRUSTEDROOT: ხელმოწერა ნამდვილია, ძირი — უცნობი
+        }
+        catch { return false; }
+        finally { Marshal.FreeHGlobal(info); Marshal.FreeHGlobal(file); }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint cbStruct; public IntPtr pPolicyCallbackData, pSIPClientData;
+        public uint dwUIChoice, fdwRevocationChecks, dwUnionChoice; public IntPtr pFile;
+        public uint dwStateAction; public IntPtr hWVTStateData, pwszURLReference;
+        public uint dwProvFlags, dwUIContext; public IntPtr pSignatureSettings;
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
 
     private static void DownloadWithProgress(string url, string dest, Action<long, long> progress)
     {

@@ -16,6 +16,7 @@ public static class ApiPhoto
 	private static readonly Dictionary<long, ImageSource?> _mem = new();
 	private static readonly Dictionary<long, Task<ImageSource?>> _inflight = new();
 	private static readonly SemaphoreSlim _gate = new(5);   // never hammer the webadmin with 50 at once
+	private static readonly Dictionary<long, int> _forgot = new();   // Forget count per patient: a load started before it is stale
 
 	public static bool TryCached(long uid, out ImageSource? img)
 	{
@@ -25,7 +26,7 @@ public static class ApiPhoto
 	/// After a capture/remove, so the next open goes to the server instead of showing the old face.
 	public static void Forget(long uid)
 	{
-		lock (_lock) { _mem.Remove(uid); _inflight.Remove(uid); }
+		lock (_lock) { _mem.Remove(uid); _inflight.Remove(uid); _forgot[uid] = _forgot.GetValueOrDefault(uid) + 1; }
 	}
 
 	/// <summary>Shared dedupe — concurrent requests for the same patient share one GET.</summary>
@@ -68,6 +69,7 @@ public static class ApiPhoto
 	private static async Task<ImageSource?> LoadAsync(long uid)
 	{
 		ImageSource? result = null;   // null means "none / failed" — the negative result is cached too
+		int forgot; lock (_lock) forgot = _forgot.GetValueOrDefault(uid);
 		await _gate.WaitAsync().ConfigureAwait(false);
 		try
 		{
@@ -78,7 +80,7 @@ public static class ApiPhoto
 		catch { result = null; }
 		finally { _gate.Release(); }
 
-		lock (_lock) { _mem[uid] = result; _inflight.Remove(uid); }
+		lock (_lock) if (forgot == _forgot.GetValueOrDefault(uid)) { _mem[uid] = result; _inflight.Remove(uid); }
 		return result;
 	}
 

@@ -110,8 +110,7 @@ namespace GalveLix
                 DeviceConfig.ScanColor = colorGet();
                 DeviceConfig.ScanFormat = formatGet();
                 DeviceConfig.ScanUseDialog = dialogGet();
-                DeviceConfig.Save();
-                status.Text = "✓ შენახულია  ·  " + DateTime.Now.ToString("HH:mm");
+                status.Text = DeviceConfig.Save() ? "✓ შენახულია  ·  " + DateTime.Now.ToString("HH:mm") : "✕ პარამეტრები ვერ შეინახა — ფაილი ვერ ჩაიწერა";
             };
             Grid.SetColumn(saveBtn, 0); sg.Children.Add(saveBtn);
             Grid.SetColumn(status, 1); sg.Children.Add(status);
@@ -261,9 +260,9 @@ namespace GalveLix
                 Grid.SetRow(rowSp, r);
                 opt.Children.Add(rowSp);
             }
-            Row(0, "", dpiCtl);
-            Row(1, "", colorCtl);
-            Row(2, "", formatCtl);
+            Row(0, "გარჩევადობა", dpiCtl);
+            Row(1, "ფერი", colorCtl);
+            Row(2, "ფორმატი", formatCtl);
             right.Children.Add(opt);
 
             var (dialogTog, getDialog) = ToggleRow("დრაივერის ფანჯრით სკანირება (მომხმარებელი არეგულირებს)", DeviceConfig.ScanUseDialog);

@@ -313,7 +313,8 @@ public static partial class ApiClient
             var s = await r.Content.ReadAsStringAsync();
             try
             {
-                var el = System.Text.Json.JsonDocument.Parse(s).RootElement;
+                using var doc = System.Text.Json.JsonDocument.Parse(s);
+                var el = doc.RootElement;
                 string code = el.TryGetProperty("code", out var c) && c.ValueKind == System.Text.Json.JsonValueKind.String
                               ? c.GetString()! : "";
                 if (el.TryGetProperty("number", out var num) && num.ValueKind == System.Text.Json.JsonValueKind.Number)

@@ -509,7 +509,7 @@ public sealed class AppearanceWindow : Window
                 Background = new SolidColorBrush(c), BorderBrush = act ? Theme.INK : Theme.LINE2, BorderThickness = new Thickness(act ? 2.5 : 2),
                 Cursor = Cursors.Hand, ToolTip = def.name + " " + hh
             };
-            sw.MouseLeftButtonUp += (_, _) => AppPrefs.Commit(d => Put(d, k, hh), false);
+            sw.MouseLeftButtonUp += (_, _) => { AppPrefs.Commit(d => Put(d, k, hh), false); Rebuild(); };
             swatches.Children.Add(sw);
         }
         // HEX ველი
@@ -519,7 +519,7 @@ public sealed class AppearanceWindow : Window
         {
             var v = hex.Text.Trim();
             if (!v.StartsWith("#")) v = "#" + v;
-            if (Regex.IsMatch(v, "^#[0-9A-Fa-f]{6}$")) AppPrefs.Commit(d => Put(d, k, v), false);
+            if (Regex.IsMatch(v, "^#[0-9A-Fa-f]{6}$")) { AppPrefs.Commit(d => Put(d, k, v), false); Rebuild(); }
             else { hex.BorderBrush = Theme.DEST; hex.Background = Theme.DESTSOFT; }
         }
         hex.KeyDown += (_, e) => { if (e.Key == Key.Enter) Apply(); };
@@ -527,7 +527,7 @@ public sealed class AppearanceWindow : Window
         hex.Aid("hex_" + k);
         swatches.Children.Add(hex);
         // ავტომატური — საკუთარი ფერის მოხსნა
-        var auto = Btn(0, "ავტომატური", () => AppPrefs.Commit(d => Put(d, k, null), false), small: true);
+        var auto = Btn(0, "ავტომატური", () => { AppPrefs.Commit(d => Put(d, k, null), false); Rebuild(); }, small: true);
         if (Get(P, k) == null) { auto.Opacity = 0.5; auto.IsEnabled = false; }
         auto.Margin = new Thickness(0, 0, 0, 6);
         swatches.Children.Add(auto);

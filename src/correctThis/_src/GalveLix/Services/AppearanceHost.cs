@@ -62,11 +62,12 @@ public sealed class AppearanceHost
             _glowLayer.Children.Add(_glow);
             _root.Children.Add(_glowLayer);
             _win.PreviewMouseMove += OnMove;
-            _win.MouseLeave += (_, _) => { if (_glow != null) _glow.Opacity = 0; };
+            _win.MouseLeave += OnLeave;
         }
         else if (!wantGlow && _glowLayer != null)
         {
             _win.PreviewMouseMove -= OnMove;
+            _win.MouseLeave -= OnLeave;
             _root.Children.Remove(_glowLayer);
             _glowLayer = null; _glow = null;
         }
@@ -91,6 +92,8 @@ public sealed class AppearanceHost
         Canvas.SetLeft(_glow, pt.X - 140); Canvas.SetTop(_glow, pt.Y - 140);
         _glow.Opacity = 1;
     }
+
+    private void OnLeave(object s, MouseEventArgs e) { if (_glow != null) _glow.Opacity = 0; }
 
     // ─── shared pieces ───
 

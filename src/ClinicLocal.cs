@@ -243,6 +243,7 @@ public partial class DocMainWindow
         if (patientUid <= 0) return;
         long existing = 0;
         var (cs, cj) = await DocApi.Forms(patientUid);
+        if (cs != 200) { if (!autoOnly) MessageBox.Show("ფორმების სია ვერ ჩაიტვირთა — შეამოწმეთ კავშირი.", "IV-200/ა", MessageBoxButton.OK, MessageBoxImage.Warning); return; }   // unknown whether a card exists: none is made
         if (cs == 200 && cj is { } fj && fj.TryGetProperty("rows", out var frs) && frs.ValueKind == System.Text.Json.JsonValueKind.Array)
             foreach (var fe in frs.EnumerateArray())
                 if (DocApi.JS(fe, "formType") == VfCardType) { existing = DocApi.JN(fe, "id"); break; }

@@ -158,7 +158,7 @@ namespace brariNia
                         else if (hb.Name == "hdrTested") marker = 1;
                         else if (hb.Name == "hdrKvn") marker = 2;
                         else nextKey = "__before_exam";
-                        var (ok, info, _, code) = await DocApi.SendToExams(rec, marker == 0 ? nextKey : "", false);
+                        var (ok, info, _, code) = await DocApi.SendToExams(rec, marker == 1 ? "__before_exam" : marker == 2 ? "__send_to_exams" : nextKey, false);
                         if (!ok)
                         {
                             foreach (var x in host.GetSelfAndAllDescendants()) if (x is Button bb) bb.IsEnabled = true;

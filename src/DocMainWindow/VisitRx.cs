@@ -228,7 +228,7 @@ namespace brariNia
 
         private static double VfSchedNum(string t)
         {
-            t = (t ?? "").Trim().Replace(',', '.');
+            t = Regex.Replace((t ?? "").Trim(), @"\s*/\s*", "/").Replace(',', '.');   // „1 / 2“ = 1/2, not 1 and „/ 2“
             if (t == "½") return 0.5; if (t == "¼") return 0.25;
             int sp = t.IndexOf(' ');
             if (sp > 0 && t.Contains('/')) return VfSchedNum(t[..sp]) + VfSchedNum(t[(sp + 1)..]);   // „1 1/2“

@@ -47,7 +47,7 @@ namespace brariNia {
         }));
       }
       int total = open.Count + tasks.Count;
-      if (total == 0) {
+      if (total == 0 && items != null) {
         var area = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center,
           Margin = new Thickness(0, 40, 0, 40) };
         area.Children.Add(Ui.Fa(0xF058, 42, Ui.OK));
@@ -129,7 +129,7 @@ namespace brariNia {
         var stay = Ui.SmallButton("დავრჩები — დავასრულებ", true, () => {
           setProceed(false); w.Close();
         });
-        var leave = Ui.SmallButton(total == 0 ? "გასვლა" : "მაინც გასვლა", total == 0, () => {
+        var leave = Ui.SmallButton(total == 0 && items != null ? "გასვლა" : "მაინც გასვლა", total == 0 && items != null, () => {
           setProceed(true); w.Close();
         });
         btns.Children.Add(stay); btns.Children.Add(leave);

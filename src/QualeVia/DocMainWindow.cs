@@ -261,7 +261,7 @@ namespace brariNia
             // page replaces this one.
             _mdClockTimer?.Stop();
             _mdClockTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
-            _mdClockTimer.Tick += (s, e) => { if (_cur == "myday") { if (_mdClockTime != null) _mdClockTime.Text = DateTime.Now.ToString("HH:mm"); } else _mdClockTimer.Stop(); };
+            _mdClockTimer.Tick += (s, e) => { if (_cur == "myday") { if (_mdClockTime != null) _mdClockTime.Text = DateTime.Now.ToString("HH:mm"); if (_mdClockDate != null) _mdClockDate.Text = DateTime.Now.ToString("dd MMMM, yyyy", CultureInfo.GetCultureInfo("ka-GE")); } else _mdClockTimer.Stop(); };
             _mdClockTimer.Start();
 
             MyDayLoad(false);

@@ -686,7 +686,7 @@ public static partial class Ui
         var parts = s.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)
                      .Where(p => !p.Equals("NULL", System.StringComparison.OrdinalIgnoreCase)).ToArray();
         var joined = parts.Length > 0 ? string.Join(" ", parts) : "";
-        joined = System.Text.RegularExpressions.Regex.Replace(joined, @"\s*\d{1,3}\s*წ(ლის|ლ)?\.?$", "").Trim();
+        joined = System.Text.RegularExpressions.Regex.Replace(joined, @"\s*,?\s*\d{1,3}\s*წ(ლის|ლ)?\.?$", "").Trim();
         return string.IsNullOrEmpty(joined) ? "—" : joined;
     }
 
@@ -747,7 +747,7 @@ public static partial class Ui
         name = CleanName(name);
         if (name == "—") return "?";
         var parts = name.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
-        var ini = string.Concat(parts.Take(2).Select(p => p.Length > 0 ? p[0].ToString() : ""));
+        var ini = string.Concat((parts.Length > 1 ? new[] { parts[0], parts[^1] } : parts).Select(p => p.Length > 0 ? p[0].ToString() : ""));
         return string.IsNullOrEmpty(ini) ? "?" : ini;
     }
 

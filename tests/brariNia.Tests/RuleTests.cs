@@ -43,6 +43,9 @@ public class RuleTests
     [InlineData("", "1 ტაბ. საჭიროებისამებრ", "")]                 // when needed
     [InlineData("", "1 ტაბ. 20-ჯერ", "")]                          // implausible count
     [InlineData("", "3-ჯერ დღეში", "5")]                            // no quantity
+    [InlineData("1 ტაბ.", "", "10")]                                 // no frequency
+    [InlineData("", "1 ტაბ. თვეში ერთხელ", "3 თვე")]                 // monthly
+    [InlineData("", "1 ტაბ. 2 დღეში ერთხელ", "10")]                  // every other day
     public void RxText_total_refuses_what_it_cannot_state(string dose, string freq, string dur)
         => Assert.Equal("", RxText.Total(dose, freq, dur));
 

@@ -28,7 +28,7 @@ public static class RxText
         new(@"დილ", RO), new(@"შუადღ|სადილ", RO), new(@"საღამო", RO), new(@"ძილის\s*წინ|(?<!სა)ღამ", RO),
     };
     // ambiguity/PRN/variable/titration markers → never auto-total
-    private static readonly Regex AmbigRx = new(@"\sან\s|(დღეში|კვირაში|კვირის|დღის)\s*(-|–|—|შემდეგ|მერე)|ერთ\s*კვირაში|კვირაში|გაიზარდ|გაზარდ|შეამცირ|შემცირ|საჭიროებ|სჭირდებ|prn|\d\s*[-–—]\s*\d\s*დღ|შემდეგ|ხანგრძლივ|→", RO);
+    private static readonly Regex AmbigRx = new(@"\sან\s|(დღეში|კვირაში|კვირის|დღის)\s*(-|–|—|შემდეგ|მერე)|ერთ\s*კვირაში|კვირაში|გაიზარდ|გაზარდ|შეამცირ|შემცირ|საჭიროებ|სჭირდებ|prn|\d\s*[-–—]\s*\d\s*დღ|შემდეგ|ხანგრძლივ|→|თვეში|(\d+|ორ|სამ)\s*დღეში\s*ერთხელ", RO);
     // duration column: "5" / "5 დღ." / "8days", "2 week"
     private static readonly Regex DurRx = new(@"^\s*(\d+)\s*(დღ\p{L}*|დ\.?|კვირ\p{L}*|თვ\p{L}*|days?|weeks?|months?)?\s*\.?\s*$", RO);
     private static string NormUnit(string u)
@@ -187,7 +187,8 @@ public static class RxText
         else
         {
             int parts = DayMarks.Count(t.HasMark);
-            perDay = per * System.Math.Max(1, parts);
+            if (parts == 0) return "";   // no frequency given: not assumed to be once a day
+            perDay = per * parts;
         }
         // mg per one unit for tablet/capsule/ampoule counts
         t.mg = 0; t.mgUnit = "";

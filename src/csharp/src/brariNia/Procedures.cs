@@ -170,6 +170,7 @@ public class ProcedureOrderWindow : Window
         return b;
     }
 
+    private bool _saving;
     private async void Save()
     {
         if (_cart.Count == 0) { System.Windows.MessageBox.Show("აირჩიე მინიმუმ ერთი სერვისი.", "დანიშვნა", MessageBoxButton.OK, MessageBoxImage.Information); return; }
@@ -182,6 +183,8 @@ public class ProcedureOrderWindow : Window
             unitPrice = x.price
         }).ToList();
         string note = ReferenceEquals(_note.Foreground, Ui.INK3) && _note.Text == (string)_note.Tag ? "" : _note.Text.Trim();
+        if (_saving) return;   // the first click's order is still being sent
+        _saving = true;
         var (s, d) = await DocApi.CreateProcedureOrder(new
         {
             uid = _uid,
@@ -193,10 +196,10 @@ public class ProcedureOrderWindow : Window
         {
             string em = d.Value.TryGetProperty("error", out var em2) ? em2.GetString() ?? "" : "";
             bool canOv = d.Value.TryGetProperty("canOverride", out var co) && co.ValueKind == JsonValueKind.True;
-            if (!canOv) { System.Windows.MessageBox.Show(em, "დანიშვნა", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+            if (!canOv) { _saving = false; System.Windows.MessageBox.Show(em, "დანიშვნა", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             string? reason = GalveLix.ReasonPrompt.Ask("კონსულტაციის გარეშე დანიშვნა",
                 em + "\n\nგამონაკლისის მიზეზი ჩაიწერება ქმედებების ჟურნალში.", "დანიშვნა", "გამონაკლისი");
-            if (reason == null) return;
+            if (reason == null) { _saving = false; return; }
             (s, d) = await DocApi.CreateProcedureOrder(new
             {
                 uid = _uid,
@@ -205,6 +208,7 @@ public class ProcedureOrderWindow : Window
                 doctorOverrideReason = reason
             });
         }
+        _saving = false;
         if (s == 200) { _onSaved?.Invoke(); Close(); }
         else System.Windows.MessageBox.Show(s == 0 ? "სერვერთან კავშირი ვერ დამყარდა." : ErrText(d) ?? "დანიშვნა ვერ შეიქმნა.", "დანიშვნა", MessageBoxButton.OK, MessageBoxImage.Warning);
     }

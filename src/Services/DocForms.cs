@@ -121,7 +121,7 @@ namespace brariNia
         {
             string who = (d.PatientName ?? "").Trim();
             // strip characters not allowed in file names
-            foreach (var ch in Path.GetInvalidFileNameChars()) who = who.Replace(ch, ' ');
+            foreach (var ch in Path.GetInvalidFileNameChars()) { who = who.Replace(ch, ' '); title = title.Replace(ch, ' '); }
             who = who.Trim();
             if (who.Length > 40) who = who.Substring(0, 40);
             return title + (who == "" ? "" : " — " + who) + " " + System.DateTime.Now.ToString("yyyy-MM-dd") + ".pdf";

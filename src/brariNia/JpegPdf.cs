@@ -10,7 +10,7 @@ public static class JpegPdf
     public static byte[] Build(List<(byte[] jpeg, int pxW, int pxH, int dpi)> pages)
     {
         var ms = new MemoryStream();
-        void W(string s) { var b = Encoding.ASCII.GetBytes(s); ms.Write(b, 0, b.Length); }
+        void W(string s) { var b = Encoding.Latin1.GetBytes(s); ms.Write(b, 0, b.Length); }
         void WB(byte[] a) { ms.Write(a, 0, a.Length); }
         int n = pages.Count;
         int firstXObj = 3, firstPage = 5, firstContent = 4;
@@ -33,7 +33,7 @@ public static class JpegPdf
             if (w <= 0 || h <= 0)
                 throw new InvalidOperationException("გვერდის ზომა უცნობია");
             double pw = w * 72.0 / dpi, ph = h * 72.0 / dpi;
-            string cs = JpegComponents(p.jpeg) == 1 ? "/DeviceGray" : "/DeviceRGB";
+            string cs = JpegComponents(p.jpeg) switch { 1 => "/DeviceGray", 4 => "/DeviceCMYK", _ => "/DeviceRGB" };
             // Image XObject
             int xo = firstXObj + i * 3, pg = firstPage + i * 3, ct = firstContent + i * 3;
             offs[xo] = ms.Position;

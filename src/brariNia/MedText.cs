@@ -97,6 +97,7 @@ namespace brariNia
                             int e = i + 2; if (rtf[e] == '-') e++; while (e < len && char.IsDigit(rtf[e])) e++;
                             int uv = int.Parse(rtf.Substring(i + 2, e - i - 2)); if (uv < 0) uv += 65536;
                             if (skipDepth < 0) sb.Append((char)uv);
+                            if (e < len && rtf[e] == ' ') e++;   // the control-word terminator space, not a fallback byte
                             for (int k = 0; k < uc && e < len; k++)
                             {
                                 if (rtf[e] == '\\' && e + 1 < len && rtf[e + 1] == '\'') { e += 4; continue; }

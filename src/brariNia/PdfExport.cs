@@ -40,7 +40,8 @@ public static class PdfExport
                 {
                     dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, wPt, hPt));
                     dc.DrawRectangle(
-                        new VisualBrush(page.Visual) { Stretch = Stretch.None, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top },
+                        new VisualBrush(page.Visual) { Stretch = Stretch.None, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top,
+                            ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(0, 0, wPt, hPt) },   // the whole page, margins included
                         null, new Rect(0, 0, wPt, hPt));
                 }
                 var bmp = new RenderTargetBitmap(pw, ph, Dpi, Dpi, PixelFormats.Pbgra32);

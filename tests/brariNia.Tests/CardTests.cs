@@ -162,6 +162,9 @@ ORDER BY full_name LIMIT 25";
         Assert.Equal(new[] { "ჩივილები", "ობიექტური მონაცემები", "დიაგნოზი", "დანიშნულება", "ჰოსპიტალიზაცია" }, Col(texts, 1));
         Assert.All(texts, t => Assert.Equal(1L, L(t[4])));
         Assert.Equal("ამბულატორიული გასინჯვის ფურცელი IV-200-5/ა", Db.S(texts[0][0]));
+        // an RTF text's \uN escape is one character: the space after it ends the word, and its "?" fallback is dropped
+        var plain = typeof(Db).Assembly.GetType("brariNia.MedText")!.GetMethod("RtfToPlain", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        Assert.Equal("აბ", ((string)plain.Invoke(null, [@"{\rtf1\ansi\uc1\u4304 ?\u4305 ?}"])!).Trim());
         var dx = await DxRx("med_diagnoses", DxCols, 1001, "2025-11-14", 7001);
         Assert.Equal(new[] { "I10", "E11.9" }, Col(dx, 0));
         var rx = (await DxRx("med_prescriptions", RxCols, 1001, "2025-11-14", 7001)).Single();

@@ -40,7 +40,7 @@ public partial class DocMainWindow : Window
     }
 
     // ━━━━━━━━━━━━━━━━ დოკუმენტები — ბარათის მინიატურა ━━━━━━━━━━━━━━━━
-    static bool DocIsImg(string? n) { var x = Path.GetExtension(n).ToLowerInvariant(); return x == ".png" || x == ".jpg" || x == ".jpeg" || x == ".gif" || x == ".bmp"; }
+    static bool DocIsImg(string? n) { var x = (Path.GetExtension(n) ?? "").ToLowerInvariant(); return x == ".png" || x == ".jpg" || x == ".jpeg" || x == ".gif" || x == ".bmp"; }
 
     void LoadDocThumb(Border header, long uid, string? name, bool pdf = false)
     {
@@ -85,7 +85,7 @@ public partial class DocMainWindow : Window
     static (int glyph, Brush bg, Brush fg) DocIcon(string? n)
     {
         if (DocIsImg(n)) return (0xF03E, Ui.ACCSOFT, Ui.ACCS);
-        if (Path.GetExtension(n).ToLowerInvariant() == ".pdf") return (0xF1C1, Ui.REDSOFT, Ui.RED);
+        if ((Path.GetExtension(n) ?? "").ToLowerInvariant() == ".pdf") return (0xF1C1, Ui.REDSOFT, Ui.RED);
         return (0xF15B, Ui.SURF2, Ui.INK2);
     }
 

@@ -47,7 +47,8 @@ namespace brariNia {
         }));
       }
       int total = open.Count + tasks.Count;
-      if (total == 0 && items != null) {
+      bool dayClosed = total == 0 && items != null;   // an unloaded day list is not a closed day
+      if (dayClosed) {
         var area = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center,
           Margin = new Thickness(0, 40, 0, 40) };
         area.Children.Add(Ui.Fa(0xF058, 42, Ui.OK));
@@ -129,7 +130,7 @@ namespace brariNia {
         var stay = Ui.SmallButton("დავრჩები — დავასრულებ", true, () => {
           setProceed(false); w.Close();
         });
-        var leave = Ui.SmallButton(total == 0 && items != null ? "გასვლა" : "მაინც გასვლა", total == 0 && items != null, () => {
+        var leave = Ui.SmallButton(dayClosed ? "გასვლა" : "მაინც გასვლა", dayClosed, () => {
           setProceed(true); w.Close();
         });
         btns.Children.Add(stay); btns.Children.Add(leave);

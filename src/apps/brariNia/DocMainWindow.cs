@@ -50,11 +50,6 @@ namespace brariNia
             int editCount = 0;
             string editedAt = "";
             var (rStatus, rJson) = await DocApi.GetRecord(recordId);
-            if (rStatus != 200 || rJson is null || !rJson.Value.TryGetProperty("record", out _))
-            {   // ცარიელი ფორმა არ იხსნება — ავტოშენახვა შენახულ ჩანაწერს ცარიელი ველებით გადააწერდა
-                ((Decorator)Host).Child = Ui.ErrorBlock(rStatus == 0 ? "ჩანაწერი ვერ ჩაიტვირთა — შეამოწმეთ კავშირი." : "ჩანაწერი ვერ ჩაიტვირთა.", () => _ = RenderEditor(recordId, patientUid, patientName, apptId, visitId));
-                return;
-            }
             if (rStatus == 200 && rJson is not null && rJson.Value.TryGetProperty("record", out var rec))
             {
                 var st = DocApi.JS(rec, "status");
@@ -95,6 +90,11 @@ namespace brariNia
                             DocApi.JS(x, "moh_recipe_no"), DocApi.JS(x, "moh_error"), DocApi.JS(x, "moh_unid"),
                             DocApi.JN(x, "moh_product_id")));
                     }
+            }
+            else
+            {   // ცარიელი ფორმა არ იხსნება — ავტოშენახვა შენახულ ჩანაწერს ცარიელი ველებით გადააწერდა
+                ((Decorator)Host).Child = Ui.ErrorBlock(rStatus == 0 ? "ჩანაწერი ვერ ჩაიტვირთა — შეამოწმეთ კავშირი." : "ჩანაწერი ვერ ჩაიტვირთა.", () => _ = RenderEditor(recordId, patientUid, patientName, apptId, visitId));
+                return;
             }
 
             var page = new StackPanel();

@@ -499,6 +499,7 @@ public sealed class AppearanceWindow : Window
         head.Children.Add(new TextBlock { Text = def.tip, FontSize = 10.5, Foreground = Theme.INK3, VerticalAlignment = VerticalAlignment.Center });
         box.Children.Add(head);
         var swatches = new WrapPanel();
+        void Pick(string? v) { AppPrefs.Commit(d => Put(d, k, v), false); Rebuild(); }   // a colour commits without relayout: this window redraws itself
         foreach (var hh in ColorPresets[k])
         {
             var c = Theme.Hex(hh);
@@ -509,7 +510,7 @@ public sealed class AppearanceWindow : Window
                 Background = new SolidColorBrush(c), BorderBrush = act ? Theme.INK : Theme.LINE2, BorderThickness = new Thickness(act ? 2.5 : 2),
                 Cursor = Cursors.Hand, ToolTip = def.name + " " + hh
             };
-            sw.MouseLeftButtonUp += (_, _) => { AppPrefs.Commit(d => Put(d, k, hh), false); Rebuild(); };
+            sw.MouseLeftButtonUp += (_, _) => Pick(hh);
             swatches.Children.Add(sw);
         }
         // HEX ველი
@@ -519,7 +520,7 @@ public sealed class AppearanceWindow : Window
         {
             var v = hex.Text.Trim();
             if (!v.StartsWith("#")) v = "#" + v;
-            if (Regex.IsMatch(v, "^#[0-9A-Fa-f]{6}$")) { AppPrefs.Commit(d => Put(d, k, v), false); Rebuild(); }
+            if (Regex.IsMatch(v, "^#[0-9A-Fa-f]{6}$")) Pick(v);
             else { hex.BorderBrush = Theme.DEST; hex.Background = Theme.DESTSOFT; }
         }
         hex.KeyDown += (_, e) => { if (e.Key == Key.Enter) Apply(); };
@@ -527,7 +528,7 @@ public sealed class AppearanceWindow : Window
         hex.Aid("hex_" + k);
         swatches.Children.Add(hex);
         // ავტომატური — საკუთარი ფერის მოხსნა
-        var auto = Btn(0, "ავტომატური", () => { AppPrefs.Commit(d => Put(d, k, null), false); Rebuild(); }, small: true);
+        var auto = Btn(0, "ავტომატური", () => Pick(null), small: true);
         if (Get(P, k) == null) { auto.Opacity = 0.5; auto.IsEnabled = false; }
         auto.Margin = new Thickness(0, 0, 0, 6);
         swatches.Children.Add(auto);

@@ -9,9 +9,6 @@ namespace GalveLix;
 /// </summary>
 public static class ScanFlow
 {
-    private const string CommandJpegGuid = "{B96B3CAE-0728-11D3-9D7B-0000F81EF32E}";
-    private const string CommandPngGuid = "{B96B3CAF-0728-11D3-9D7B-0000F81EF32E}";
-
     private static int Intent(string color) => color switch { "gray" => WiaScanner.INTENT_GRAY,
         "bw" => WiaScanner.INTENT_BW, _ => WiaScanner.INTENT_COLOR };
 
@@ -34,7 +31,7 @@ public static class ScanFlow
             var pages = new List<(byte[], int, int, int)>();
             while (true)
             {
-                var r = WiaScanner.Scan(preferred, dpi, intent, CommandJpegGuid, useDialog: useDlg);
+                var r = WiaScanner.Scan(preferred, dpi, intent, WiaScanner.FMT_JPEG, useDialog: useDlg);
                 if (r == null) { if (pages.Count == 0) return null; break; }   // PDF-ში პირველი გვერდის გაუქმება = არაფერი, დანარჩენი → ვაგებთ
                 (byte[] jpeg, int w, int h, bool blank) pg;
                 try { pg = ScanImage.ToJpeg(r.Value.Data, intent != WiaScanner.INTENT_COLOR); }
@@ -59,7 +56,7 @@ public static class ScanFlow
         }
 
         // ერთი გვერდი: PNG / JPEG
-        string wiaFormat = fmt == "png" ? CommandPngGuid : CommandJpegGuid;
+        string wiaFormat = fmt == "png" ? WiaScanner.FMT_PNG : WiaScanner.FMT_JPEG;
         var one = WiaScanner.Scan(preferred, dpi, intent, wiaFormat, useDialog: useDlg);
         if (one == null) return null;
         if (fmt != "png")

@@ -560,11 +560,11 @@ namespace GalveLix
 
         private static void TestScan(string devId, int dpi, string color, bool dialog)
         {
-            int cm = color == "gray" ? 2 : color == "bw" ? 4 : 1;
+            int cm = color == "gray" ? WiaScanner.INTENT_GRAY : color == "bw" ? WiaScanner.INTENT_BW : WiaScanner.INTENT_COLOR;
             (byte[] data, int w, int h)? r;
             try
             {
-                r = WiaScanner.Scan(string.IsNullOrWhiteSpace(devId) ? null : devId, dpi, cm, "{B96B3CAE-0728-11D3-9D7B-0000F81EF32E}", dialog);
+                r = WiaScanner.Scan(string.IsNullOrWhiteSpace(devId) ? null : devId, dpi, cm, WiaScanner.FMT_JPEG, dialog);
             }
             catch (Exception ex) { MessageBox.Show("სკანირება ვერ მოხერხდა: " + ex.Message, "ტესტ-სკანი"); return; }
             if (r == null) { MessageBox.Show("სკანირება ვერ მოხერხდა ან გაუქმდა.", "ტესტ-სკანი"); return; }

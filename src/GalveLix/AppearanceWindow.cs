@@ -366,7 +366,7 @@ public sealed class AppearanceWindow : Window
         var s = new Slider { Minimum = min, Maximum = max, Value = value, TickFrequency = step, IsSnapToTickEnabled = true, Width = double.NaN, MinWidth = 120, Foreground = Theme.ACC, Cursor = Cursors.Hand };
         s.HorizontalAlignment = HorizontalAlignment.Stretch;
         var g = Row(glyph, label, s, fmt(value), tip);
-        var val = (TextBlock)((Grid)g).Children[3];
+        var val = (TextBlock)g.Children[3];
         int last = value;
         void Send()
         {

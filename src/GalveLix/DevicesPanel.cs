@@ -34,12 +34,11 @@ namespace GalveLix
 
         private static Border Chip(int glyph, double size, Brush soft, Brush fg, double gs)
         {
-            var b = new Border
+            return new Border
             {
                 Width = size, Height = size, CornerRadius = new CornerRadius(size * 0.26), Background = soft,
                 VerticalAlignment = VerticalAlignment.Top, Child = Ic(glyph, gs, fg)
             };
-            return b;
         }
 
         private static Border Card(UIElement child) => new Border

@@ -38,9 +38,9 @@ public static class ScanImage
             double sum = 0;
             foreach (var p in px) sum += p;
             double mean = sum / px.Length;
-            double var = 0;
-            foreach (var p in px) var += (p - mean) * (p - mean);
-            double std = Math.Sqrt(var / px.Length);
+            double variance = 0;
+            foreach (var p in px) variance += (p - mean) * (p - mean);
+            double std = Math.Sqrt(variance / px.Length);
             return (mean > 245 && std < 6) || (mean < 8 && std < 4);
         }
         catch { return false; }

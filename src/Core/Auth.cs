@@ -154,46 +154,46 @@ namespace GalveLix
                 var ss = await ApiClient.ClinicProfileGet();
                 if (ss == null || ss.Value.ValueKind != System.Text.Json.JsonValueKind.Object || clinic != Auth.ClinicId) return;   // another clinic's session came meanwhile
                 var e = ss.Value;
-                Title = ast("title", Title);
-                LegalName = ast("legalName", LegalName);
-                ConsentEntity = ast("consentEntity", ConsentEntity);
-                RcpPrefix = ast("rcpPrefix", RcpPrefix);
-                MentalLabel = ast("mentalLabel", MentalLabel);
-                Address = ast("address", Address);
-                Phone = ast("phone", Phone);
+                Title = Str("title", Title);
+                LegalName = Str("legalName", LegalName);
+                ConsentEntity = Str("consentEntity", ConsentEntity);
+                RcpPrefix = Str("rcpPrefix", RcpPrefix);
+                MentalLabel = Str("mentalLabel", MentalLabel);
+                Address = Str("address", Address);
+                Phone = Str("phone", Phone);
                 if (e.TryGetProperty("qrPay", out var qp) && (qp.ValueKind == System.Text.Json.JsonValueKind.True || qp.ValueKind == System.Text.Json.JsonValueKind.False)) QrPay = qp.GetBoolean();
                 if (e.TryGetProperty("freeFollowupDays", out var ff) && ff.ValueKind == System.Text.Json.JsonValueKind.Number && ff.TryGetInt32(out var ffd)) FreeFollowupDays = ffd;
-                SignatureRequired = asu("signatureRequired", SignatureRequired);
-                IdDocWarn = asu("idDocWarn", IdDocWarn);
-                RcpUnsignedNote = asu("rcpUnsignedNote", RcpUnsignedNote);
-                Queue = asu("queue", Queue);
-                VisitTypes = asu("visitTypes", VisitTypes);
-                ProcedurePicker = asu("procedurePicker", ProcedurePicker);
-                CanDeleteServices = asu("canDeleteServices", false);
-                CoDoctorForce = asu("coDoctorForce", false);
-                Passes = asu("passes", Passes);
-                Shop = asu("shop", Shop);
-                DepositTopup = asu("depositTopup", DepositTopup);
-                KasaStaffSheet = asu("kasaStaffSheet", false);
-                PayersV2 = asu("payersV2", false);
-                BalanceV2 = asu("balanceV2", false);
-                CanAdjustPasses = asu("canAdjustPasses", false);
-                CanAdjustBalance = asu("canAdjustBalance", false);
-                CanEditPayers = asu("canEditPayers", false);
-                Referrals = asu("referrals", false);
-                BalanceOwnDays = asv("balanceOwnDays", 0);
-                BalanceRefundDays = asv("balanceRefundDays", 0);
-                BalanceFunderMax = asv("balanceFunderMax", 0);
-                PassGraceDays = asv("passGraceDays", 3);
-                PassExtendDays = asv("passExtendDays", 7);
-                PassReturnDays = asv("passReturnDays", 1);
+                SignatureRequired = Bool("signatureRequired", SignatureRequired);
+                IdDocWarn = Bool("idDocWarn", IdDocWarn);
+                RcpUnsignedNote = Bool("rcpUnsignedNote", RcpUnsignedNote);
+                Queue = Bool("queue", Queue);
+                VisitTypes = Bool("visitTypes", VisitTypes);
+                ProcedurePicker = Bool("procedurePicker", ProcedurePicker);
+                CanDeleteServices = Bool("canDeleteServices", false);
+                CoDoctorForce = Bool("coDoctorForce", false);
+                Passes = Bool("passes", Passes);
+                Shop = Bool("shop", Shop);
+                DepositTopup = Bool("depositTopup", DepositTopup);
+                KasaStaffSheet = Bool("kasaStaffSheet", false);
+                PayersV2 = Bool("payersV2", false);
+                BalanceV2 = Bool("balanceV2", false);
+                CanAdjustPasses = Bool("canAdjustPasses", false);
+                CanAdjustBalance = Bool("canAdjustBalance", false);
+                CanEditPayers = Bool("canEditPayers", false);
+                Referrals = Bool("referrals", false);
+                BalanceOwnDays = Int("balanceOwnDays", 0);
+                BalanceRefundDays = Int("balanceRefundDays", 0);
+                BalanceFunderMax = Int("balanceFunderMax", 0);
+                PassGraceDays = Int("passGraceDays", 3);
+                PassExtendDays = Int("passExtendDays", 7);
+                PassReturnDays = Int("passReturnDays", 1);
                 if (e.TryGetProperty("foreignMultiplier", out var fm) && fm.ValueKind == System.Text.Json.JsonValueKind.Number && fm.TryGetDouble(out var fmd) && fmd >= 1 && fmd <= 10) ForeignMultiplier = fmd;
 
-                string ast(string k, string d)
+                string Str(string k, string d)
                 { return e.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? (v.GetString() ?? d) : d; }
-                bool asu(string k, bool d)
+                bool Bool(string k, bool d)
                 { return e.TryGetProperty(k, out var v) && (v.ValueKind == System.Text.Json.JsonValueKind.True || v.ValueKind == System.Text.Json.JsonValueKind.False) ? v.GetBoolean() : d; }
-                int asv(string k, int d)
+                int Int(string k, int d)
                 { return e.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetInt32(out var i) ? i : d; }
             }
             catch { }

@@ -65,7 +65,7 @@ namespace brariNia {
       Content = root;
 
       PreviewKeyDown += async (s, e) => { if (e.Key == Key.Enter) { e.Handled = true; await Save(); } };
-      Loaded += (s, e) => Dispatcher.BeginInvoke(new Action(() => ((UIElement?)_old ?? _new1).Focus()), DispatcherPriority.Input);
+      Loaded += (s, e) => Dispatcher.BeginInvoke(new Action(() => (_old ?? _new1).Focus()), DispatcherPriority.Input);
     }
 
     void Say(string text) => AuthUi.Say(_msg, text, Ui.RED);

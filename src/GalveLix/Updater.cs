@@ -35,7 +35,7 @@ public static class Updater
         }
     }
 
-    /// <summary>მდგომარეობის საქაღალდე (%LOCALAPPDATA%\iClinic).</summary>
+    /// <summary>მდგომარეობის საქაღალდე (%LOCALAPPDATA%\valmeRex).</summary>
     public static string StateDir
     {
         get

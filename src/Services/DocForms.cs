@@ -340,8 +340,8 @@ namespace brariNia
         private static string RxLines(DocFormData d)
         {
             var lines = new List<string>();
-            foreach (var (med, da, form, sched) in d.Rx)
-                lines.Add("• " + RxText.Line(med, da, form, sched));
+            foreach (var (med, dose, freq, dur) in d.Rx)
+                lines.Add("• " + RxText.Line(med, dose, freq, dur));
             return string.Join("\n", lines);
         }
 
@@ -555,8 +555,8 @@ namespace brariNia
             Field(16, "მდგომარეობა სტაციონარიდან გაწერისას", "");
             var rec = new List<string>();
             if (d.Recommendation.Trim() != "") rec.Add(d.Recommendation.Trim());
-            foreach (var (med, da, form, sched) in d.Rx)
-                rec.Add("• " + RxText.Line(med, da, form, sched));
+            foreach (var (med, dose, freq, dur) in d.Rx)
+                rec.Add("• " + RxText.Line(med, dose, freq, dur));
             Field(17, "სამკურნალო და შრომითი რეკომენდაციები", string.Join("\n", rec));
 
             doc.Blocks.Add(new Paragraph(new Run("18. მკურნალი ექიმი")) { FontWeight = FontWeights.Bold, FontSize = 12, Margin = new Thickness(0, 9, 0, 2) });
@@ -989,9 +989,9 @@ namespace brariNia
             doc.Blocks.Add(new Paragraph(new Run("დანიშნულება:")) { FontWeight = FontWeights.Bold, FontSize = 12, Margin = new Thickness(0, 0, 0, 4) });
             // Rendered as a plain bulleted list in both layouts.
             var list = new List { MarkerStyle = TextMarkerStyle.Disc, Margin = new Thickness(18, 0, 0, 9), FontSize = 12 };
-            foreach (var (med, da, form, sched) in d.Rx)
+            foreach (var (med, dose, freq, dur) in d.Rx)
             {
-                var li = new Paragraph(new Run(RxText.Line(med, da, form, sched))) { Margin = new Thickness(0, 0, 0, 2) };
+                var li = new Paragraph(new Run(RxText.Line(med, dose, freq, dur))) { Margin = new Thickness(0, 0, 0, 2) };
                 list.ListItems.Add(new ListItem(li));
             }
             doc.Blocks.Add(list);

@@ -82,7 +82,7 @@ public class DocFormData
     public readonly List<(string code, string name, bool primary)> Dx = new(); // ICD-10, ordered primary-first
 
     // ── Prescription ──
-    public readonly List<(string inn, string product, string dose, string route)> Rx = new();
+    public readonly List<(string med, string dose, string freq, string dur)> Rx = new();
 
     // ── Signature / verification ──
     public bool Signed;

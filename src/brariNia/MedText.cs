@@ -36,15 +36,15 @@ namespace brariNia
                 }
                 if (t.StartsWith("<"))
                 {
-                    var sb2 = new System.Collections.Generic.List<string>();
+                    var rows = new System.Collections.Generic.List<string>();
                     foreach (Match m in Regex.Matches(t, @"<tab>(.*?)</tab>", RegexOptions.Singleline))
                     {
                         var parts = Regex.Matches(m.Groups[1].Value, @"<col\d+>(.*?)</col\d+>", RegexOptions.Singleline)
                                          .Select(c => WebUtility.HtmlDecode(c.Groups[1].Value).Trim()).Where(c => c != "");
                         var row = string.Join(" — ", parts);
-                        if (row != "") sb2.Add(row);
+                        if (row != "") rows.Add(row);
                     }
-                    if (sb2.Count > 0) return string.Join("\n", sb2);
+                    if (rows.Count > 0) return string.Join("\n", rows);
                     return WebUtility.HtmlDecode(Regex.Replace(t, "<[^>]+>", " ")).Trim();
                 }
             }

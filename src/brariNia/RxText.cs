@@ -163,7 +163,7 @@ public static class RxText
         double perDay;
         var tm = TimesRx.Match(t.freq);
         var eh = EveryHRx.Match(t.freq);
-        int label = t.WordTimes("ერთხელ") + t.WordTimes("ორჯერ") * 2 + t.WordTimes("სამჯერ") * 3 + t.WordTimes("ოთხჯერ") * 4;
+        int timesInWords = t.WordTimes("ერთხელ") + t.WordTimes("ორჯერ") * 2 + t.WordTimes("სამჯერ") * 3 + t.WordTimes("ოთხჯერ") * 4;
         if (tm.Success)
         {
             int n = int.TryParse(tm.Groups[1].Success ? tm.Groups[1].Value : tm.Groups[2].Success ? tm.Groups[2].Value : tm.Groups[3].Value, out var x) ? x : 0;
@@ -177,10 +177,10 @@ public static class RxText
             if (h <= 0 || h > 24 || qs.Count != 1) return "";
             perDay = per * (24.0 / h);
         }
-        else if (label > 0)
+        else if (timesInWords > 0)
         {
             if (qs.Count != 1) return "";
-            perDay = per * label;
+            perDay = per * timesInWords;
         }
         else if (qs.Count > 1)
             perDay = per; // merged row ("დილ. 1.+ ღამ. 1.") — დღეში 2

@@ -40,7 +40,7 @@ public class DayTimeline : FrameworkElement
         if (EndMin <= StartMin) EndMin = StartMin + 60;
 
         // track
-        dc.DrawRoundedRectangle(Ui.FREESOFT, new Pen((Brush)Ui.B("#CBE7D6"), 1), new Rect(x0, y, x1 - x0, trackH), 9, 9);
+        dc.DrawRoundedRectangle(Ui.FREESOFT, new Pen(Ui.B("#CBE7D6"), 1), new Rect(x0, y, x1 - x0, trackH), 9, 9);
 
         // hour ticks + labels
         var tick = new Pen(Ui.LINE2, 1) { DashStyle = new DashStyle(new double[] { 1, 3 }, 0) };

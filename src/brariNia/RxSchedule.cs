@@ -123,7 +123,7 @@ public sealed class RxSchedule
         if (parts.Count == 0) return "";
         string t = "ჯამში: " + string.Join("; ", parts);
         int packs = Packs();
-        if (packs > 0) t += " · " + (packs) + " შეფუთვა" + (HasOpen ? " (ხანგრძლივი ეტაპის გარეშე)" : "");
+        if (packs > 0) t += " · " + packs + " შეფუთვა" + (HasOpen ? " (ხანგრძლივი ეტაპის გარეშე)" : "");
         return t;
     }
 }

@@ -606,12 +606,11 @@ public static partial class Ui
     /// <summary>Centered loading/empty/error content.</summary>
     public static System.Windows.UIElement LoadingBlock(string t = "იტვირთება…")
     {
-        var b = new System.Windows.Controls.Border
+        return new System.Windows.Controls.Border
         {
             Padding = new System.Windows.Thickness(20, 40, 20, 40),
             Child = new System.Windows.Controls.TextBlock { Text = t, Foreground = INK3, FontSize = 13, HorizontalAlignment = System.Windows.HorizontalAlignment.Center },
         };
-        return b;
     }
     public static System.Windows.UIElement ErrorBlock(string msg, System.Action retry)
     {

@@ -31,18 +31,18 @@ public static class PdfExport
             {
                 using DocumentPage page = paginator.GetPage(i);
                 if (page?.Visual == null) continue;
-                double wPt = page.Size.Width, hPt = page.Size.Height;
-                if (wPt <= 0 || hPt <= 0) continue;
-                int pw = (int)System.Math.Round(wPt * Dpi / 96.0);
-                int ph = (int)System.Math.Round(hPt * Dpi / 96.0);
+                double wDip = page.Size.Width, hDip = page.Size.Height;
+                if (wDip <= 0 || hDip <= 0) continue;
+                int pw = (int)System.Math.Round(wDip * Dpi / 96.0);
+                int ph = (int)System.Math.Round(hDip * Dpi / 96.0);
                 var dv = new DrawingVisual();
                 using (DrawingContext dc = dv.RenderOpen())
                 {
-                    dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, wPt, hPt));
+                    dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, wDip, hDip));
                     dc.DrawRectangle(
                         new VisualBrush(page.Visual) { Stretch = Stretch.None, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top,
-                            ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(0, 0, wPt, hPt) },   // the whole page, margins included
-                        null, new Rect(0, 0, wPt, hPt));
+                            ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(0, 0, wDip, hDip) },   // the whole page, margins included
+                        null, new Rect(0, 0, wDip, hDip));
                 }
                 var bmp = new RenderTargetBitmap(pw, ph, Dpi, Dpi, PixelFormats.Pbgra32);
                 bmp.Render(dv);

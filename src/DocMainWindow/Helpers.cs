@@ -247,7 +247,7 @@ public partial class DocMainWindow : Window
         return result;
     }
 
-    //  (6I.4) გრაფიკის ერთი სლოტი — დღე/დრო + დაჯავშნულია თუ არა + ვინ ან წყარო
+    //  გრაფიკის ერთი სლოტი — დღე/დრო + დაჯავშნულია თუ არა + ვინ ან წყარო
     private sealed class SchedSlot
     {
         public string Date = "";

@@ -16,7 +16,7 @@ namespace brariNia;
 
 public partial class DocMainWindow : Window
 {
-      // ── 0161: ძველი (eTicket) ვიზიტის ჩასწორება ───
+      // ── ძველი (eTicket) ვიზიტის ჩასწორება ───
       private async Task VfEditLegacyVisit(long visitId, long patUid, string patName,
             List<VisitText> texts, List<object[]> dxs)
       {
@@ -87,7 +87,7 @@ public partial class DocMainWindow : Window
       }
 
 
-      // ── 0150: შაბლონები — ჩანაწერის რედაქტორი (ცოცხალი ველები) ───────────
+      // ── შაბლონები — ჩანაწერის რედაქტორი (ცოცხალი ველები) ───────────
       private UIElement VfTemplatesBtn() =>
             Ui.HdrPillBtn('\uF02D', "შაბლონები", false, () => _ = VfShowTemplates());
 
@@ -209,7 +209,7 @@ public partial class DocMainWindow : Window
 
       private static string PrettyMedValueCore(string raw, bool bg) => MedText.PrettyCore(raw, bg);   // ერთი წესი
 
-      // ── მხოლოდ-კითხვადი ტექსტი, რომლის შიგნიდან სქროლიც შემოხვევს (0160) ───
+      // ── მხოლოდ-კითხვადი ტექსტი, რომლის შიგნიდან სქროლიც შემოხვევს ───
       private static TextBox SelectableText(string text, double size = 13)
       {
             var tb = new TextBox
@@ -301,7 +301,7 @@ public partial class DocMainWindow : Window
             await Task.WhenAll(textsT, vrT, dxRxT);
             var (texts, _) = textsT.Result;
             var vr = vrT.Result;
-            long visitId = vr.Count > 0 ? Ui.ToL(vr[0][0]) : 0;          // eTicket-ის ჩანაწერი ამ დღეს (0168)
+            long visitId = vr.Count > 0 ? Ui.ToL(vr[0][0]) : 0;          // eTicket-ის ჩანაწერი ამ დღეს
             var (dxs, rxs) = dxRxT.Result;
             ShowVisitWindow(patientUid, patientName, dmy, doctor, vr.Count > 0 ? Db.S(vr[0][1]).Trim() : "", texts, false, dxs, rxs,
                   visitId > 0 ? () => OpenVisitDetail(visitId, patientUid, patientName) : null, openImage,

@@ -16,7 +16,7 @@ namespace brariNia;
 public partial class DocMainWindow : Window
 {
     //  ლეიბლიანი ტექსტის სექცია (ცარიელი ტექსტი გამოტოვდება)
-    private static void AddSection(string label, string text, ref DocMainWindow.sh scope)
+    private static void AddSection(string label, string text, ref DocMainWindow.SectionsPanel scope)
     {
         bool flag = string.IsNullOrWhiteSpace(text);
         if (flag)
@@ -114,10 +114,10 @@ public partial class DocMainWindow : Window
     }
 
     //  JSON ელემენტიდან სტრიქონული ველის ამოღება (თუ არ არის — ცარიელი)
-    private static string JsonStr(string k, ref DocMainWindow.te scope)
+    private static string JsonStr(string k, ref DocMainWindow.RecordJson scope)
     {
         JsonElement jsonElement;
-        bool flag = !scope.lj.TryGetProperty(k, out jsonElement) || jsonElement.ValueKind != JsonValueKind.String;
+        bool flag = !scope.json.TryGetProperty(k, out jsonElement) || jsonElement.ValueKind != JsonValueKind.String;
         string result;
         if (flag)
         {
@@ -131,7 +131,7 @@ public partial class DocMainWindow : Window
     }
 
     //  იდენტიფიკატორის ჩიპის დამატება (ცარიელი ტექსტი გამოტოვდება)
-    private static void AddIdChip(string txt, Brush soft, Brush fg, ref DocMainWindow.tg scope)
+    private static void AddIdChip(string txt, Brush soft, Brush fg, ref DocMainWindow.IdChipRow scope)
     {
         bool flag = string.IsNullOrEmpty(txt);
         if (!flag)
@@ -198,13 +198,13 @@ public partial class DocMainWindow : Window
     }
 
     //  გასაღების ყველა ტექსტის გაერთიანება ცარიელი სტრიქონით გამოყოფით
-    private static string JoinTexts(string k, ref DocMainWindow.uj scope)
+    private static string JoinTexts(string k, ref DocMainWindow.SectionTexts scope)
     {
-        return string.Join("\n\n", scope.f[k]);
+        return string.Join("\n\n", scope.texts[k]);
     }
 
     //  ველის მნიშვნელობა გასაღებით: ჯერ ზუსტი დამთხვევა, შემდეგ შემცველი (ხელმოწერის ველების გარეშე)
-    private static string FieldValue(string key, ref DocMainWindow.uz scope)
+    private static string FieldValue(string key, ref DocMainWindow.VisitFields scope)
     {
         return (from f in (from f in scope.fields
             where f.Item1.Trim() == key

@@ -13,11 +13,11 @@ namespace brariNia;
 public partial class DocMainWindow
 {
     // ── დამხმარეების (AddSection, JsonStr, AddIdChip, JoinTexts, FieldValue) ზონის სტრუქტურები ───
-    private struct sh { public StackPanel sp; }                                   // სექციების პანელი
-    private struct te { public JsonElement lj; }                                  // ჩანაწერის JSON
-    private struct tg { public WrapPanel idChips; }                               // იდენტიფიკატორის ჩიპები
-    private struct uj { public Dictionary<string, List<string>> f; }              // ტექსტები სექციების მიხედვით
-    private struct uz { public List<(string, string)> fields; }                   // ველი → მნიშვნელობა
+    private struct SectionsPanel { public StackPanel sp; }                           // სექციების პანელი
+    private struct RecordJson { public JsonElement json; }                           // ჩანაწერის JSON
+    private struct IdChipRow { public WrapPanel idChips; }                           // იდენტიფიკატორის ჩიპები
+    private struct SectionTexts { public Dictionary<string, List<string>> texts; }   // ტექსტები სექციების მიხედვით
+    private struct VisitFields { public List<(string, string)> fields; }             // ველი → მნიშვნელობა
 
     // ── ძველი (eTicket) ვიზიტის დიაგნოზები და დანიშნულებები ───
     // med_diagnoses / med_prescriptions: იგივე დღე (created, MV_DAY) ან იგივე შემთხვევა (med_case_id);
@@ -157,7 +157,7 @@ public partial class DocMainWindow
         if (!ReferenceEquals(Host.Child, loading)) return;
         var (texts, caseOnly) = textsT.Result;
         var (dxs, rxs) = dxRxT.Result;
-        var fv = new uz { fields = texts.Select(t => (t.Item, t.Value)).ToList() };
+        var fv = new VisitFields { fields = texts.Select(t => (t.Item, t.Value)).ToList() };
         if (doctor == "—") doctor = Ui.CleanName(FieldValue("ექიმი", ref fv));
 
         var scope = new VisitDetailsScope { owner = this, chips = new WrapPanel(), recId = recId, patientUid = patientUid, pName = pn, visitId = visitId };
@@ -178,7 +178,7 @@ public partial class DocMainWindow
         var pinfo = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var nameRow = new WrapPanel();
         nameRow.Children.Add(new TextBlock { Text = pn, FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Ui.INK, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
-        var ids = new tg { idChips = nameRow };
+        var ids = new IdChipRow { idChips = nameRow };
         if (prT.Result.Count > 0)
         {
             var p = prT.Result[0];
@@ -207,13 +207,13 @@ public partial class DocMainWindow
         else
         {
             if (caseOnly) arch.Children.Add(new TextBlock { Text = "ამ დღეს ცალკე ჩანაწერი არ არის — ნაჩვენებია იმავე შემთხვევის ჩანაწერები.", FontSize = 11.5, Foreground = Ui.INK3, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 0, 0, 2) });
-            var secs = new uj { f = new Dictionary<string, List<string>> { ["c"] = new(), ["a"] = new(), ["o"] = new(), ["z"] = new(), ["r"] = new(), ["x"] = new() } };
+            var secs = new SectionTexts { texts = new Dictionary<string, List<string>> { ["c"] = new(), ["a"] = new(), ["o"] = new(), ["z"] = new(), ["r"] = new(), ["x"] = new() } };
             foreach (var t in texts.OrderBy(t => MvRank(t.Item)))
             {
                 string k = VisitSectionKey(t.Item);
-                secs.f[k].Add(k == "x" && t.Item.Trim() != "" ? t.Item.Trim() + ":\n" + t.Value : t.Value);
+                secs.texts[k].Add(k == "x" && t.Item.Trim() != "" ? t.Item.Trim() + ":\n" + t.Value : t.Value);
             }
-            var sp = new sh { sp = new StackPanel { Margin = new Thickness(2, 0, 0, 0) } };
+            var sp = new SectionsPanel { sp = new StackPanel { Margin = new Thickness(2, 0, 0, 0) } };
             foreach (var (k, label) in new[] { ("c", "ჩივილები"), ("a", "ანამნეზი"), ("o", "ობიექტური სტატუსი"), ("z", "დასკვნა / დიაგნოზი"), ("r", "რეკომენდაცია / მკურნალობა"), ("x", "სხვა ველები") })
                 AddSection(label, JoinTexts(k, ref secs), ref sp);
             arch.Children.Add(sp.sp);
@@ -243,8 +243,8 @@ public partial class DocMainWindow
             var badge = recSigned ? Ui.Badge("ხელმოწერილი", Ui.OKSOFT, Ui.OK) : Ui.Badge("მონახაზი", Ui.WARNSOFT, Ui.WARN);
             badge.Margin = new Thickness(0, 0, 0, 4);
             recBox.Children.Add(badge);
-            var js = new te { lj = rec };
-            var sp = new sh { sp = new StackPanel() };
+            var js = new RecordJson { json = rec };
+            var sp = new SectionsPanel { sp = new StackPanel() };
             foreach (var (k, label) in new[] { ("complaints", "ჩივილები"), ("anamnesis", "ანამნეზი"), ("objective", "ობიექტური სტატუსი"), ("conclusion", "დასკვნა"), ("recommendation", "რეკომენდაცია"), ("addendum", "დამატება") })
                 AddSection(label, JsonStr(k, ref js), ref sp);
             if (rj0.TryGetProperty("dx", out var rdx) && rdx.ValueKind == JsonValueKind.Array && rdx.GetArrayLength() > 0)

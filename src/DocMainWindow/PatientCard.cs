@@ -63,7 +63,7 @@ public partial class DocMainWindow
     {
         var rows = await SafeRows("SELECT COALESCE(pid,''), COALESCE(dob,''), COALESCE(gender,''), COALESCE(phone,'') FROM persons WHERE user_id=@u LIMIT 1", ("@u", uid));
         if (rows.Count == 0 || uid != _pcUid) return;
-        var scope = new tg { idChips = chips };
+        var scope = new IdChipRow { idChips = chips };
         string pid = Ui.CleanPid(Db.S(rows[0][0]));
         AddIdChip(pid != "—" ? "პ/ნ " + pid : "", Ui.ACCSOFT, Ui.ACCS, ref scope);
         AddIdChip(Ui.AgeShort(Db.S(rows[0][1])), Ui.SURF2, Ui.INK2, ref scope);

@@ -18,8 +18,7 @@ public partial class DocMainWindow : Window
     //  ლეიბლიანი ტექსტის სექცია (ცარიელი ტექსტი გამოტოვდება)
     private static void AddSection(string label, string text, ref DocMainWindow.SectionsPanel scope)
     {
-        bool flag = string.IsNullOrWhiteSpace(text);
-        if (flag)
+        if (string.IsNullOrWhiteSpace(text))
         {
             return;
         }
@@ -33,7 +32,7 @@ public partial class DocMainWindow : Window
                 Foreground = Ui.ACCS,
                 Margin = new Thickness(0.0, 8.0, 0.0, 2.0)
             };
-            ((Panel)scope.sp).Children.Add((UIElement)item);
+            scope.sp.Children.Add(item);
             TextBlock item2 = new TextBlock
             {
                 Text = text.Trim(),
@@ -41,14 +40,14 @@ public partial class DocMainWindow : Window
                 Foreground = Ui.INK,
                 TextWrapping = TextWrapping.Wrap
             };
-            ((Panel)scope.sp).Children.Add((UIElement)item2);
+            scope.sp.Children.Add(item2);
         }
     }
 
     //  მოქმედების კომპაქტური ღილაკი — ხატულა, სათაური და (სურვილისამებრ) ქვეტექსტი
     internal static Border ActionChip(int glyph, string label, string sub, Action onClick)
     {
-        Border border = new Border
+        Border bd = new Border
         {
             Background = Ui.SURF,
             BorderBrush = Ui.LINE2,
@@ -58,7 +57,6 @@ public partial class DocMainWindow : Window
             Margin = new Thickness(0.0, 0.0, 8.0, 8.0),
             Cursor = Cursors.Hand
         };
-        Border bd = border;
         StackPanel stackPanel = new StackPanel
         {
             Orientation = Orientation.Horizontal
@@ -72,7 +70,7 @@ public partial class DocMainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0.0, 0.0, 9.0, 0.0)
         };
-        ((Panel)stackPanel).Children.Add((UIElement)item);
+        stackPanel.Children.Add(item);
         StackPanel stackPanel2 = new StackPanel
         {
             VerticalAlignment = VerticalAlignment.Center
@@ -84,9 +82,8 @@ public partial class DocMainWindow : Window
             FontWeight = FontWeights.Medium,
             Foreground = Ui.INK
         };
-        ((Panel)stackPanel2).Children.Add((UIElement)item2);
-        bool flag = sub != "";
-        if (flag)
+        stackPanel2.Children.Add(item2);
+        if (sub != "")
         {
             TextBlock item3 = new TextBlock
             {
@@ -94,19 +91,19 @@ public partial class DocMainWindow : Window
                 FontSize = 10.0,
                 Foreground = Ui.INK3
             };
-            ((Panel)stackPanel2).Children.Add((UIElement)item3);
+            stackPanel2.Children.Add(item3);
         }
-        ((Panel)stackPanel).Children.Add((UIElement)stackPanel2);
-        ((Decorator)bd).Child = (UIElement)stackPanel;
-        ((UIElement)bd).MouseEnter += delegate
+        stackPanel.Children.Add(stackPanel2);
+        bd.Child = stackPanel;
+        bd.MouseEnter += delegate
         {
             bd.Background = Ui.ACCSOFT;
         };
-        ((UIElement)bd).MouseLeave += delegate
+        bd.MouseLeave += delegate
         {
             bd.Background = Ui.SURF;
         };
-        ((UIElement)bd).MouseLeftButtonUp += delegate
+        bd.MouseLeftButtonUp += delegate
         {
             onClick();
         };
@@ -117,9 +114,8 @@ public partial class DocMainWindow : Window
     private static string JsonStr(string k, ref DocMainWindow.RecordJson scope)
     {
         JsonElement jsonElement;
-        bool flag = !scope.json.TryGetProperty(k, out jsonElement) || jsonElement.ValueKind != JsonValueKind.String;
         string result;
-        if (flag)
+        if (!scope.json.TryGetProperty(k, out jsonElement) || jsonElement.ValueKind != JsonValueKind.String)
         {
             result = "";
         }
@@ -133,12 +129,11 @@ public partial class DocMainWindow : Window
     //  იდენტიფიკატორის ჩიპის დამატება (ცარიელი ტექსტი გამოტოვდება)
     private static void AddIdChip(string txt, Brush soft, Brush fg, ref DocMainWindow.IdChipRow scope)
     {
-        bool flag = string.IsNullOrEmpty(txt);
-        if (!flag)
+        if (!string.IsNullOrEmpty(txt))
         {
             Border item = Ui.Badge(txt, soft, fg);
-            ((FrameworkElement)item).Margin = new Thickness(3.0, 0.0, 3.0, 0.0);
-            ((Panel)scope.idChips).Children.Add((UIElement)item);
+            item.Margin = new Thickness(3.0, 0.0, 3.0, 0.0);
+            scope.idChips.Children.Add(item);
         }
     }
 
@@ -167,14 +162,13 @@ public partial class DocMainWindow : Window
             Foreground = Ui.INK,
             VerticalAlignment = VerticalAlignment.Center
         };
-        ((Panel)stackPanel2).Children.Add((UIElement)item);
+        stackPanel2.Children.Add(item);
         Border item2 = Ui.Badge(badge, badgeBg, badgeFg);
-        ((FrameworkElement)item2).Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
-        ((FrameworkElement)item2).VerticalAlignment = VerticalAlignment.Center;
-        ((Panel)stackPanel2).Children.Add((UIElement)item2);
-        ((Panel)stackPanel).Children.Add((UIElement)stackPanel2);
-        bool flag = sub != "";
-        if (flag)
+        item2.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
+        item2.VerticalAlignment = VerticalAlignment.Center;
+        stackPanel2.Children.Add(item2);
+        stackPanel.Children.Add(stackPanel2);
+        if (sub != "")
         {
             TextBlock item3 = new TextBlock
             {
@@ -184,16 +178,16 @@ public partial class DocMainWindow : Window
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0.0, 3.0, 0.0, 0.0)
             };
-            ((Panel)stackPanel).Children.Add((UIElement)item3);
+            stackPanel.Children.Add(item3);
         }
-        ((Panel)grid).Children.Add((UIElement)stackPanel);
-        Border border = Ui.SmallButton(61487, "ნახვა / ბეჭდვა", false, open);
-        ((FrameworkElement)border).VerticalAlignment = VerticalAlignment.Center;
-        ((FrameworkElement)border).Margin = new Thickness(10.0, 0.0, 0.0, 0.0);
-        Grid.SetColumn((UIElement)border, 1);
-        ((Panel)grid).Children.Add((UIElement)border);
+        grid.Children.Add(stackPanel);
+        Border border = Ui.SmallButton(0xF02F, "ნახვა / ბეჭდვა", false, open);
+        border.VerticalAlignment = VerticalAlignment.Center;
+        border.Margin = new Thickness(10.0, 0.0, 0.0, 0.0);
+        Grid.SetColumn(border, 1);
+        grid.Children.Add(border);
         Border border2 = Ui.Card(grid, new Thickness(14.0, 11.0, 14.0, 11.0));
-        ((FrameworkElement)border2).Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
+        border2.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
         return border2;
     }
 
@@ -220,14 +214,12 @@ public partial class DocMainWindow : Window
         string text = new string((from c in t ?? ""
             where char.IsDigit(c)
             select c).ToArray());
-        bool num = text.Length > 14;
-        if (num)
+        if (text.Length > 14)
         {
             text = text.Substring(0, 14);
         }
         long result;
-        bool flag = !long.TryParse(text.PadRight(14, '0'), out result);
-        if (flag)
+        if (!long.TryParse(text.PadRight(14, '0'), out result))
         {
             result = 0L;
         }
@@ -239,8 +231,7 @@ public partial class DocMainWindow : Window
     {
         Match match = Regex.Match(fn ?? "", "__(\\d+)\\.[A-Za-z]+$");
         long result = 0L;
-        bool flag = !match.Success || !long.TryParse(match.Groups[1].Value, out result);
-        if (flag)
+        if (!match.Success || !long.TryParse(match.Groups[1].Value, out result))
         {
             result = 0L;
         }

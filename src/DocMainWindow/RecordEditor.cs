@@ -17,7 +17,7 @@ namespace brariNia
         // ================= ეკრანი: ბარათი + ფორმა =================
         private async Task RenderEditor(long recordId, long patientUid, string patientName, long apptId, long visitId)
         {
-            ((Decorator)Host).Child = Ui.LoadingBlock("ჩანაწერი იხსნება…");
+            Host.Child = Ui.LoadingBlock("ჩანაწერი იხსნება…");
             _vfDx.Clear(); _vfRxMoh.Clear(); _vfEhrStatus = ""; _vfEhrError = "";
             _vfDirty = false; _vfSigned = false; _vfEditingSigned = false;
             _vfPatientUid = patientUid;
@@ -28,15 +28,15 @@ namespace brariNia
             if (recordId <= 0)
             {
                 // ახალი ჩანაწერი — პაციენტთან (და ჯავშანთან/ვიზიტთან, თუ არის) მიბმულად.
-                var (cStatus, cJson) = await DocApi.CreateRecord(patientUid, apptId > 0 ? apptId : (long?)null, visitId > 0 ? visitId : (long?)null);
+                var (cStatus, cJson) = await DocApi.CreateRecord(patientUid, apptId > 0 ? apptId : null, visitId > 0 ? visitId : null);
                 if (cStatus == 404)
                 {
-                    ((Decorator)Host).Child = Ui.Card(new TextBlock { Text = "სერვერს განახლება სჭირდება — ჩანაწერის სერვისი ჯერ არ არის დაყენებული. მიმართე ადმინისტრატორს.", Foreground = Ui.WARN, FontSize = 13, TextWrapping = TextWrapping.Wrap });
+                    Host.Child = Ui.Card(new TextBlock { Text = "სერვერს განახლება სჭირდება — ჩანაწერის სერვისი ჯერ არ არის დაყენებული. მიმართე ადმინისტრატორს.", Foreground = Ui.WARN, FontSize = 13, TextWrapping = TextWrapping.Wrap });
                     return;
                 }
                 if (cStatus != 200 || cJson is null)
                 {
-                    ((Decorator)Host).Child = Ui.ErrorBlock("ჩანაწერი ვერ შეიქმნა — შეამოწმეთ კავშირი.", () => _ = RenderEditor(0, patientUid, patientName, apptId, visitId));
+                    Host.Child = Ui.ErrorBlock("ჩანაწერი ვერ შეიქმნა — შეამოწმეთ კავშირი.", () => _ = RenderEditor(0, patientUid, patientName, apptId, visitId));
                     return;
                 }
                 recordId = DocApi.JN(cJson.Value, "id");
@@ -93,7 +93,7 @@ namespace brariNia
             }
             else
             {   // ცარიელი ფორმა არ იხსნება — ავტოშენახვა შენახულ ჩანაწერს ცარიელი ველებით გადააწერდა
-                ((Decorator)Host).Child = Ui.ErrorBlock(rStatus == 0 ? "ჩანაწერი ვერ ჩაიტვირთა — შეამოწმეთ კავშირი." : "ჩანაწერი ვერ ჩაიტვირთა.", () => _ = RenderEditor(recordId, patientUid, patientName, apptId, visitId));
+                Host.Child = Ui.ErrorBlock(rStatus == 0 ? "ჩანაწერი ვერ ჩაიტვირთა — შეამოწმეთ კავშირი." : "ჩანაწერი ვერ ჩაიტვირთა.", () => _ = RenderEditor(recordId, patientUid, patientName, apptId, visitId));
                 return;
             }
 
@@ -325,7 +325,7 @@ namespace brariNia
             Grid.SetColumn(rightCol, 2);
             body.Children.Add(rightCol);
             page.Children.Add(body);
-            ((Decorator)Host).Child = page;
+            Host.Child = page;
             // ლოკალური draft — ქსელის გარეშეც არ იკარგება
             _vfLocalTimer?.Stop();
             if (!_vfSigned)

@@ -313,7 +313,7 @@ namespace brariNia
 
             var formCard = Ui.Card(form, new Thickness(22, 20, 22, 10));
             _vfMainHost = new ContentControl { Content = formCard };
-            _vfCardView = null; _vfVfTab = "record";
+            _vfCardView = null; _vfTab = "record";
             _vfTabRefs = new Dictionary<string, Border>();
             var tabsRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 12) };
             tabsRow.Children.Add(VfTab("record", "ჩანაწერი"));

@@ -19,7 +19,7 @@ namespace brariNia
         UIElement? _vfCardView;                                    // „სრული ბარათის“ ხედი (ზარმაცად იქმნება)
         UIElement? _vfRecordView;                                  // „ჩანაწერის“ ხედი (ჩანართების გადართვისას ინახება)
         Dictionary<string, Border> _vfTabRefs = new();
-        string _vfVfTab = "record";
+        string _vfTab = "record";
         Dictionary<string, Border> _vfCtRefs = new();              // შემთხვევის ტიპის ჩიპები
         int _vfDxSeq;                                              // ICD-10 ძებნის თანმიმდევრობა (ძველი პასუხი აღარ ჩანს)
 
@@ -367,7 +367,7 @@ namespace brariNia
                 Child = new TextBlock { Text = label, FontFamily = Ui.F_ACC, FontSize = 13, FontWeight = FontWeights.Medium, Foreground = Ui.INK2 },
             };
             Ui.TabChrome(b, false);
-            b.MouseLeftButtonUp += (_, e) => { e.Handled = true; if (_vfVfTab != key) VfTabRefresh(key); };
+            b.MouseLeftButtonUp += (_, e) => { e.Handled = true; if (_vfTab != key) VfTabRefresh(key); };
             _vfTabRefs[key] = b;
             return b;
         }
@@ -376,7 +376,7 @@ namespace brariNia
         {
             if (_vfMainHost == null) return;
             if (_vfMainHost.Content is UIElement cur && !ReferenceEquals(cur, _vfCardView)) _vfRecordView = cur;
-            _vfVfTab = key;
+            _vfTab = key;
             foreach (var (k, b) in _vfTabRefs) VfTabStyle(b, k == key);
             if (key == "card")
             {

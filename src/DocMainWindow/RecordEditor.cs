@@ -113,7 +113,7 @@ namespace brariNia
             Border? histVar = (recordId > 0 && editCount > 0) ? Ui.HdrPillBtn(0xF1DA, "ისტორია (" + editCount + ")", false, () => _ = OpenHistory(recordId)) : null;
 
             page.Children.Add(Ui.PageHeaderRich(pageSub, sub, null,
-                () => _ = Run(EhrCard.Open(this, Router.Win, _vfRecordId, _vfPatientUid, _vfPatName)),
+                () => _ = RunEhrAction(EhrCard.Open(this, Router.Win, _vfRecordId, _vfPatientUid, _vfPatName)),
                 new UIElement?[] { homeBtn, bc, prtVar, histVar, VfTemplatesBtn(), _vfSigned ? null : VfFromExamBtn(), VfCardBtn(patientUid, patientName), delVar, _vfSavePill }
                     .Where(x => x != null).Select(x => x!).ToArray()));
             // შიგთის ორი არე ერთ ზოლზე: მარცხნივ პაციენტის ბარათი, მარჯვნივ ფორმა იზრდება.

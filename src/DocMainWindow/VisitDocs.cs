@@ -223,7 +223,7 @@ namespace brariNia
         }
 
         /// <summary>EHR ბარათზე არჩეული მოქმედება: გაგზავნა (SubmitEhr), კავშირის შემოწმება (EhrTest), თანხმობა.</summary>
-        private async Task Run(Task<string?> card)
+        private async Task RunEhrAction(Task<string?> card)
         {
             string? act = await card;
             long rid = _vfRecordId;

@@ -23,8 +23,8 @@ public partial class DocMainWindow
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = w == 0 ? new GridLength(1, GridUnitType.Star) : new GridLength(w) });
 
         var boxes = new List<TextBox>();
-        var tm = VfG(m, "", 0); var tdz = VfG(dz, "", 1); var tfr = VfG(fr, "", 2); var tdu = VfG(du, "", 3);
-        var tqt = VfG(qty, "", 4);
+        var tm = VfRxCell(m, "", 0); var tdz = VfRxCell(dz, "", 1); var tfr = VfRxCell(fr, "", 2); var tdu = VfRxCell(du, "", 3);
+        var tqt = VfRxCell(qty, "", 4);
         g.Tag = (tm, tdz, tfr, tdu);
         _vfRxQty[tm] = tqt; _vfRxDose[tm] = tdz;  // „განაწილება/ტიტრაცია“-სთვის — ერთი სტრიქონის ველები
         if (rxId > 0) _vfRxId[tm] = rxId;

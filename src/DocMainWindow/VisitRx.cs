@@ -30,8 +30,8 @@ namespace brariNia
         private bool VfRxLocked => _vfSigned;
 
         private Grid _vfRxHead = new();
-        private readonly List<(TextBox Box, int Col)> _vfGPending = new();   // VfG-ს უჯრები, ჯერ ბადეში ჩაუსმელი
-        private TextBox? _vfGMed;                                              // აწყობილი სტრიქონის მედიკამენტის ველი
+        private readonly List<(TextBox Box, int Col)> _vfRxPendingCells = new();   // VfRxCell-ის უჯრები, ჯერ ბადეში ჩაუსმელი
+        private TextBox? _vfRxNewMed;                                              // აწყობილი სტრიქონის მედიკამენტის ველი
         private TextBox? _vfRxFocus;
         private readonly Dictionary<TextBox, TextBlock> _vfRxTotalTb = new();
         private readonly HashSet<TextBox> _vfRxLocalPid = new();              // ლოკალური კატალოგის პროდუქტი (MoH-ში არ არის)
@@ -43,7 +43,7 @@ namespace brariNia
             if (col == 0)
             {
                 foreach (var m in _vfRxWrap.Keys.Concat(_vfRxPid.Keys).Distinct().ToList()) VfRxForget(m);
-                _vfGPending.Clear(); _vfGMed = null;
+                _vfRxPendingCells.Clear(); _vfRxNewMed = null;
             }
             var t = new TextBlock
             {
@@ -66,18 +66,18 @@ namespace brariNia
         }
 
         /// <summary>სტრიქონის ერთი უჯრა (col 0 = მედიკამენტი). ბადეში VfRxPaint სვამს, როცა სტრიქონი დარეგისტრირდება.</summary>
-        private TextBox VfG(string value, string x, int col)
+        private TextBox VfRxCell(string value, string tip, int col)
         {
             var box = new TextBox
             {
                 Text = value ?? "", FontSize = 13, Foreground = Ui.INK, Background = Ui.SURF, BorderBrush = Ui.LINE2,
                 BorderThickness = new Thickness(1), Padding = new Thickness(7, 5, 7, 5), Margin = new Thickness(0, 0, 6, 0),
                 VerticalContentAlignment = VerticalAlignment.Center, TextWrapping = col == 0 ? TextWrapping.Wrap : TextWrapping.NoWrap,
-                ToolTip = x != "" ? x : col < VfRxHints.Length ? VfRxHints[col] : null,
+                ToolTip = tip != "" ? tip : col < VfRxHints.Length ? VfRxHints[col] : null,
             };
-            if (col == 0) { _vfGMed = box; _vfGPending.Clear(); }
-            var med = _vfGMed ?? box;
-            _vfGPending.Add((box, col));
+            if (col == 0) { _vfRxNewMed = box; _vfRxPendingCells.Clear(); }
+            var med = _vfRxNewMed ?? box;
+            _vfRxPendingCells.Add((box, col));
             box.GotFocus += (_, _) => VfGotFocus(med);
             box.LostFocus += (_, _) => VfLostFocus(VfRxPaint);
             box.TextChanged += (_, _) => { if (!box.IsReadOnly) VfMarkDirty(); };
@@ -130,25 +130,25 @@ namespace brariNia
         private void VfRxPaint()
         {
             if (_vfRxList == null) return;
-            if (_vfGMed is { } nm && _vfGPending.Count > 0 && _vfRxWrap.TryGetValue(nm, out var nw) && nw.Child is Grid ng)
+            if (_vfRxNewMed is { } nm && _vfRxPendingCells.Count > 0 && _vfRxWrap.TryGetValue(nm, out var nw) && nw.Child is Grid ng)
             {
                 // MoH ღილაკი (სვეტი 5) მხოლოდ ცვლად სტრიქონს აქვს — იგივე პირობა, რაც VfAddRxRow-ის locked-ში
                 bool locked = !ng.Children.OfType<Border>().Any(b => Grid.GetColumn(b) == 5);
-                foreach (var (box, col) in _vfGPending)
+                foreach (var (box, col) in _vfRxPendingCells)
                 {
                     box.IsReadOnly = locked;
                     if (locked) box.Background = Ui.SURF2;
                     Grid.SetRow(box, 0); Grid.SetColumn(box, col);
                     ng.Children.Add(box);
                 }
-                _vfGPending.Clear();
+                _vfRxPendingCells.Clear();
                 if (ng.Children.OfType<WrapPanel>().FirstOrDefault()?.Children.OfType<TextBlock>().LastOrDefault() is { } tot) _vfRxTotalTb[nm] = tot;
                 if (_vfRxQty.TryGetValue(nm, out var qb)) qb.TextChanged += (_, _) => VfRxRecalc(nm);
                 nw.Unloaded += (_, _) => { if (nw.Parent == null) VfRxForget(nm); };     // ✕ — სტრიქონი სიიდან ამოვიდა
                 VfDoseInfo(nm);
                 VfRxRecalc(nm);
             }
-            foreach (var gone in _vfRxWrap.Where(kv => kv.Key != _vfGMed && kv.Value.Parent != _vfRxList).Select(kv => kv.Key).ToList())
+            foreach (var gone in _vfRxWrap.Where(kv => kv.Key != _vfRxNewMed && kv.Value.Parent != _vfRxList).Select(kv => kv.Key).ToList())
                 VfRxForget(gone);
             foreach (var (m, w) in _vfRxWrap)
             {

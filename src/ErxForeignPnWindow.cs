@@ -5,7 +5,7 @@ public class ErxForeignPnWindow:Window{
  private readonly ComboBox _docType=new ComboBox{IsEditable=true,FontSize=14,BorderThickness=new Thickness(0),Background=Brushes.Transparent,FontFamily=Ui.F_SANS},_country=new ComboBox{IsEditable=true,FontSize=14,BorderThickness=new Thickness(0),Background=Brushes.Transparent,FontFamily=Ui.F_SANS};
  private readonly TextBlock _info=new TextBlock{FontSize=12,Foreground=Ui.INK3,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,12)},_msg=new TextBlock{FontSize=12.5,Margin=new Thickness(2,0,0,8),Visibility=Visibility.Collapsed,TextWrapping=TextWrapping.Wrap},_regTxt;
  private readonly TextBox _reply=new TextBox{FontSize=12,IsReadOnly=true,TextWrapping=TextWrapping.Wrap,Background=Ui.SURF,BorderBrush=Ui.LINE2,BorderThickness=new Thickness(1),Padding=new Thickness(8),MinHeight=54,MaxHeight=120,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Visibility=Visibility.Collapsed,Margin=new Thickness(0,0,0,10)};private readonly Border _reg;private bool _busy;public bool Saved{get;private set;}
- static TextBox Tb(){var t=new TextBox{FontSize=14,BorderThickness=new Thickness(0),Background=Brushes.Transparent,FontFamily=Ui.F_SANS};return t;}
+ static TextBox Tb()=>new TextBox{FontSize=14,BorderThickness=new Thickness(0),Background=Brushes.Transparent,FontFamily=Ui.F_SANS};
  public ErxForeignPnWindow(long patientUid){
   _uid=patientUid;Title="brariNia — უცხოელი პაციენტი MoH-ში";Width=500;SizeToContent=SizeToContent.Height;MaxHeight=760;
   WindowStartupLocation=WindowStartupLocation.CenterOwner;Background=Ui.BG;FontFamily=Ui.F_SANS;

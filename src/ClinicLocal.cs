@@ -77,7 +77,7 @@ public partial class DocMainWindow
 
 
         // განაწილება/ტიტრაცია — მეორე ხაზი; ღილაკი მხოლოდ write-able-ზე, totalUI ხილვადი static-ზეც
-        var tightRow = new WrapPanel { Margin = new Thickness(0, 2, 0, 0) };
+        var schedRow = new WrapPanel { Margin = new Thickness(0, 2, 0, 0) };
         if (!locked)
         {
             Border? schedBtn = null; TextBlock? sbTxt = null;
@@ -96,11 +96,11 @@ public partial class DocMainWindow
                 if (_vfRxSched.TryGetValue(tm, out var sgv) && RxSchedule.Parse(sgv) is { } psg) VfRxSchedEdit(tm, schedBtn, sbTxt!, psg);
                 else VfRxSchedDetect(tm, schedBtn, sbTxt!);
             };
-            tightRow.Children.Add(schedBtn);
+            schedRow.Children.Add(schedBtn);
         }
-        tightRow.Children.Add(totalTb);
-        Grid.SetRow(tightRow, 1); Grid.SetColumn(tightRow, 0); Grid.SetColumnSpan(tightRow, 7);
-        g.Children.Add(tightRow);
+        schedRow.Children.Add(totalTb);
+        Grid.SetRow(schedRow, 1); Grid.SetColumn(schedRow, 0); Grid.SetColumnSpan(schedRow, 7);
+        g.Children.Add(schedRow);
         Grid.SetRow(infoBar, 2); Grid.SetColumn(infoBar, 0); Grid.SetColumnSpan(infoBar, 7);
         g.Children.Add(infoBar);
         Grid.SetRow(unidBar, 3); Grid.SetColumn(unidBar, 0); Grid.SetColumnSpan(unidBar, 7);

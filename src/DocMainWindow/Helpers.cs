@@ -16,7 +16,7 @@ namespace brariNia;
 public partial class DocMainWindow : Window
 {
     //  ლეიბლიანი ტექსტის სექცია (ცარიელი ტექსტი გამოტოვდება)
-    private static void AddSection(string label, string text, ref DocMainWindow.SectionsPanel scope)
+    private static void AddSection(string label, string text, ref SectionsPanel scope)
     {
         if (string.IsNullOrWhiteSpace(text))
         {
@@ -111,7 +111,7 @@ public partial class DocMainWindow : Window
     }
 
     //  JSON ელემენტიდან სტრიქონული ველის ამოღება (თუ არ არის — ცარიელი)
-    private static string JsonStr(string k, ref DocMainWindow.RecordJson scope)
+    private static string JsonStr(string k, ref RecordJson scope)
     {
         JsonElement jsonElement;
         string result;
@@ -127,7 +127,7 @@ public partial class DocMainWindow : Window
     }
 
     //  იდენტიფიკატორის ჩიპის დამატება (ცარიელი ტექსტი გამოტოვდება)
-    private static void AddIdChip(string txt, Brush soft, Brush fg, ref DocMainWindow.IdChipRow scope)
+    private static void AddIdChip(string txt, Brush soft, Brush fg, ref IdChipRow scope)
     {
         if (!string.IsNullOrEmpty(txt))
         {
@@ -192,13 +192,13 @@ public partial class DocMainWindow : Window
     }
 
     //  გასაღების ყველა ტექსტის გაერთიანება ცარიელი სტრიქონით გამოყოფით
-    private static string JoinTexts(string k, ref DocMainWindow.SectionTexts scope)
+    private static string JoinTexts(string k, ref SectionTexts scope)
     {
         return string.Join("\n\n", scope.texts[k]);
     }
 
     //  ველის მნიშვნელობა გასაღებით: ჯერ ზუსტი დამთხვევა, შემდეგ შემცველი (ხელმოწერის ველების გარეშე)
-    private static string FieldValue(string key, ref DocMainWindow.VisitFields scope)
+    private static string FieldValue(string key, ref VisitFields scope)
     {
         return (from f in (from f in scope.fields
             where f.Item1.Trim() == key

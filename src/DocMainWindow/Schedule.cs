@@ -12,12 +12,12 @@ namespace brariNia;
 public partial class DocMainWindow
 {
     // განრიგის მიმდინარე ხედი (ბოლო ScheduleLoad-ის კვირა)
-    rt? _schedView;
+    ScheduleView? _schedView;
 
     // ── განრიგის ხედის მეორე ნახევარი: მონაცემები + ხელახალი დახატვა ───
-    private sealed partial class rt
+    private sealed partial class ScheduleView
     {
-        public DocMainWindow cwj = null!;
+        public DocMainWindow owner = null!;
         public List<object[]> sched = new();
         public List<SchedSlot> merged = new();
         public int todayDow;
@@ -25,10 +25,10 @@ public partial class DocMainWindow
         public ContentControl? left, right, filter;
 
         // კვირის დღის (0=კვირა … 6=შაბათი) თარიღი არჩეულ კვირაში, yyyy-MM-dd
-        internal string cwn(int dow) => dow < 0 ? "" : weekMon.AddDays((dow + 6) % 7).ToString("yyyy-MM-dd");
+        internal string DateOfDow(int dow) => dow < 0 ? "" : weekMon.AddDays((dow + 6) % 7).ToString("yyyy-MM-dd");
 
         // ხელახლა დახატვა: დღეები, სლოტები, ფილტრები
-        internal void cwo()
+        internal void Redraw()
         {
             if (left != null) left.Content = BuildDaysCard();
             if (right != null) right.Content = BuildSlotsCard();
@@ -40,7 +40,7 @@ public partial class DocMainWindow
             var bar = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             foreach (var (key, label) in new[] { ("all", "ყველა"), ("attended", "იყო"), ("noshow", "არ იყო"), ("booked", "დაჯავშნილი"), ("rescheduled", "გადაჯავშნილი") })
             {
-                bool on = cwj._schedFilter == key;
+                bool on = owner._schedFilter == key;
                 var chip = new Border
                 {
                     Background = on ? Ui.ACC : Ui.SURF, BorderBrush = on ? Ui.ACC : Ui.LINE2, BorderThickness = new Thickness(1),
@@ -58,9 +58,9 @@ public partial class DocMainWindow
     // მარჯვენა სვეტი — კვირის ვიზიტები/ჯავშნები (თავიდან დღევანდელი დღე არჩეულია); ახალი ხედი ყოველ ჩატვირთვაზე
     private void RenderSlots(ContentControl host, List<SchedSlot> slots, DateTime weekMon)
     {
-        var v = new rt
+        var v = new ScheduleView
         {
-            cwj = this, right = host, merged = slots, todayDow = (int)DateTime.Today.DayOfWeek,
+            owner = this, right = host, merged = slots, todayDow = (int)DateTime.Today.DayOfWeek,
             weekMon = weekMon
         };
         _schedView = v;

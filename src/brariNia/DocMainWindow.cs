@@ -18,7 +18,7 @@ namespace brariNia
 {
     public partial class DocMainWindow : Window
     {
-        private sealed partial class rt
+        private sealed partial class ScheduleView
         {
             internal UIElement BuildDaysCard()
             {
@@ -37,9 +37,9 @@ namespace brariNia
                             + (Ui.ToL(r[3]) > 0 ? "  ·  " + Ui.ToL(r[3]) + "წთ" : ""))
                         .Where(txt => txt != "–")
                         .ToList();
-                    bool isToday = wdc == todayDow && cwj._schedWeekOffset == 0;
-                    bool isSel = wdc == cwj._schedSelDow;
-                    List<SchedSlot> daySlots = merged.Where(m => m.Date == cwn(wdc)).ToList();
+                    bool isToday = wdc == todayDow && owner._schedWeekOffset == 0;
+                    bool isSel = wdc == owner._schedSelDow;
+                    List<SchedSlot> daySlots = merged.Where(m => m.Date == DateOfDow(wdc)).ToList();
                     int attended = daySlots.Count(m => m.Attended);
                     int noShow = daySlots.Count(m => m.NoShow && !m.Attended);
                     int rescheduled = daySlots.Count(m => m.Rescheduled);
@@ -116,16 +116,16 @@ namespace brariNia
                     };
                     row.MouseEnter += (sender, args) =>
                     {
-                        if (wdc != cwj._schedSelDow) row.Background = Ui.SURF2;
+                        if (wdc != owner._schedSelDow) row.Background = Ui.SURF2;
                     };
                     row.MouseLeave += (sender, args) =>
                     {
-                        if (wdc != cwj._schedSelDow) row.Background = Brushes.Transparent;
+                        if (wdc != owner._schedSelDow) row.Background = Brushes.Transparent;
                     };
                     row.MouseLeftButtonUp += (sender, args) =>
                     {
-                        cwj._schedSelDow = wdc;
-                        cwo();
+                        owner._schedSelDow = wdc;
+                        Redraw();
                     };
                     panel.Children.Add(row);
                 }
@@ -141,9 +141,9 @@ namespace brariNia
                 head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-                string title = cwj._schedSelDow >= 0
-                    ? DOW[cwj._schedSelDow] + " · " + weekMon.AddDays((cwj._schedSelDow + 6) % 7).ToString("dd/MM")
-                    : cwj._schedWeekOffset == 0 ? "ამ კვირის ვიზიტები და ჯავშნები" : "კვირის ვიზიტები და ჯავშნები";
+                string title = owner._schedSelDow >= 0
+                    ? DOW[owner._schedSelDow] + " · " + weekMon.AddDays((owner._schedSelDow + 6) % 7).ToString("dd/MM")
+                    : owner._schedWeekOffset == 0 ? "ამ კვირის ვიზიტები და ჯავშნები" : "კვირის ვიზიტები და ჯავშნები";
                 var titleTb = new TextBlock
                 {
                     Text = title, FontSize = 14.5, FontWeight = FontWeights.SemiBold,
@@ -152,7 +152,7 @@ namespace brariNia
                 Grid.SetColumn(titleTb, 0);
                 head.Children.Add(titleTb);
 
-                bool wholeWeek = cwj._schedSelDow < 0;
+                bool wholeWeek = owner._schedSelDow < 0;
                 var wholeBtn = new Border
                 {
                     Background = wholeWeek ? Ui.ACC : Ui.SURF,
@@ -173,15 +173,15 @@ namespace brariNia
                 head.Children.Add(wholeBtn);
                 panel.Children.Add(head);
 
-                List<SchedSlot> shown = (cwj._schedSelDow < 0 ? merged : merged.Where(IsOnSelectedDay).ToList())
+                List<SchedSlot> shown = (owner._schedSelDow < 0 ? merged : merged.Where(IsOnSelectedDay).ToList())
                     .Where(MatchesFilter)
                     .ToList();
                 if (shown.Count == 0)
                 {
                     panel.Children.Add(new TextBlock
                     {
-                        Text = cwj._schedFilter != "all" ? "ამ ფილტრით ჩანაწერი არ არის."
-                            : cwj._schedSelDow < 0 ? "ამ კვირაში ვიზიტი/ჯავშანი არ არის." : "ამ დღეს ვიზიტი/ჯავშანი არ არის.",
+                        Text = owner._schedFilter != "all" ? "ამ ფილტრით ჩანაწერი არ არის."
+                            : owner._schedSelDow < 0 ? "ამ კვირაში ვიზიტი/ჯავშანი არ არის." : "ამ დღეს ვიზიტი/ჯავშანი არ არის.",
                         Foreground = Ui.INK3, FontSize = 13, Margin = new Thickness(2, 6, 0, 6)
                     });
                 }
@@ -194,7 +194,7 @@ namespace brariNia
                     string nm = slot.Name;
                     long puid = slot.Puid;
 
-                    if (cwj._schedSelDow < 0 && date != lastDate)
+                    if (owner._schedSelDow < 0 && date != lastDate)
                     {
                         lastDate = date;
                         string label = date == DateTime.Today.ToString("yyyy-MM-dd") ? "დღეს"
@@ -281,7 +281,7 @@ namespace brariNia
                     bd.MouseEnter += (sender, args) => bd.Background = Ui.ACCSOFT;
                     bd.MouseLeave += (sender, args) => bd.Background = Brushes.Transparent;
                     if (puid > 0)
-                        bd.MouseLeftButtonUp += (sender, args) => cwj.OpenPatientCard(puid, nm);
+                        bd.MouseLeftButtonUp += (sender, args) => owner.OpenPatientCard(puid, nm);
                     panel.Children.Add(bd);
                 }
                 Border card = Ui.Card(panel, new Thickness(10, 14, 10, 10));
@@ -291,13 +291,13 @@ namespace brariNia
 
             internal void OnWholeWeekClick(object s, MouseButtonEventArgs e)
             {
-                cwj._schedSelDow = -1;
-                cwo();
+                owner._schedSelDow = -1;
+                Redraw();
             }
 
             internal bool MatchesFilter(SchedSlot m)
             {
-                switch (cwj._schedFilter)
+                switch (owner._schedFilter)
                 {
                     case "attended": return m.Attended;
                     case "noshow": return m.NoShow && !m.Attended;
@@ -309,19 +309,19 @@ namespace brariNia
 
             internal bool IsOnSelectedDay(SchedSlot m)
             {
-                return m.Date == cwn(cwj._schedSelDow);
+                return m.Date == DateOfDow(owner._schedSelDow);
             }
         }
 
         private sealed class FilterChipScope
         {
             public string key;
-            public rt view;
+            public ScheduleView view;
 
             internal void OnClick(object s, MouseButtonEventArgs e)
             {
-                view.cwj._schedFilter = key;
-                view.cwo();
+                view.owner._schedFilter = key;
+                view.Redraw();
             }
         }
 

@@ -432,7 +432,7 @@ namespace brariNia
             }
         }
 
-        private sealed partial class si
+        private sealed partial class VisitFieldsScope
         {
             public string code;
             public List<(string, string)> fields;

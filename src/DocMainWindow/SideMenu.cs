@@ -243,7 +243,7 @@ public partial class DocMainWindow : Window
         DockPanel.SetDock(topLine, Dock.Top);
         side.Children.Add(topLine);
 
-        Border avatar = avx();
+        Border avatar = UserAvatar();
         List<NavAction> acts = new();
         if (ApiClient.CanSwitchUser)
             acts.Add(new NavAction(62306, "გადართვა", "სხვა ექიმზე გადართვა" + (ApiClient.SuperName.Length > 0 ? " (" + ApiClient.SuperName + ")" : ""), SwitchUser, "mnSwitchUser"));
@@ -265,7 +265,7 @@ public partial class DocMainWindow : Window
             _otherClinics = clinics;
             List<NavAction> clinicActs = new(acts);
             clinicActs.Insert(0, new NavAction(61688, "კლინიკა", "კლინიკის შეცვლა — " + string.Join(", ", Array.ConvertAll(clinics, x => x.Item2)), SwitchClinic, "mnSwitchClinic"));
-            Border panel = NavUserPanel.Build(avx(), string.IsNullOrWhiteSpace(Auth.FullName) ? "ექიმი" : Auth.FullName, "ექიმი  ·  v" + Updater.CurrentVersion, clinicActs,
+            Border panel = NavUserPanel.Build(UserAvatar(), string.IsNullOrWhiteSpace(Auth.FullName) ? "ექიმი" : Auth.FullName, "ექიმი  ·  v" + Updater.CurrentVersion, clinicActs,
                 new NavAction(62197, "გასვლა", "ანგარიშიდან გასვლა", DocLogout, "btnLogout"));
             panel.Margin = user.Margin;
             panel.Visibility = user.Visibility;

@@ -122,10 +122,10 @@ public partial class DocMainWindow : Window
         kpi.Children.Add(Ui.KpiCard(0xf017, Ui.PURPSOFT, Ui.PURP, merged2.Count.ToString(), "ამ კვირის ვიზიტი/ჯავშანი"));
         int today_n = merged2.Count(m => m.Date == DateTime.Today.ToString("yyyy-MM-dd"));
         kpi.Children.Add(Ui.KpiCard(0xf00c, Ui.OKSOFT, Ui.OK, today_n.ToString(), "დღეს"));
-        root_AddKpi(host, kpi, sched, merged2, d, weekMon, weekSun);
+        RenderSchedule(host, kpi, sched, merged2, d, weekMon, weekSun);
     }
 
-    private void root_AddKpi(ContentControl host, UIElement kpi, List<object[]> sched, List<SchedSlot> merged, long d, DateTime weekMon, DateTime weekSun)
+    private void RenderSchedule(ContentControl host, UIElement kpi, List<object[]> sched, List<SchedSlot> merged, long d, DateTime weekMon, DateTime weekSun)
     {
         var root = new StackPanel();
         root.Children.Add(kpi);

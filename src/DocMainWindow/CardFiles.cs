@@ -44,7 +44,7 @@ public partial class DocMainWindow : Window
 
     void LoadDocThumb(Border header, long uid, string? name, bool pdf = false)
     {
-        _ = LoadDocThumbAsync(header, uid, name, pdf);   // ✅ fire-and-forget — fill-ი არ იბლოკება
+        _ = LoadDocThumbAsync(header, uid, name, pdf);   // fire-and-forget — fill-ი არ იბლოკება
     }
 
     async Task LoadDocThumbAsync(Border header, long uid, string? name, bool pdf)
@@ -124,7 +124,7 @@ public partial class DocMainWindow : Window
         var (ok, _, err) = await ApiClient.UploadPatientFile(uid, dlg.FileName, title.Trim());
         if (ok)
         {
-            _pcCache.Clear();                     // ✅ ფაილი ახალია
+            _pcCache.Clear();                     // ფაილი ახალია
             if (_pcTab == "docs" || _pcTab == "files") ShowPcTab(_pcTab);
         }
         else MessageBox.Show("ატვირთვა ვერ მოხერხდა: " + (err == "" ? "სცადეთ თავიდან" : err), "brariNia");
@@ -143,7 +143,7 @@ public partial class DocMainWindow : Window
         var (ok, _, err) = await ApiClient.UploadPatientBytes(uid, res.Value.bytes, fileName, title.Trim());
         if (ok)
         {
-            _pcCache.Clear();                     // ✅ ფაილი ახალია
+            _pcCache.Clear();                     // ფაილი ახალია
             if (_pcTab == "docs" || _pcTab == "files") ShowPcTab(_pcTab);
         }
         else MessageBox.Show("ატვირთვა ვერ მოხერხდა: " + (err == "" ? "სცადეთ თავიდან" : err), "brariNia");

@@ -20,7 +20,7 @@ public partial class DocMainWindow : Window
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var L = new StackPanel();
-        var line = new WrapPanel();  // პ-1065: wrap — ხანგრძლივ სახელზე ბეჯები არ იჭრება
+        var line = new WrapPanel();  // wrap — ხანგრძლივ სახელზე ბეჯები არ იჭრება
         line.Children.Add(new TextBlock
         {
             Text = dmy, FontSize = 12.5, FontWeight = big ? FontWeights.SemiBold : FontWeights.Normal,
@@ -225,7 +225,7 @@ public partial class DocMainWindow : Window
         return iso;
     }
 
-    // 19.3 — მენტორის d7a25a6 პორტი (მ1051): 100-ის ჩემი დღის ზოლი.
+    // 100-ის ჩემი დღის ზოლი.
     // არაფერზე არ ირთვება = ზოლი იმალება.
     private static string TaskPhase(JsonElement r)
     {

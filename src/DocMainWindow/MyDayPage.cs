@@ -49,7 +49,7 @@ namespace brariNia
             string dx = DocApi.JS(r, "dx");
             string brief = DocApi.JS(r, "brief");
             string at = DocApi.JS(r, "at");
-            bool isOz = DocApi.JS(r, "source") == "eticket";
+            bool isEticket = DocApi.JS(r, "source") == "eticket";
             bool signed = status == "signed";
 
             var mid = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -68,7 +68,7 @@ namespace brariNia
                     TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) });
 
             var right = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right };
-            var sChip = isOz ? Ui.Badge("eTicket", Ui.SURF2, Ui.INK3)
+            var sChip = isEticket ? Ui.Badge("eTicket", Ui.SURF2, Ui.INK3)
                 : Ui.Badge(signed ? "ხელმოწერილი" : "მუშა", signed ? Ui.OKSOFT : Ui.WARNSOFT, signed ? Ui.OK : Ui.WARN);
             sChip.HorizontalAlignment = HorizontalAlignment.Right;
             right.Children.Add(sChip);
@@ -86,7 +86,7 @@ namespace brariNia
             string med = DocApi.JS(r, "med");
             string at = DocApi.JS(r, "at");
             string moh = DocApi.JS(r, "mohStatus");
-            bool isOz = DocApi.JS(r, "source") == "eticket";
+            bool isEticket = DocApi.JS(r, "source") == "eticket";
             string parts = string.Join("  ·  ", new[] { DocApi.JS(r, "dose"), DocApi.JS(r, "frequency"), DocApi.JS(r, "duration") }.Where(x => x.Trim() != ""));
 
             var mid = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -97,11 +97,11 @@ namespace brariNia
                 TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) });
 
             var right = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right };
-            if (isOz)
+            if (isEticket)
             {
-                var ozBadge = Ui.Badge("eTicket", Ui.SURF2, Ui.INK3);
-                ozBadge.HorizontalAlignment = HorizontalAlignment.Right;
-                right.Children.Add(ozBadge);
+                var eticketBadge = Ui.Badge("eTicket", Ui.SURF2, Ui.INK3);
+                eticketBadge.HorizontalAlignment = HorizontalAlignment.Right;
+                right.Children.Add(eticketBadge);
             }
             else if (moh == "sent")
             {
@@ -111,7 +111,7 @@ namespace brariNia
             }
             if (at != "")
                 right.Children.Add(new TextBlock { Text = Ui.CleanDate(at), FontSize = 11, Foreground = Ui.INK3,
-                    HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, (isOz || moh == "sent" ? 4 : 0), 0, 0) });
+                    HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, (isEticket || moh == "sent" ? 4 : 0), 0, 0) });
 
             return MaRow(uid, patient, mid, right);
         }
@@ -125,7 +125,7 @@ namespace brariNia
             string cat = DocApi.JS(r, "category");
             string status = DocApi.JS(r, "status");
             string at = DocApi.JS(r, "at");
-            bool isOz = DocApi.JS(r, "source") == "eticket";
+            bool isEticket = DocApi.JS(r, "source") == "eticket";
             bool signed = status == "signed";
             bool isAiVer = DocApi.JS(r, "ai") == "True";
             int ver = (int)DocApi.JN(r, "version");
@@ -133,12 +133,12 @@ namespace brariNia
             var mid = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             mid.Children.Add(new TextBlock { Text = title == "" ? ft : title, FontSize = 13, FontWeight = FontWeights.Medium,
                 Foreground = Ui.INK, TextTrimming = TextTrimming.CharacterEllipsis });
-            string sub = patient + (cat != "" ? "  ·  " + cat : "") + (isOz ? "" : "  ·  v" + ver);
+            string sub = patient + (cat != "" ? "  ·  " + cat : "") + (isEticket ? "" : "  ·  v" + ver);
             mid.Children.Add(new TextBlock { Text = sub, FontSize = 11.5, Foreground = Ui.INK3,
                 TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) });
 
             var right = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right };
-            var chip = isOz ? Ui.Badge("eTicket", Ui.SURF2, Ui.INK3)
+            var chip = isEticket ? Ui.Badge("eTicket", Ui.SURF2, Ui.INK3)
                 : Ui.Badge(signed ? "ხელმოწერილი" : "მუშა", signed ? Ui.OKSOFT : Ui.WARNSOFT, signed ? Ui.OK : Ui.WARN);
             chip.HorizontalAlignment = HorizontalAlignment.Right;
             right.Children.Add(chip);

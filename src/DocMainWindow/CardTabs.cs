@@ -76,10 +76,10 @@ public partial class DocMainWindow : Window
                 var path0 = Db.S(r[4]).Trim(); var nameC = Path.GetFileName(path0 != "" ? path0 : fn);
                 bool cardDoc = Db.S(r[5]) == ETK_DOC_MARK;
                 bool exRow = !cardDoc && (IsExamForm(Db.S(r[5])) || IsExamForm(fn) || IsExamForm(dtC));
-                string martti = !cardDoc && !exRow ? (IsMedConsentForm(Db.S(r[5])) || IsMedConsentForm(dtC) || IsMedConsentForm(fn) ? MED_CONSENT_FORM : (IsDataConsentForm(Db.S(r[5])) || IsDataConsentForm(dtC) || IsDataConsentForm(fn) ? DATA_CONSENT_FORM : "")) : "";
-                bool martt = martti != "";
-                if (martt) { cardDoc = true; fn = martti; }
-                string cardName = cardDoc && !martt && r.Length > 6 ? Ui.CleanName(Db.S(r[6])) : "";
+                string consentTitle = !cardDoc && !exRow ? (IsMedConsentForm(Db.S(r[5])) || IsMedConsentForm(dtC) || IsMedConsentForm(fn) ? MED_CONSENT_FORM : (IsDataConsentForm(Db.S(r[5])) || IsDataConsentForm(dtC) || IsDataConsentForm(fn) ? DATA_CONSENT_FORM : "")) : "";
+                bool isConsent = consentTitle != "";
+                if (isConsent) { cardDoc = true; fn = consentTitle; }
+                string cardName = cardDoc && !isConsent && r.Length > 6 ? Ui.CleanName(Db.S(r[6])) : "";
                 Action open = cardDoc ? () => OpenCardForm(uid, isoD, fn, cardName)
                     : exRow ? () => OpenExamPicker(uid, this)
                     : () => OpenDocFile(uid, nameC, catC);
@@ -134,10 +134,10 @@ public partial class DocMainWindow : Window
                 var path0 = Db.S(r[4]).Trim(); var nameC = Path.GetFileName(path0 != "" ? path0 : fn);
                 bool cardDoc = Db.S(r[5]) == ETK_DOC_MARK;
                 bool exRow = !cardDoc && (IsExamForm(Db.S(r[5])) || IsExamForm(fn) || IsExamForm(dtC));
-                string martti = !cardDoc && !exRow ? (IsMedConsentForm(Db.S(r[5])) || IsMedConsentForm(dtC) || IsMedConsentForm(fn) ? MED_CONSENT_FORM : (IsDataConsentForm(Db.S(r[5])) || IsDataConsentForm(dtC) || IsDataConsentForm(fn) ? DATA_CONSENT_FORM : "")) : "";
-                bool martt = martti != "";
-                if (martt) { cardDoc = true; fn = martti; }
-                string cardName = cardDoc && !martt && r.Length > 6 ? Ui.CleanName(Db.S(r[6])) : "";
+                string consentTitle = !cardDoc && !exRow ? (IsMedConsentForm(Db.S(r[5])) || IsMedConsentForm(dtC) || IsMedConsentForm(fn) ? MED_CONSENT_FORM : (IsDataConsentForm(Db.S(r[5])) || IsDataConsentForm(dtC) || IsDataConsentForm(fn) ? DATA_CONSENT_FORM : "")) : "";
+                bool isConsent = consentTitle != "";
+                if (isConsent) { cardDoc = true; fn = consentTitle; }
+                string cardName = cardDoc && !isConsent && r.Length > 6 ? Ui.CleanName(Db.S(r[6])) : "";
                 Action open = cardDoc ? () => OpenCardForm(uid, isoD, fn, cardName)
                     : exRow ? () => OpenExamPicker(uid, this)
                     : () => OpenDocFile(uid, nameC, catC);

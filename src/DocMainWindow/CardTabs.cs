@@ -41,8 +41,8 @@ public partial class DocMainWindow : Window
     async void FillDocsTab(long uid, bool filesTab)
     {
         var tab = filesTab ? "files" : "docs";
-        var typeClause = filesTab ? " AND (COALESCE(category,'') IN ('ფაილი','ატვირთული') OR doc_type IN ('id_front','id_back','passport','signature') OR doc_type LIKE 'poa_%' OR doc_type LIKE 'birth_%')"
-                                   : " AND NOT (COALESCE(category,'') IN ('ფაილი','ატვირთული') OR doc_type IN ('id_front','id_back','passport','signature') OR doc_type LIKE 'poa_%' OR doc_type LIKE 'birth_%')";
+        var typeClause = filesTab ? " AND " + PC_FILES_PRED
+                                   : " AND NOT " + PC_FILES_PRED;
         var rowsT = SafeRows(
             "SELECT substr(COALESCE(created,''),1,10) d, COALESCE(NULLIF(category,''), NULLIF(doc_type,''), 'ფაილი') cat," +
             " COALESCE(file_name,'') fn, COALESCE(doc_type,'') dt, COALESCE(file_path,'') fp, COALESCE(form_type,'') ft, '' pad," +
@@ -215,5 +215,5 @@ public partial class DocMainWindow : Window
     }
 
     async Task<HashSet<string>> VisitTextDays(long uid)
-        => new HashSet<string>((await SafeRows("SELECT DISTINCT (CASE WHEN v.created LIKE '__/__/____%' THEN substr(v.created,7,4)||'-'||substr(v.created,4,2)||'-'||substr(v.created,1,2) ELSE substr(replace(COALESCE(v.created,''),'_',' '),1,10) END) FROM med_values v WHERE v.patient_id=@u", ("@u", uid))).Select(r => Db.S(r[0])));
+        => new HashSet<string>((await SafeRows("SELECT DISTINCT " + MV_DAY + " FROM med_values v WHERE v.patient_id=@u", ("@u", uid))).Select(r => Db.S(r[0])));
 }

@@ -157,7 +157,7 @@ public partial class DocMainWindow : Window
     const string MV_DAY = "(CASE WHEN v.created LIKE '__/__/____%' THEN substr(v.created,7,4)||'-'||substr(v.created,4,2)||'-'||substr(v.created,1,2) ELSE substr(replace(COALESCE(v.created,''),'_',' '),1,10) END)";
     const string EXAM_FORM_SQL = "(f.name LIKE '%200-5%' OR f.name LIKE '%200–5%' OR f.name LIKE '%გასინჯვის ფურცელ%')";
     int _pcExamCnt, _pcCardCnt;
-    const string ETK_FORMS_SQL = "(COALESCE(f.name,'') NOT IN ('','ფაილი') AND NOT (f.name LIKE '%200-5%' OR f.name LIKE '%200–5%' OR f.name LIKE '%გასინჯვის ფურცელ%'))";
+    const string ETK_FORMS_SQL = "(COALESCE(f.name,'') NOT IN ('','ფაილი') AND NOT " + EXAM_FORM_SQL + ")";
     const string ETK_DOC_MARK = "__etk_form";
     const string MED_CONSENT_FORM = "პაციენტის წერილობითი ინფორმირებული თანხმობა სამედიცინო მომსახურების გაწევაზე ფორმა N IV-200-8/ა";
     const string DATA_CONSENT_FORM = "თანხმობა პერსონალური მონაცემების დამუშავების თაობაზე";

@@ -81,12 +81,11 @@ namespace brariNia {
           info.Children.Add(new TextBlock { Text = it.Why,
             FontSize = 11.5, Foreground = it.Draft ? Ui.WARN : Ui.RED });
           Grid.SetColumn(info, 1); row.Children.Add(info);
-          var item = it;
           var btn = Ui.SmallButton(it.Draft ? "ბარათი — დასრულება" : "ჩანაწერის დაწყება", true, () => {
             w.Close();
             if (_cur != "myday") Navigate("myday");
-            OpenVisitForm(item.RecordId, item.CardUid, item.Patient,
-              item.Kind == "appt" ? item.Id : 0L, item.Kind == VfTplType ? item.Id : 0L);
+            OpenVisitForm(it.RecordId, it.CardUid, it.Patient,
+              it.Kind == "appt" ? it.Id : 0L, it.Kind == VfTplType ? it.Id : 0L);
           });
           btn.Padding = new Thickness(12, 6, 12, 6); btn.Margin = new Thickness(0);
           Grid.SetColumn(btn, 2); row.Children.Add(btn);

@@ -196,12 +196,11 @@ public partial class DocMainWindow : Window
             RenderOptions.SetBitmapScalingMode(bg, BitmapScalingMode.HighQuality);
             sideGrid.Children.Add(bg);
             _sideBg = bg;
-            Image bgRef = bg;
             ApiClient.NavBackground("doctor").ContinueWith((Task<byte[]> t) =>
             {
                 byte[] bytes = t.Result;
                 if (bytes == null || bytes.Length < 100) return;
-                bgRef.Dispatcher.Invoke(new Action(() =>
+                bg.Dispatcher.Invoke(new Action(() =>
                 {
                     try
                     {
@@ -211,7 +210,7 @@ public partial class DocMainWindow : Window
                         img.StreamSource = new MemoryStream(bytes);
                         img.EndInit();
                         img.Freeze();
-                        bgRef.Source = img;
+                        bg.Source = img;
                     }
                     catch { }
                 }));

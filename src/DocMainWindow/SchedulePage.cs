@@ -211,7 +211,7 @@ public partial class DocMainWindow : Window
         else
         {
             var bars = new HBars { LabelW = labelW };
-            foreach (var x in rows) bars.Data.Add((GalveLix.Db.S(x[0]), (double)Ui.ToL(x[1]), color));
+            foreach (var x in rows) bars.Data.Add((GalveLix.Db.S(x[0]), Ui.ToL(x[1]), color));
             bars.Height = rows.Count * (bars.RowH + bars.Gap);
             s.Children.Add(bars);
         }

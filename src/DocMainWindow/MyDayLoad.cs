@@ -85,7 +85,7 @@ namespace brariNia {
             w.Close();
             if (_cur != "myday") Navigate("myday");
             OpenVisitForm(it.RecordId, it.CardUid, it.Patient,
-              it.Kind == "appt" ? it.Id : 0L, it.Kind == VfTplType ? it.Id : 0L);
+              it.Kind == "appt" ? it.Id : 0L, it.Kind == "visit" ? it.Id : 0L);
           });
           btn.Padding = new Thickness(12, 6, 12, 6); btn.Margin = new Thickness(0);
           Grid.SetColumn(btn, 2); row.Children.Add(btn);

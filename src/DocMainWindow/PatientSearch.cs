@@ -131,7 +131,7 @@ ORDER BY full_name LIMIT 25", ("@like", like));
         sp.Children.Add(new TextBlock { Text = nm, FontSize = 13.5, FontWeight = FontWeights.SemiBold, Foreground = Ui.INK, TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
         if (pid != "—") sp.Children.Add(new TextBlock { Text = "პ/ნ " + pid, FontSize = 11, Foreground = Ui.INK3, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 2, 0, 0) });
         if (sub != "") sp.Children.Add(new TextBlock { Text = sub, FontSize = 11.5, Foreground = Ui.INK3, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 1, 0, 0) });
-        var btn = Ui.SmallButton(VfCardCat,
+        var btn = Ui.SmallButton("ბარათი",
             false, () => OpenPatientCard(uid, nm));
         btn.HorizontalAlignment = HorizontalAlignment.Center;
         btn.Margin = new Thickness(0, 10, 0, 0);
@@ -161,7 +161,7 @@ ORDER BY full_name LIMIT 25", ("@like", like));
         info.Children.Add(new TextBlock { Text = nm, FontSize = 13.5, FontWeight = FontWeights.SemiBold, Foreground = Ui.INK });
         info.Children.Add(new TextBlock { Text = sub, FontSize = 11.5, Foreground = Ui.INK3 });
         Grid.SetColumn(info, 1); g.Children.Add(info);
-        var btn = Ui.SmallButton(VfCardCat, false, () => OpenPatientCard(uid, nm));
+        var btn = Ui.SmallButton("ბარათი", false, () => OpenPatientCard(uid, nm));
         btn.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(btn, 2); g.Children.Add(btn);
         var bd = new Border { Child = g, BorderBrush = Ui.LINE, BorderThickness = new Thickness(0, 0, 0, 1), Background = System.Windows.Media.Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand };

@@ -108,7 +108,7 @@ public partial class DocMainWindow : Window
             if (!slots.TryGetValue(key, out var merged)) { merged = new SchedSlot { Date = date, Time = tm, Name = name, Puid = puid }; slots[key] = merged; order.Add(key); }
             else if (merged.Puid <= 0 && puid > 0) merged.Puid = puid;
             if (bsrc != "") merged.Source = bsrc;
-            bool attended = (src == VfTplType) || st == "arrived" || st == "done" || st == "completed";
+            bool attended = (src == "visit") || st == "arrived" || st == "done" || st == "completed";
             if (attended) merged.Attended = true;
             if (src == "appt") merged.Booked = true;
             if (st == "no_show") merged.NoShow = true;

@@ -233,8 +233,8 @@ public partial class DocMainWindow : Window
                 Grid.SetColumn(fTrash, 3);
                 frow.Children.Add(fTrash);
 
-                var fr2 = new Border { Width = 38, Height = 38, CornerRadius = new CornerRadius(9), Background = signed ? Ui.OKSOFT : Ui.WARNSOFT, Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center, Child = Ui.Fa(signed ? 0xF273 : 0xF044, 15, signed ? Ui.OK : Ui.WARN) };
-                Grid.SetColumn(fr2, 0); frow.Children.Add(fr2);
+                var fIcon = new Border { Width = 38, Height = 38, CornerRadius = new CornerRadius(9), Background = signed ? Ui.OKSOFT : Ui.WARNSOFT, Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center, Child = Ui.Fa(signed ? 0xF273 : 0xF044, 15, signed ? Ui.OK : Ui.WARN) };
+                Grid.SetColumn(fIcon, 0); frow.Children.Add(fIcon);
                 var mid = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 mid.Children.Add(new TextBlock { Text = title == "" ? type : title, FontSize = 13, Foreground = Ui.INK, FontWeight = FontWeights.Medium, TextTrimming = TextTrimming.CharacterEllipsis });
                 mid.Children.Add(new TextBlock { Text = (isAi ? "AI-ვერსია · " : "") + (signed ? "ხელმოწერილი" : "მუშა ვერსია") + " · v" + ver + (author != "" ? " · " + author : "") + (created != "" ? " · " + created : ""), FontSize = 11.5, Foreground = isAi ? Ui.PURP : Ui.INK3, TextTrimming = TextTrimming.CharacterEllipsis });

@@ -26,14 +26,14 @@ public partial class DocMainWindow
         root.Children.Add(Ui.SearchBox("პაციენტის ძებნა…", q => PatSearch(results, q), out box));
         Ax.Aid(box, "patSearch");
         _patSearchBox = box;
-        var tg = Ui.ViewToggle(_patGrid, g =>
+        var toggle = Ui.ViewToggle(_patGrid, g =>
         {
             _patGrid = g;
             var q = (_patSearchBox != null && _patSearchBox.Text != (string)_patSearchBox.Tag) ? _patSearchBox.Text.Trim() : "";
             if (_patResults != null) PatSearch(_patResults, q);
         });
-        tg.Margin = new Thickness(0, 0, 0, 12);
-        root.Children.Add(tg);
+        toggle.Margin = new Thickness(0, 0, 0, 12);
+        root.Children.Add(toggle);
         root.Children.Add(results);
         PatSearch(results, "");
         return root;

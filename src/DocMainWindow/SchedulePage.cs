@@ -114,15 +114,15 @@ public partial class DocMainWindow : Window
             if (st == "no_show") merged.NoShow = true;
             if (st == "rescheduled" || st == "moved") merged.Rescheduled = true;
         }
-        var merged2 = order.Select(k => slots[k]).ToList();
+        var weekSlots = order.Select(k => slots[k]).ToList();
         // KPI: სამუშაო დღე/კვირა + ამ კვირის ვიზიტი/ჯავშანი + დღეს
         int workDays = sched.Select(r => (int)Ui.ToL(r[0])).Distinct().Count();
         var kpi = new UniformGrid { Columns = 3, Margin = new Thickness(0, 0, 0, 16) };
         kpi.Children.Add(Ui.KpiCard(0xf784, Ui.ACCSOFT, Ui.ACC, workDays.ToString(), "სამუშაო დღე / კვირა"));
-        kpi.Children.Add(Ui.KpiCard(0xf017, Ui.PURPSOFT, Ui.PURP, merged2.Count.ToString(), "ამ კვირის ვიზიტი/ჯავშანი"));
-        int today_n = merged2.Count(m => m.Date == DateTime.Today.ToString("yyyy-MM-dd"));
-        kpi.Children.Add(Ui.KpiCard(0xf00c, Ui.OKSOFT, Ui.OK, today_n.ToString(), "დღეს"));
-        RenderSchedule(host, kpi, sched, merged2, d, weekMon, weekSun);
+        kpi.Children.Add(Ui.KpiCard(0xf017, Ui.PURPSOFT, Ui.PURP, weekSlots.Count.ToString(), "ამ კვირის ვიზიტი/ჯავშანი"));
+        int todayCount = weekSlots.Count(m => m.Date == DateTime.Today.ToString("yyyy-MM-dd"));
+        kpi.Children.Add(Ui.KpiCard(0xf00c, Ui.OKSOFT, Ui.OK, todayCount.ToString(), "დღეს"));
+        RenderSchedule(host, kpi, sched, weekSlots, d, weekMon, weekSun);
     }
 
     private void RenderSchedule(ContentControl host, UIElement kpi, List<object[]> sched, List<SchedSlot> merged, long d, DateTime weekMon, DateTime weekSun)

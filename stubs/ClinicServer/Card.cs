@@ -1,6 +1,6 @@
 // Stand-in for the clinic's server (the real one can't be had), written from the client's calls: the patient card's
-// doctor records list, the service catalogue and procedure orders (src/BrivedorPc-win/Doc/DocApi.cs; callers
-// DocMainWindow/PatientCard.cs, Doctor/DocMainWindow.cs PcLoadProcedures, csharp/src/brariNia/Procedures.cs).
+// doctor records list, the service catalogue and procedure orders (src/brariNia/DocApi.cs; callers
+// DocMainWindow/PatientCard.cs, DocMainWindow/MyDayLoad.cs PcLoadProcedures, brariNia/ProcedureOrderWindow.cs).
 using System.Text.Json;
 
 namespace ClinicServer;

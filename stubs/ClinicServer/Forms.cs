@@ -1,6 +1,6 @@
 // Part of the stand-in for the clinic's server (the real one can't be had), written from the client's calls: the doctor's
 // forms — catalogue, patient forms, versions, signing, approval, AI (not rebuilt), sending (to an outbox), trash — the
-// doctors' signatures and the patient's shared medical card (src/BrivedorPc-win/Doc/DocApi.cs; Services/FormEditorWindow.cs,
+// doctors' signatures and the patient's shared medical card (src/brariNia/DocApi.cs; Services/FormEditorWindow.cs,
 // the forms tab, the docs page, my activity).
 using System.Text.Json;
 

@@ -1,6 +1,6 @@
 // Stand-in for the clinic's server (the real one can't be had), written from the client's calls: the doctor's day list,
-// the waiting-room queue, the "I'm free" flag and the Form-100 tasks (src/BrivedorPc-win/Doc/DocApi.cs; callers
-// DocMainWindow/MyDay.cs, DayClose.cs, QualeVia/DocMainWindow.cs, Doctor/DocMainWindow.cs, newwin/Doc/Main.cs).
+// the waiting-room queue, the "I'm free" flag and the Form-100 tasks (src/brariNia/DocApi.cs; callers
+// DocMainWindow/MyDay.cs, DayClose.cs, MyDayPage.cs, MyDayLoad.cs, SchedulePage.cs).
 // The waiting-room screen and SMS are not rebuilt: a call is kept in display_calls, an SMS in sms_outbox.
 using System.Globalization;
 

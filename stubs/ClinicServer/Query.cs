@@ -1,5 +1,5 @@
 // Stand-in for the clinic's server (the real one can't be had), written from the client's calls: the SQL endpoint
-// that src/Core/Db.cs posts to, and the update check of src/apps/windows-legacy/Updater.cs.
+// that src/Core/Db.cs posts to, and the update check of src/GalveLix/Updater.cs.
 using System.Globalization;
 using System.Text.Json;
 using Npgsql;

@@ -1,8 +1,8 @@
 // Stand-in for the clinic's server (the real one can't be had), written from the client's calls: the visit record
 // (create, read, save, sign, old versions, trash), ICD-10, templates, the exam status, the e-prescription and EHR calls
-// and the doctor's activity lists (src/BrivedorPc-win/Doc/DocApi.cs; callers apps/brariNia/DocMainWindow.cs,
-// DocMainWindow/Visit*.cs, DataVisit.cs, EhrCard.cs, brariNia.Win/DocMainWindow.cs, TemplateLibrary.cs, ClinicLocal.cs,
-// ErxForeignPnWindow.cs, QualeVia/DocMainWindow.cs, DocMainWindow.xaml.cs). The national e-prescription, EHR and
+// and the doctor's activity lists (src/brariNia/DocApi.cs; callers DocMainWindow/RecordEditor.cs,
+// DocMainWindow/Visit*.cs, DataVisit.cs, EhrCard.cs, VisitTexts.cs, TemplateLibrary.cs, ClinicLocal.cs,
+// ErxForeignPnWindow.cs, MyDayPage.cs, DocMainWindow.xaml.cs). The national e-prescription, EHR and
 // foreign-patient registry services are not rebuilt: each request and its answer is kept in moh_outbox.
 using System.Text.Json;
 using Npgsql;

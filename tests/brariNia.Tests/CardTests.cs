@@ -6,12 +6,12 @@ namespace brariNia.Tests;
 
 /// <summary>The schedule, my practice, patient search and the patient card (records, legacy visits, documents,
 /// procedures) through Db, DocApi and ApiClient as DocMainWindow calls them (issues 7 and 8). The SQL strings are
-/// the program's own (newwin/Doc/Main.cs, BrivedorDoc/DocMainWindow.cs, DocMainWindow/*.cs, brariNia.Win, brariNia.App).
+/// the program's own (DocMainWindow/*.cs).
 /// Seed: stubs/ClinicServer/seed.sql and card.sql.</summary>
 public class CardTests
 {
     const long Doctor = 10;
-    // Tools/brariNia/DocMainWindow.cs MV_DAY and PC_FILES_PRED
+    // DocMainWindow/SideMenu.cs MV_DAY and PC_FILES_PRED
     const string MV_DAY = "(CASE WHEN v.created LIKE '__/__/____%' THEN substr(v.created,7,4)||'-'||substr(v.created,4,2)||'-'||substr(v.created,1,2) ELSE substr(replace(COALESCE(v.created,''),'_',' '),1,10) END)";
 
     static long L(object o) => Convert.ToInt64(o);   // Db gives every number as a double

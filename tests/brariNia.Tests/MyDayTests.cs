@@ -8,8 +8,8 @@ namespace brariNia.Tests;
 /// <summary>My day (issue 6): the day list, "I'm free", the waiting-room queue and the Form-100 tasks through DocApi as
 /// DocMainWindow calls them (MyDayLoad, MdRefreshFree, MdRow's actions, MdTaskRow). Seed: stubs/ClinicServer/myday.sql —
 /// today's appointments 3601-3607 and legacy visit 5601 of doctor 10, Form-100 tasks 1-6.
-/// TaskPhase is not tested: it lives in newwin/Doc/Main.cs, a part of DocMainWindow that the normal build stages out,
-/// so it is not in the brariNia.dll the tests load.</summary>
+/// TaskPhase is not tested: it lives in DocMainWindow/SchedulePage.cs, a private part of the WPF window,
+/// which the tests cannot load on Linux.</summary>
 public class MyDayTests
 {
     static string Today => DateTime.Today.ToString("yyyy-MM-dd");
